@@ -191,7 +191,7 @@ namespace OpenOCD
                         // A named, system-wide mutex per probe id makes each process take a
                         // different probe; the first id whose mutex this run can own wins, and the
                         // mutex is held until CleanUpServerTask.
-                        AdapterMutex = new System.Threading.Mutex(true, string.Format("DMOpenOCDAdapter_{0}", id), out lockAquired);
+                        AdapterMutex = new System.Threading.Mutex(false, string.Format("DMOpenOCDAdapter_{0}", id), out lockAquired);
                         if (!lockAquired)
                         {
                             AdapterMutex.Dispose();
@@ -216,7 +216,7 @@ namespace OpenOCD
                 // named mutex so that concurrent instances get different Tcl ports.
                 for (int port = 6666; port < 6706; port++)
                 {
-                    PortMutex = new System.Threading.Mutex(true, string.Format("DMOpenOCDPort_{0}", port), out lockAquired);
+                    PortMutex = new System.Threading.Mutex(false, string.Format("DMOpenOCDPort_{0}", port), out lockAquired);
                     if (!lockAquired)
                     {
                         PortMutex.Dispose();

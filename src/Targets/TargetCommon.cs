@@ -64,7 +64,7 @@ namespace OpenOCD.Targets
 			return await conX.ReadMem(target.FirmwareVersionOffset, 4, timeout);
 		}
 
-		public static async Task<SerialPinKey> GetGenericSerialPinKey(JtagSprite jtagSprite)
+		public static async Task<SerialPinKey> GetGenericSerialPinKey(this JtagSprite jtagSprite)
 		{
 			if (jtagSprite == null)
 				throw new InvalidOperationException("Must call ConnectSprite first");
@@ -85,7 +85,7 @@ namespace OpenOCD.Targets
 			}
 		}
 
-		public static async Task<SerialPinKey> AlignedGetGenericSerialPinKey(JtagSprite jtagSprite, UInt32 alignment, UInt32 otpAddress = 8)
+		public static async Task<SerialPinKey> AlignedGetGenericSerialPinKey(this JtagSprite jtagSprite, UInt32 alignment, UInt32 otpAddress = 8)
 		{
 			if (jtagSprite == null)
 				throw new InvalidOperationException("Must call ConnectSprite first");
@@ -135,7 +135,7 @@ namespace OpenOCD.Targets
 			}
 		}
 
-		public static async Task<UInt16?> GetGenericFlashVersion(JtagSprite jtagSprite, UInt32 flashOffset)
+		public static async Task<UInt16?> GetGenericFlashVersion(this JtagSprite jtagSprite, UInt32 flashOffset = 0)
 		{
 			if (jtagSprite == null)
 				throw new InvalidOperationException("Must call ConnectSprite first");
@@ -155,7 +155,7 @@ namespace OpenOCD.Targets
 			}
 		}
 
-		public static async Task SetGenericFlashVersion(JtagSprite jtagSprite, UInt32 flashOffset, UInt16 version)
+		public static async Task SetGenericFlashVersion(this JtagSprite jtagSprite, UInt32 flashOffset, UInt16 version)
 		{
 			if (jtagSprite == null)
 				throw new InvalidOperationException("Must call ConnectSprite first");
@@ -175,7 +175,7 @@ namespace OpenOCD.Targets
 			await jtagSprite.Write(flashOffset, data, true);
 		}
 
-		public static async Task AlignedSetGenericFlashVersion(JtagSprite jtagSprite, UInt32 flashOffset, UInt16 version, int alignment, int versionLength = 8)
+		public static async Task AlignedSetGenericFlashVersion(this JtagSprite jtagSprite, UInt32 flashOffset, UInt16 version, int alignment, int versionLength = 8)
 		{
 			if (jtagSprite == null)
 				throw new InvalidOperationException("Must call ConnectSprite first");

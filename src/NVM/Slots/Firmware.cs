@@ -16,7 +16,7 @@ namespace OpenOCD.NVM.Slots
         protected readonly byte? mTargetByte;
         protected readonly byte? mbSharedFirmwareByte;
 
-        public Firmware(IPartition partition, uint relativeVersionOffset, byte? targetByte, byte? sharedFirmware=null)
+        public Firmware(IPartition partition, uint relativeVersionOffset, byte? targetByte = null, byte? sharedFirmware=null)
         {
             mPartition = partition;
             mRelativeVersionOffset = relativeVersionOffset;

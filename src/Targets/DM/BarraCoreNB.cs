@@ -69,7 +69,7 @@ namespace OpenOCD.Targets.DM
 		public async Task FormatSerialFlash()
 		{
 			// Erase flash
-			await this.mJtagSprite.Erase(0xBBC000, 0x44000, timeout: 20000);
+			await this.mJtagSprite.Erase(0xBBC000, 0x44000, iTimeoutMs: 20000);
 
 			// Set flash version
 			await this.mJtagSprite.SetGenericFlashVersion(0xBBC000, mHighestFlashVersion);
@@ -91,7 +91,7 @@ namespace OpenOCD.Targets.DM
 		{
 			return new Firmware(
 				new QCX212Flash(this.mJtagSprite),
-				imageVersionOffset: this.FirmwareVersionOffset - this.FirmwareImageOffset
+				relativeVersionOffset: this.FirmwareVersionOffset - this.FirmwareImageOffset
 			);
 		}
 
@@ -113,7 +113,7 @@ namespace OpenOCD.Targets.DM
 					this.mJtagSprite,
 					0xBBF000, // Location A
 					0xBC0000, // Location B
-					maxDataLen: 0x1000
+					sectionLength: 0x1000
 				)
 			);
 		}
@@ -128,7 +128,7 @@ namespace OpenOCD.Targets.DM
 					this.mJtagSprite,
 					0xBC3000, // Location A
 					0xBC4000, // Location B
-					maxDataLen: 0x1000
+					sectionLength: 0x1000
 				)
 			);
 		}
@@ -225,7 +225,7 @@ namespace OpenOCD.Targets.DM
 			await genericJtagSprite.Write(0x820000, fw, true);
 
 			// Erase dynamic areas
-			await genericJtagSprite.Erase(0xAA0000, 0x31000, timeout: 30000);
+			await genericJtagSprite.Erase(0xAA0000, 0x31000, iTimeoutMs: 30000);
 			await genericJtagSprite.Erase(0xB48000, 0x1000);
 			await genericJtagSprite.Erase(0xB50000, 0x2000);
 

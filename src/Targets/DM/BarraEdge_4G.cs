@@ -136,7 +136,7 @@ namespace OpenOCD.Targets.DM
 					this.mJtagSprite,
 					0x5D000, // Location A
 					0x5E000, // Location B
-					maxDataLen: 0x1000
+					sectionLength: 0x1000
 				)
 			);
 		}
@@ -151,7 +151,7 @@ namespace OpenOCD.Targets.DM
 					this.mJtagSprite,
 					0x59000, // Location A
 					0x5A000, // Location B
-					maxDataLen: 0x1000
+					sectionLength: 0x1000
 				)
 			);
 		}

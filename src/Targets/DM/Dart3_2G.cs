@@ -1,8 +1,6 @@
-using NRF52;
 using System;
 using System.IO;
 using System.Threading.Tasks;
-using static OpenOCD.SerialPinKey;
 
 namespace OpenOCD.Targets.DM
 {
@@ -83,8 +81,8 @@ namespace OpenOCD.Targets.DM
             mFlashVersion = await GetFlashVersion();
         }
 
-        public Task<SerialPinKey> GetSerialPinKey() => this.GetGenericSerialPinKey(mJtagSprite);
-        public Task<UInt16?> GetFlashVersion() => this.GetGenericFlashVersion(mJtagSprite, 0);
+        public Task<SerialPinKey> GetSerialPinKey() => mJtagSprite.GetGenericSerialPinKey();
+        public Task<UInt16?> GetFlashVersion() => mJtagSprite.GetGenericFlashVersion(0);
 
         /// <summary>
         /// This model has no separate programming-flash firmware slot.

@@ -144,9 +144,8 @@ namespace OpenOCD.Targets.DM
 
 		public async Task RunSprite(Connection conX, string pathToAxf, int timeout = 4000)
 		{
-			// With haltOnFail set, a failed connect leaves the core halted before the exception is
-			// raised.
-			if (!(await conX.TryConnectTarget(haltOnFail: true, timeout)))
+			// With alwaysReset set, the core is reset and halted before the probe.
+			if (!(await conX.TryConnectTarget(alwaysReset: true, timeout)))
 			{
 				throw new IOException("Nrf9160RunSprite failed!");
 			}

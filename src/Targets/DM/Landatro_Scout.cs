@@ -98,7 +98,7 @@ namespace OpenOCD.Targets.DM
 					this.mJtagSprite,
 					0x5000, // Location A
 					0x6000, // Location B
-					maxDataLen: 0x1000
+					sectionLength: 0x1000
 				)
 			);
 		}
@@ -115,7 +115,7 @@ namespace OpenOCD.Targets.DM
 					this.mJtagSprite,
 					0x1000, // Location A
 					0x2000, // Location B
-					maxDataLen: 0x1000
+					sectionLength: 0x1000
 				)
 			);
 		}

@@ -1,4 +1,3 @@
-using OpenOCD.Debugger;
 using OpenOCD.Modem;
 using OpenOCD.NVM;
 using OpenOCD.NVM.Partitions;

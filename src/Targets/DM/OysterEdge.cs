@@ -1,9 +1,7 @@
 using System;
 using System.IO;
-using Nordicsemi;
 using System.Diagnostics;
 using OpenOCD.NVM;
-using OpenOCD.NVM.Blobs;
 using OpenOCD.Targets;
 using OpenOCD.NVM.Partitions;
 using OpenOCD.Targets.Generic;

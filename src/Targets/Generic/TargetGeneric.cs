@@ -125,7 +125,7 @@ namespace OpenOCD.Targets.Generic
 		/// <summary>
 		/// A CPUID already read by the caller can be passed in to skip a second register read.
 		/// </summary>
-		public static async Task<bool> IsQCX212(Connection conX, uint? cpuId, int timeout = 4000)
+		public static async Task<bool> IsQCX212(Connection conX, uint? cpuId = null, int timeout = 4000)
 		{
 			try
 			{

@@ -1,4 +1,5 @@
 using OpenOCD.NVM;
+using RENRITIA = OpenOCD.Targets.DM;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
