@@ -22,8 +22,16 @@ namespace OpenOCDStub
         /// ...), with the address and length written. Not raised by Write/WriteWord below.</summary>
         public event Action<uint, int> Written;
 
-        /// <summary>Raised when the core starts running (resume, reset run) after a load_image.</summary>
+        /// <summary>Raised every time the core starts running (resume, reset run).</summary>
         public event Action Started;
+
+        /// <summary>Raised every time the core halts or is reset (halt, reset halt, reset run,
+        /// reaching a breakpoint).</summary>
+        public event Action Halted;
+
+        /// <summary>Set by load_image, cleared by any reset: the helper starts only when the core
+        /// resumes with an image loaded.</summary>
+        public bool ImageLoaded;
 
         public Board(Bench bench)
         {
@@ -84,6 +92,11 @@ namespace OpenOCDStub
         public void OnStarted()
         {
             Started?.Invoke();
+        }
+
+        public void OnHalted()
+        {
+            Halted?.Invoke();
         }
 
         /// <summary>Prints an "Info : " line on stdout, as OpenOCD does.</summary>

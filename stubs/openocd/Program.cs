@@ -12,6 +12,9 @@ namespace OpenOCDStub
         {
             Bench bench = Bench.Load();
             Board board = new Board(bench);
+            new Sprite(board);
+            new Lr1110(board);
+            new NrfModem(board);
             Console.Error.WriteLine("Error: not written yet");
             return 1;
         }

@@ -1,0 +1,10 @@
+// Part of the openocd stand-in (see Program.cs): the on-board flash helper (sprite) that JtagSprite loads.
+namespace OpenOCDStub
+{
+    class Sprite
+    {
+        public Sprite(Board board)
+        {
+        }
+    }
+}
