@@ -40,6 +40,5 @@ namespace OpenOCD.Tests
             Assert.True(await DMLinkAdapter.IsDMLink("DML0012345"));
             Assert.False(await DMLinkAdapter.IsDMLink("000260012345"));
         }
-
     }
 }
