@@ -1,5 +1,6 @@
 // Part of the openocd stand-in (see Program.cs): the board behind the probe. Target memory
-// (unwritten bytes read 0), and the two events the helper and the modem stand-ins hang on.
+// (unwritten bytes read 0, internal flash banks start erased), core registers, and the events
+// the helper and the modem stand-ins hang on.
 using System;
 using System.Collections.Generic;
 
@@ -33,9 +34,32 @@ namespace OpenOCDStub
         /// resumes with an image loaded.</summary>
         public bool ImageLoaded;
 
+        /// <summary>Internal flash banks from the bench: base, sector size, sector count.</summary>
+        public readonly List<uint[]> Banks = new List<uint[]>();
+
+        public readonly Dictionary<string, uint> Registers = new Dictionary<string, uint>();
+
         public Board(Bench bench)
         {
             Bench = bench;
+            for (int r = 0; r <= 12; r++)
+            {
+                Registers["r" + r] = 0;
+            }
+            foreach (string name in new[] { "sp", "lr", "pc", "xpsr", "msp", "psp" })
+            {
+                Registers[name] = 0;
+            }
+            foreach (string[] bank in bench.All("bank"))
+            {
+                Banks.Add(new[] { Bench.Number(bank[0]), Bench.Number(bank[1]), Bench.Number(bank[2]) });
+                Erase(Banks[Banks.Count - 1][0], Banks[Banks.Count - 1][1] * Banks[Banks.Count - 1][2]);
+            }
+            string[] cpuid = bench.First("cpuid");
+            if (cpuid != null)
+            {
+                WriteWord(0xE000ED00, Bench.Number(cpuid[0]));
+            }
             foreach (string[] mem in bench.All("mem"))
             {
                 Write(Bench.Number(mem[0]), Bench.Bytes(System.Linq.Enumerable.Skip(mem, 1)));
@@ -70,6 +94,23 @@ namespace OpenOCDStub
                 }
                 page[a & (PageSize - 1)] = data[i];
             }
+        }
+
+        /// <summary>The bank holding this whole range, or null.</summary>
+        public uint[] BankOf(uint address, uint length)
+        {
+            return Banks.Find(b => address >= b[0] && (ulong)address + length <= b[0] + (ulong)b[1] * b[2]);
+        }
+
+        /// <summary>Sets this range to 0xFF, as erased flash reads.</summary>
+        public void Erase(uint address, uint length)
+        {
+            byte[] ff = new byte[length];
+            for (int i = 0; i < ff.Length; i++)
+            {
+                ff[i] = 0xFF;
+            }
+            Write(address, ff);
         }
 
         public uint ReadWord(uint address)

@@ -3,6 +3,12 @@
 // <InstallRoot>\bin\openocd.exe with a -c script and drives it over the Tcl port; the bench file
 // named by OPENOCD_STUB_BENCH says what is plugged in. See shared/STANDINS.md.
 using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 
 namespace OpenOCDStub
 {
@@ -15,8 +21,94 @@ namespace OpenOCDStub
             new Sprite(board);
             new Lr1110(board);
             new NrfModem(board);
-            Console.Error.WriteLine("Error: not written yet");
-            return 1;
+            Ocd ocd = new Ocd(board);
+            try
+            {
+                for (int i = 0; i + 1 < args.Length; i++)
+                {
+                    if (args[i] == "-c")
+                    {
+                        ocd.Configure(args[++i]);
+                    }
+                }
+            }
+            catch (TclError e)
+            {
+                Console.Error.WriteLine("Error: " + e.Message);
+                return 1;
+            }
+
+            TcpListener listener = new TcpListener(IPAddress.Loopback, ocd.TclPort);
+            try
+            {
+                listener.Start();
+            }
+            catch (SocketException e)
+            {
+                Console.Error.WriteLine($"Error: couldn't bind tcl to socket on port {ocd.TclPort}: {e.Message}");
+                return 1;
+            }
+            board.Info($"Listening on port {ocd.TclPort} for tcl connections");
+            if (File.Exists("/proc/self/stat"))
+            {
+                // Nobody can shut us down once the program that started us is gone.
+                int parent = ParentId();
+                new Thread(() =>
+                {
+                    while (ParentId() == parent)
+                    {
+                        Thread.Sleep(500);
+                    }
+                    Environment.Exit(0);
+                }) { IsBackground = true }.Start();
+            }
+            while (true)
+            {
+                TcpClient client = listener.AcceptTcpClient();
+                new Thread(() => Serve(client, ocd)) { IsBackground = true }.Start();
+            }
+        }
+
+        static int ParentId()
+        {
+            return Int32.Parse(File.ReadAllText("/proc/self/stat").Split(')')[1].Split(' ')[2]);
+        }
+
+        /// <summary>One Tcl-port client: requests and replies each end in 0x1A.</summary>
+        static void Serve(TcpClient client, Ocd ocd)
+        {
+            using (client)
+            {
+                NetworkStream stream = client.GetStream();
+                List<byte> request = new List<byte>();
+                byte[] buffer = new byte[65536];
+                int read;
+                while ((read = stream.Read(buffer, 0, buffer.Length)) > 0)
+                {
+                    for (int i = 0; i < read; i++)
+                    {
+                        if (buffer[i] != 0x1A)
+                        {
+                            request.Add(buffer[i]);
+                            continue;
+                        }
+                        string reply;
+                        lock (ocd)
+                        {
+                            reply = ocd.Request(Encoding.UTF8.GetString(request.ToArray()));
+                        }
+                        request.Clear();
+                        byte[] bytes = Encoding.UTF8.GetBytes(reply + "\x1A");
+                        stream.Write(bytes, 0, bytes.Length);
+                        if (ocd.ShutdownRequested)
+                        {
+                            stream.Flush();
+                            client.Close();
+                            Environment.Exit(0);
+                        }
+                    }
+                }
+            }
         }
     }
 }
