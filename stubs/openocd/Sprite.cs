@@ -165,7 +165,8 @@ namespace OpenOCDStub
                     byte[] erased = Enumerable.Repeat((byte)0xFF, (int)((offset + length + mSectorSize - 1) / mSectorSize * mSectorSize - start)).ToArray();
                     if (offset >= mFlash.Length)
                     {
-                        mBoard.Write(start, erased);
+                        // MCU flash pages and EEPROM words are erased as asked: the caller aligns to them.
+                        mBoard.Write(offset, Enumerable.Repeat((byte)0xFF, (int)length).ToArray());
                     }
                     else
                     {
