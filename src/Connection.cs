@@ -234,7 +234,7 @@ namespace OpenOCD
                 }
                 
                 // Only the Tcl port is opened; all traffic goes through SendCmd on ServerPort.
-                args.AppendFormat("gdb_port disabled; telnet_port disabled; tcl_port {0}; noinit", ServerPort.Value);
+                args.AppendFormat("gdb_port disabled; telnet_port disabled; tcl_port {0}; noinit\"", ServerPort.Value);
 
                 using (ServerProcess = new Process()
                 {
