@@ -134,10 +134,8 @@ namespace OpenOCDStub
             {
                 return false;
             }
-            if (reply.Length > mBufLen)
-            {
-                return false;
-            }
+            // The helper hands back at most one buffer of reply (a long SPI read is cut short).
+            Array.Resize(ref reply, (int)Math.Min(reply.Length, mBufLen));
             byte[] answer = new[] { command, offset, (uint)reply.Length }.SelectMany(BitConverter.GetBytes).Concat(reply).ToArray();
             mBoard.WriteWord(buffer + 12, Crc(answer));
             mBoard.Write(buffer + 16, answer);
