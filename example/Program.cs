@@ -64,8 +64,16 @@ namespace Example
                     Console.WriteLine($"Admin parameters version: {await VersionOf(board.GetAdminParams())}");
                     Console.WriteLine($"System parameters version: {await VersionOf(board.GetSystemParams())}");
                     ISlot debugFlags = board.GetDebugFlags();
-                    byte[] flags = debugFlags == null ? null : await debugFlags.Read();
-                    Console.WriteLine($"Debug flags: {(flags == null ? "none" : BitConverter.ToString(flags))}");
+                    try
+                    {
+                        byte[] flags = debugFlags == null ? null : await debugFlags.Read();
+                        Console.WriteLine($"Debug flags: {(flags == null ? "none" : BitConverter.ToString(flags))}");
+                    }
+                    catch (InvalidOperationException ex)
+                    {
+                        // Some boards can read their debug flags only in a 32-bit process.
+                        Console.WriteLine("Debug flags: unreadable: " + ex.Message);
+                    }
                     if (board is ISIMTestable simBoard)
                     {
                         SimInfo sim = await simBoard.GetSimInfo();
