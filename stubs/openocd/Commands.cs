@@ -15,7 +15,6 @@ namespace OpenOCDStub
     {
         readonly Board mBoard;
         public readonly Tcl Tcl = new Tcl();
-        public int TclPort = 6666;
         public bool ShutdownRequested;
 
         string mDriver = "";
@@ -39,18 +38,12 @@ namespace OpenOCDStub
                 return "";
             };
             c["poll"] = c["reset_config"] = c["transport"] = a => "";
-            c["tcl_port"] = a =>
-            {
-                TclPort = (int)Bench.Number(a[1]);
-                return "";
-            };
             c["find"] = a => a[1];
             c["source"] = a =>
             {
-                Match cfg = Regex.Match(a[1], @"(^|/)target/([^/]+)\.cfg$");
-                if (cfg.Success)
+                if (a[1].StartsWith("target/") && a[1].EndsWith(".cfg"))
                 {
-                    Tcl.Vars["_CHIPNAME"] = cfg.Groups[2].Value;
+                    Tcl.Vars["_CHIPNAME"] = Path.GetFileNameWithoutExtension(a[1]);
                 }
                 return "";
             };

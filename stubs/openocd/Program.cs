@@ -5,6 +5,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -16,6 +17,21 @@ namespace OpenOCDStub
     {
         static int Main(string[] args)
         {
+            string script = String.Join("; ", args.Where((a, i) => i > 0 && args[i - 1] == "-c"));
+            // Listen first, before any other start-up work: the caller tries to connect only briefly.
+            int at = script.LastIndexOf("tcl_port ");
+            int port = at < 0 ? 6666 : Int32.Parse(new string(script.Skip(at + 9).TakeWhile(Char.IsDigit).ToArray()));
+            TcpListener listener = new TcpListener(IPAddress.Loopback, port);
+            try
+            {
+                listener.Start();
+            }
+            catch (SocketException e)
+            {
+                Console.Error.WriteLine($"Error: couldn't bind tcl to socket on port {port}: {e.Message}");
+                return 1;
+            }
+
             Bench bench = Bench.Load();
             Board board = new Board(bench);
             new Sprite(board);
@@ -24,31 +40,14 @@ namespace OpenOCDStub
             Ocd ocd = new Ocd(board);
             try
             {
-                for (int i = 0; i + 1 < args.Length; i++)
-                {
-                    if (args[i] == "-c")
-                    {
-                        ocd.Configure(args[++i]);
-                    }
-                }
+                ocd.Configure(script);
             }
             catch (TclError e)
             {
                 Console.Error.WriteLine("Error: " + e.Message);
                 return 1;
             }
-
-            TcpListener listener = new TcpListener(IPAddress.Loopback, ocd.TclPort);
-            try
-            {
-                listener.Start();
-            }
-            catch (SocketException e)
-            {
-                Console.Error.WriteLine($"Error: couldn't bind tcl to socket on port {ocd.TclPort}: {e.Message}");
-                return 1;
-            }
-            board.Info($"Listening on port {ocd.TclPort} for tcl connections");
+            board.Info($"Listening on port {port} for tcl connections");
             if (File.Exists("/proc/self/stat"))
             {
                 // Nobody can shut us down once the program that started us is gone.
@@ -62,11 +61,12 @@ namespace OpenOCDStub
                     Environment.Exit(0);
                 }) { IsBackground = true }.Start();
             }
-            while (true)
-            {
-                TcpClient client = listener.AcceptTcpClient();
-                new Thread(() => Serve(client, ocd)) { IsBackground = true }.Start();
-            }
+            // Connection opens one client per server. Not listening after it frees the port at
+            // once, so a new server can take it even while this one is still being killed.
+            TcpClient client = listener.AcceptTcpClient();
+            listener.Stop();
+            Serve(client, ocd);
+            return 0;
         }
 
         static int ParentId()
@@ -74,7 +74,7 @@ namespace OpenOCDStub
             return Int32.Parse(File.ReadAllText("/proc/self/stat").Split(')')[1].Split(' ')[2]);
         }
 
-        /// <summary>One Tcl-port client: requests and replies each end in 0x1A.</summary>
+        /// <summary>The Tcl-port client: requests and replies each end in 0x1A.</summary>
         static void Serve(TcpClient client, Ocd ocd)
         {
             using (client)
@@ -92,19 +92,13 @@ namespace OpenOCDStub
                             request.Add(buffer[i]);
                             continue;
                         }
-                        string reply;
-                        lock (ocd)
-                        {
-                            reply = ocd.Request(Encoding.UTF8.GetString(request.ToArray()));
-                        }
+                        string reply = ocd.Request(Encoding.UTF8.GetString(request.ToArray()));
                         request.Clear();
                         byte[] bytes = Encoding.UTF8.GetBytes(reply + "\x1A");
                         stream.Write(bytes, 0, bytes.Length);
                         if (ocd.ShutdownRequested)
                         {
-                            stream.Flush();
-                            client.Close();
-                            Environment.Exit(0);
+                            return;
                         }
                     }
                 }
