@@ -340,6 +340,8 @@ namespace OpenOCDStub
             Tcl.Print("Returned data " + String.Join(" ", reply.Select(b => b.ToString("x2"))) + "\n");
         }
 
+        /// <summary>The chip's target and DAP commands; the names need only begin with the chip
+        /// name from the config (nrf91.cfg's chip answers to nrf9160.cpu, as the library calls it).</summary>
         Func<string[], string> ChipCommand(string name)
         {
             string chip;
