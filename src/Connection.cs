@@ -189,7 +189,7 @@ namespace OpenOCD
                     foreach (string id in ids)
                     {
                         // A named, system-wide mutex per probe id makes each process take a
-                        // different probe; the first id whose mutex this run can own wins, and the
+                        // different probe; the first id whose mutex this run creates wins, and the
                         // mutex is held until CleanUpServerTask.
                         AdapterMutex = new System.Threading.Mutex(false, string.Format("DMOpenOCDAdapter_{0}", id), out lockAquired);
                         if (!lockAquired)
