@@ -89,16 +89,18 @@ namespace OpenOCDStub
             throw new TclError("Error: Intel HEX file has no end-of-file record");
         }
 
-        public static uint Crc32(byte[] data)
+        static readonly uint[] CrcTable = Enumerable.Range(0, 256).Select(i =>
+            Enumerable.Range(0, 8).Aggregate((uint)i, (c, _) => (c & 1) != 0 ? (c >> 1) ^ 0xEDB88320 : c >> 1)).ToArray();
+
+        /// <summary>CRC-32 (reflected, polynomial 0xEDB88320) of data[offset .. offset+count), or
+        /// of the whole array.</summary>
+        public static uint Crc32(byte[] data, int offset = 0, int count = -1)
         {
             uint crc = 0xFFFFFFFF;
-            foreach (byte b in data)
+            int end = count < 0 ? data.Length : offset + count;
+            for (int i = offset; i < end; i++)
             {
-                crc ^= b;
-                for (int k = 0; k < 8; k++)
-                {
-                    crc = (crc >> 1) ^ (0xEDB88320 & (uint)-(int)(crc & 1));
-                }
+                crc = (crc >> 8) ^ CrcTable[(crc ^ data[i]) & 0xFF];
             }
             return ~crc;
         }

@@ -204,7 +204,7 @@ namespace OpenOCDStub
             }
             byte[] server = mUpdate.ToArray();
             mUpdate.Clear();
-            uint crc = Crc32(server, 20, 20 * Records);
+            uint crc = Images.Crc32(server, 20, 20 * Records);
             if (server.Length != 20 * (Records + 1) || crc != BitConverter.ToUInt32(server, 3))
             {
                 throw new InvalidOperationException("LR1110 refuses an almanac with a bad CRC");
@@ -223,7 +223,7 @@ namespace OpenOCDStub
             if (mImagePending)
             {
                 mImagePending = false;
-                mBoard.Info(String.Format("LR1110 image: {0} bytes, CRC-32 0x{1:X8}", mImageEnd, Crc32(mFlash, 0, mImageEnd)));
+                mBoard.Info(String.Format("LR1110 image: {0} bytes, CRC-32 0x{1:X8}", mImageEnd, Images.Crc32(mFlash, 0, mImageEnd)));
             }
         }
 
@@ -252,20 +252,6 @@ namespace OpenOCDStub
             a.CopyTo(c, 0);
             b.CopyTo(c, a.Length);
             return c;
-        }
-
-        static uint Crc32(byte[] data, int offset, int count)
-        {
-            uint crc = 0xFFFFFFFF;
-            for (int i = offset; i < offset + count; i++)
-            {
-                crc ^= data[i];
-                for (int k = 0; k < 8; k++)
-                {
-                    crc = (crc >> 1) ^ (0xEDB88320 & (uint)-(int)(crc & 1));
-                }
-            }
-            return ~crc;
         }
     }
 }

@@ -18,8 +18,6 @@ namespace OpenOCDStub
         const uint MagicOne = 0x7A7F2102, MagicTwo = 0x8244382C, Success = 0x55AA55FF, Failure = 0x55FFDEAD;
         const uint XipControl = 0x0FFF0000, XipStart = 0x800000, XipEnd = 0xC00000;
         static readonly uint[] DataCommands = { 2, 6, 10, 11, 18, 19 };
-        static readonly uint[] CrcTable = Enumerable.Range(0, 256).Select(i =>
-            Enumerable.Range(0, 8).Aggregate((uint)i, (c, _) => (c & 1) != 0 ? (c >> 1) ^ 0xEDB88320 : c >> 1)).ToArray();
 
         readonly Board mBoard;
         readonly uint mMailbox, mBufLen, mSectorSize;
@@ -93,7 +91,7 @@ namespace OpenOCDStub
             {
                 mBoard.WriteWord(b, MagicOne);
                 mBoard.Write(b + 4, sizes);
-                mBoard.WriteWord(b + 12, Crc(sizes));
+                mBoard.WriteWord(b + 12, Images.Crc32(sizes));
                 mBoard.WriteWord(b + 28 + mBufLen, Success);
                 mBoard.WriteWord(b + 32 + mBufLen, MagicTwo);
             }
@@ -121,7 +119,7 @@ namespace OpenOCDStub
                 return false;
             }
             byte[] request = mBoard.Read(buffer + 16, 12 + (hasData ? (int)length : 0));
-            if (Crc(request) != mBoard.ReadWord(buffer + 12))
+            if (Images.Crc32(request) != mBoard.ReadWord(buffer + 12))
             {
                 return false;
             }
@@ -137,7 +135,7 @@ namespace OpenOCDStub
             // The helper hands back at most one buffer of reply (a long SPI read is cut short).
             Array.Resize(ref reply, (int)Math.Min(reply.Length, mBufLen));
             byte[] answer = new[] { command, offset, (uint)reply.Length }.SelectMany(BitConverter.GetBytes).Concat(reply).ToArray();
-            mBoard.WriteWord(buffer + 12, Crc(answer));
+            mBoard.WriteWord(buffer + 12, Images.Crc32(answer));
             mBoard.Write(buffer + 16, answer);
             return true;
         }
@@ -206,7 +204,7 @@ namespace OpenOCDStub
                 case 18: data.ToList().ForEach(mBleUart.Enqueue); break;
                 case 19:
                     mBleImage.AddRange(data);
-                    mBoard.Info(String.Format("sprite: BLE firmware {0} bytes, CRC-32 0x{1:X8}", mBleImage.Count, Crc(mBleImage.ToArray())));
+                    mBoard.Info(String.Format("sprite: BLE firmware {0} bytes, CRC-32 0x{1:X8}", mBleImage.Count, Images.Crc32(mBleImage.ToArray())));
                     break;
                 default: throw new InvalidOperationException("unknown command");
             }
@@ -264,11 +262,6 @@ namespace OpenOCDStub
             BitConverter.GetBytes(Bench.Number64(sim[2])).CopyTo(info, 22);
             BitConverter.GetBytes(Bench.Number64(sim[3])).CopyTo(info, 30);
             return info;
-        }
-
-        static uint Crc(byte[] bytes)
-        {
-            return ~bytes.Aggregate(0xFFFFFFFF, (c, b) => (c >> 8) ^ CrcTable[(c ^ b) & 0xFF]);
         }
     }
 }
