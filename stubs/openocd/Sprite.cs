@@ -21,7 +21,9 @@ namespace OpenOCDStub
 
         readonly Board mBoard;
         readonly uint mMailbox, mBufLen, mSectorSize;
-        readonly byte[] mFlash, mSid = Enumerable.Repeat((byte)0xFF, 4096).ToArray();
+        readonly byte[] mFlash;
+        // OTP at any offset the bench or a write gives; unwritten OTP reads 0xFF.
+        readonly Dictionary<uint, byte> mSid = new Dictionary<uint, byte>();
         readonly bool mQcx212;
         readonly Dictionary<uint, Queue<byte>> mUarts = new Dictionary<uint, Queue<byte>>();
         readonly Queue<byte> mBleUart = new Queue<byte>();
@@ -57,7 +59,7 @@ namespace OpenOCDStub
             }
             foreach (string[] line in board.Bench.All("sid"))
             {
-                Bench.Bytes(line.Skip(1)).CopyTo(mSid, Bench.Number(line[0]));
+                BurnSid(Bench.Number(line[0]), Bench.Bytes(line.Skip(1)));
             }
             mSidLocked = board.Bench.Has("sidlocked");
             board.Started += Start;
@@ -176,13 +178,13 @@ namespace OpenOCDStub
                         mFlash[i] = 0xFF;
                     }
                     break;
-                case 5: return Slice(mSid, offset, length);
+                case 5: return Enumerable.Range(0, (int)length).Select(i => SidByte(offset + (uint)i)).ToArray();
                 case 6:
                     if (mSidLocked)
                     {
                         throw new InvalidOperationException("OTP locked");
                     }
-                    Burn(mSid, offset, data);
+                    BurnSid(offset, data);
                     break;
                 case 7: return new[] { (byte)(mSidLocked ? 1 : 0) };
                 case 8: mSidLocked = true; break;
@@ -249,6 +251,20 @@ namespace OpenOCDStub
             for (int i = 0; i < data.Length; i++)
             {
                 memory[offset + i] &= data[i];
+            }
+        }
+
+        byte SidByte(uint offset)
+        {
+            byte value;
+            return mSid.TryGetValue(offset, out value) ? value : (byte)0xFF;
+        }
+
+        void BurnSid(uint offset, byte[] data)
+        {
+            for (uint i = 0; i < data.Length; i++)
+            {
+                mSid[offset + i] = (byte)(SidByte(offset + i) & data[i]);
             }
         }
 

@@ -66,6 +66,11 @@ namespace OpenOCD.Tests
             SerialPinKey aligned = await Session(DMProducts.Yabby3, b => b.GetSerialPinKey(), "mem 0x200 6103", "sprite 0x20020000 64 256 4096", "sid 0x200 " + Hex(record) + "000000000000");
             Assert.Equal("4321", aligned.Pin);
 
+            // Barra Edge: the same record high in OTP, followed by two bytes it does not read.
+            SerialPinKey high = await Session(DMProducts.BarraEdge_4G, b => b.GetSerialPinKey(), "mem 0x200 6D01", "sprite 0x20020000 64 256 4096", "sid 0xFFB008 " + Hex(record) + "0000");
+            Assert.Equal(123456ul, high.Serial);
+            Assert.Equal(key, high.Key);
+
             byte[] stm = Record(BitConverter.GetBytes(0x70B3D57050010203ul).Reverse().Concat(key).Concat(new byte[] { 0, 0, 0, 0, 0x98, 0x76 }).ToArray());
             SerialPinKey eeprom = await Session(DMProducts.YabbyLR, b => b.GetSerialPinKey(), "mem 0xFFC 5601", "sprite 0x20002700 64 256 4096", "mem 0x08080008 " + Hex(stm));
             Assert.Equal(0x70B3D57050010203ul, eeprom.Serial);
@@ -196,11 +201,14 @@ namespace OpenOCD.Tests
             List<string> lines = new List<string>();
             byte[] uart = Pattern(300, 3), image = Pattern(1000, 17);
             HawkPluginBluetooth hawk = new HawkPluginBluetooth();
-            TestBench.Use(Probe, "mem 0xFFC 6506", "sprite 0x20004900 256 4096 0x100000");
+            // The board is already formatted: its parameters are reached with no format first.
+            TestBench.Use(Probe, "mem 0xFFC 6506", "sprite 0x20004900 256 4096 0x100000", "flash 0 " + Hex(FlashVersion(0)));
             using (Connection conX = new Connection(new DMLinkAdapter(), hawk, TestBench.InstallRoot, l => { lock (lines) lines.Add(l); }))
             {
                 Assert.True(await conX.TryConnectTarget());
                 await hawk.ConnectSprite(conX);
+                Assert.Null(await hawk.GetAdminParams().GetVersion());
+                Assert.NotNull(hawk.GetDebugFlags());
                 await hawk.ToggleLED();
                 await hawk.BleMuxOn();
                 await hawk.BleMuxBL();

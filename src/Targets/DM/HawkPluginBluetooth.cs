@@ -81,17 +81,14 @@ namespace OpenOCD.Targets.DM
 		public async Task ConnectSprite(Connection conX)
 		{
 			mJtagSprite = new JtagSprite(conX, "Firmwares");
-			// The flash version isn't read here, so until a format the version-gated getters throw
-			// and debug flags come back null.
 			await mJtagSprite.ConnectAndRun(4000);
+			mFlashVersion = await GetFlashVersion();
 		}
 
 		public async Task FormatSerialFlash()
 		{
 			await mJtagSprite.EraseChip();
 			await mJtagSprite.SetGenericFlashVersion(0u, 0);
-			// Reading the version back after writing it is the only place this class sets
-			// mFlashVersion.
 			mFlashVersion = await GetFlashVersion();
 		}
 
