@@ -21,7 +21,6 @@ namespace OpenOCD
         {
             lock (mProcesses)
             {
-                mProcesses.RemoveAll(p => { try { return p.HasExited; } catch (Exception) { return true; } });
                 mProcesses.Add(process);
             }
         }

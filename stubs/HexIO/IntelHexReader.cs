@@ -66,9 +66,6 @@ namespace HexIO
                     return true;
                 case 0x01:
                     return false;
-                case 0x02:
-                    mUpperAddress = (uint)(record[4] << 8 | record[5]) << 4;
-                    break;
                 case 0x04:
                     mUpperAddress = (uint)(record[4] << 8 | record[5]) << 16;
                     break;

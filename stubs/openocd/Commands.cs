@@ -19,25 +19,18 @@ namespace OpenOCDStub
 
         string mDriver = "";
         string mProbe = "";
-        uint mSpeed = 1000;
         readonly Dictionary<string, uint> mSrst = new Dictionary<string, uint> { { "pulse_width", 0 }, { "delay", 0 } };
         string mResetStart;
         bool mRunning;
         bool mResetting;
         bool mSrstAsserted;
         readonly List<uint> mBreakpoints = new List<uint>();
-        readonly Dictionary<uint, uint> mDpRegs = new Dictionary<uint, uint>();
 
         public Ocd(Board board)
         {
             mBoard = board;
             Dictionary<string, Func<string[], string>> c = Tcl.Commands;
-            c["init"] = a =>
-            {
-                mBoard.Info($"clock speed {mSpeed} kHz");
-                return "";
-            };
-            c["poll"] = c["reset_config"] = c["transport"] = a => "";
+            c["init"] = c["poll"] = c["reset_config"] = c["transport"] = a => "";
             c["find"] = a => a[1];
             c["source"] = a =>
             {
@@ -69,16 +62,12 @@ namespace OpenOCDStub
                 {
                     throw new TclError("Error: target not halted");
                 }
-                if (a.Length > 1)
-                {
-                    mBoard.Registers["pc"] = Bench.Number(a[1]);
-                }
                 Run();
                 return "";
             };
             c["reset"] = a =>
             {
-                Reset(a.Length > 1 && (a[1] == "halt" || a[1] == "init"));
+                Reset(a.Length > 1 && a[1] == "halt");
                 return "";
             };
             c["wait_halt"] = a =>
@@ -121,58 +110,42 @@ namespace OpenOCDStub
             c["mdw"] = a =>
             {
                 uint address = Bench.Number(a[1]);
-                int count = a.Length > 2 ? (int)Bench.Number(a[2]) : 1;
-                StringBuilder text = new StringBuilder();
-                for (int i = 0; i < count; i++, address += 4)
-                {
-                    text.Append(i % 8 == 0 ? $"0x{address:x8}: " : "").Append($"{mBoard.ReadWord(address):x8} ");
-                    text.Append(i % 8 == 7 || i == count - 1 ? "\n" : "");
-                }
-                return text.ToString();
+                return $"0x{address:x8}: {mBoard.ReadWord(address):x8} \n";
             };
             c["mww"] = a =>
             {
-                int count = a.Length > 3 ? (int)Bench.Number(a[3]) : 1;
-                byte[] words = Enumerable.Repeat(BitConverter.GetBytes(Bench.Number(a[2])), count).SelectMany(w => w).ToArray();
-                mBoard.DebuggerWrite(Bench.Number(a[1]), words);
+                mBoard.DebuggerWrite(Bench.Number(a[1]), BitConverter.GetBytes(Bench.Number(a[2])));
                 return "";
             };
             c["mem2array"] = a =>
             {
-                int width = Width(a[2]);
-                uint address = Aligned(a[3], width);
-                byte[] data = mBoard.Read(address, width * (int)Bench.Number(a[4]));
+                uint address = Aligned(a[2], a[3]);
+                byte[] data = mBoard.Read(address, 4 * (int)Bench.Number(a[4]));
                 Dictionary<string, string> array = new Dictionary<string, string>();
-                for (int i = 0; i < data.Length / width; i++)
+                for (int i = 0; i < data.Length / 4; i++)
                 {
-                    ulong value = 0;
-                    for (int b = width - 1; b >= 0; b--)
-                    {
-                        value = value << 8 | data[i * width + b];
-                    }
-                    array[i.ToString()] = value.ToString();
+                    array[i.ToString()] = BitConverter.ToUInt32(data, i * 4).ToString();
                 }
                 Tcl.Arrays[a[1]] = array;
                 return "";
             };
             c["array2mem"] = a =>
             {
-                int width = Width(a[2]);
-                uint address = Aligned(a[3], width);
+                uint address = Aligned(a[2], a[3]);
                 Dictionary<string, string> array;
                 if (!Tcl.Arrays.TryGetValue(a[1], out array))
                 {
                     throw new TclError($"array2mem: {a[1]} is not an array");
                 }
-                byte[] data = new byte[width * (int)Bench.Number(a[4])];
-                for (int i = 0; i < data.Length / width; i++)
+                byte[] data = new byte[4 * (int)Bench.Number(a[4])];
+                for (int i = 0; i < data.Length / 4; i++)
                 {
                     string value;
                     if (!array.TryGetValue(i.ToString(), out value))
                     {
                         throw new TclError($"array2mem: array element {i} missing");
                     }
-                    Array.Copy(BitConverter.GetBytes(Bench.Number64(value)), 0, data, i * width, width);
+                    BitConverter.GetBytes(Bench.Number(value)).CopyTo(data, i * 4);
                 }
                 mBoard.DebuggerWrite(address, data);
                 return "";
@@ -210,7 +183,7 @@ namespace OpenOCDStub
             };
             c["program"] = a =>
             {
-                List<KeyValuePair<uint, byte[]>> image = Image(a.Where(w => w != "verify" && w != "reset" && w != "exit").ToArray());
+                List<KeyValuePair<uint, byte[]>> image = Image(a.Where(w => w != "verify").ToArray());
                 Reset(true);
                 FlashWrite(image, true);
                 if (a.Contains("verify"))
@@ -265,8 +238,7 @@ namespace OpenOCDStub
                 case "serial":
                     return Serial(a[2]);
                 case "speed":
-                    mSpeed = a.Length > 2 ? Bench.Number(a[2]) : mSpeed;
-                    return $"adapter speed: {mSpeed} kHz\n";
+                    return $"adapter speed: {Bench.Number(a[2])} kHz\n";
                 case "srst":
                     if (!mSrst.ContainsKey(a[2]))
                     {
@@ -355,20 +327,7 @@ namespace OpenOCDStub
             }
             if (name.EndsWith(".dap"))
             {
-                return a =>
-                {
-                    if (a[1] != "dpreg")
-                    {
-                        return "";
-                    }
-                    uint reg = Bench.Number(a[2]);
-                    if (a.Length > 3)
-                    {
-                        mDpRegs[reg] = Bench.Number(a[3]);
-                        return "";
-                    }
-                    return mDpRegs.TryGetValue(reg, out uint v) ? $"0x{v:x8}" : "0x00000000";
-                };
+                return a => "";
             }
             return null;
         }
@@ -438,10 +397,6 @@ namespace OpenOCDStub
 
         string Reg(string[] a)
         {
-            if (a.Length == 1)
-            {
-                return String.Concat(mBoard.Registers.Select((r, i) => $"({i}) {r.Key} (/32): 0x{r.Value:X8}\n"));
-            }
             if (!mBoard.Registers.ContainsKey(a[1]))
             {
                 throw new TclError($"Error: register {a[1]} not found in current target");
@@ -453,20 +408,15 @@ namespace OpenOCDStub
             return $"{a[1]} (/32): 0x{mBoard.Registers[a[1]]:X8}\n";
         }
 
-        static int Width(string bits)
+        /// <summary>The address of a 32-bit mem2array/array2mem, the only width the library sends.</summary>
+        static uint Aligned(string bits, string address)
         {
-            uint width = Bench.Number(bits);
-            if (width != 8 && width != 16 && width != 32)
+            if (bits != "32")
             {
-                throw new TclError($"Invalid width param, must be 8, 16 or 32: {bits}");
+                throw new TclError($"Invalid width param, must be 32: {bits}");
             }
-            return (int)width / 8;
-        }
-
-        static uint Aligned(string address, int width)
-        {
             uint value = Bench.Number(address);
-            if (value % width != 0)
+            if (value % 4 != 0)
             {
                 throw new TclError($"Invalid address alignment: 0x{value:x8}");
             }
@@ -544,7 +494,7 @@ namespace OpenOCDStub
                     }
                     uint[] bank = mBoard.Banks[number];
                     uint first = Bench.Number(a[3]);
-                    uint last = a[4] == "last" ? bank[2] - 1 : Bench.Number(a[4]);
+                    uint last = Bench.Number(a[4]);
                     if (first > last || last >= bank[2])
                     {
                         throw new TclError($"Error: sectors {first} to {last} are not in flash bank {number}");

@@ -78,9 +78,6 @@ namespace OpenOCDStub
                         break;
                     case 1:
                         return sections.Select(s => new KeyValuePair<uint, byte[]>(s.Key, s.Value.ToArray())).ToList();
-                    case 2:
-                        upper = value << 4;
-                        break;
                     case 4:
                         upper = value << 16;
                         break;

@@ -46,7 +46,7 @@ namespace OpenOCDStub
                 for (int i = 0; i < script.Length;)
                 {
                     Step op = (Step)script[i++];
-                    int len = op == Step.R || op == Step.W || op == Step.RW ? script[i] | script[i + 1] << 8 : 0;
+                    int len = op == Step.R || op == Step.W ? script[i] | script[i + 1] << 8 : 0;
                     switch (op)
                     {
                         case Step.CsLow:
@@ -74,18 +74,16 @@ namespace OpenOCDStub
                             break;
                         case Step.R:
                         case Step.W:
-                        case Step.RW:
                             i += 2;
                             for (int k = 0; k < len; k++)
                             {
                                 byte miso = mMosi == null ? (byte)0xFF : mMisoPos < mMiso.Length ? mMiso[mMisoPos] : (byte)0;
                                 mMisoPos++;
-                                if (op != Step.R)
+                                if (op == Step.W)
                                 {
-                                    byte mosi = script[i++];
-                                    mMosi?.Add(mosi);
+                                    mMosi?.Add(script[i++]);
                                 }
-                                if (op != Step.W)
+                                else
                                 {
                                     reply.Add(miso);
                                 }
@@ -93,19 +91,6 @@ namespace OpenOCDStub
                             break;
                         case Step.WaitBusyLow:
                             mBusy = false;
-                            break;
-                        case Step.WaitBusyHigh:
-                            if (!mBusy)
-                            {
-                                throw new TimeoutException("LR1110 busy never went high");
-                            }
-                            break;
-                        case Step.WaitIrqLow:
-                            break;
-                        case Step.WaitIrqHigh:
-                            throw new TimeoutException("LR1110 raised no interrupt");
-                        case Step.WaitUs:
-                            i += 3;
                             break;
                         default:
                             throw new InvalidOperationException("unknown SPI script step " + op);
@@ -115,7 +100,8 @@ namespace OpenOCDStub
             }
         }
 
-        enum Step { CsLow, CsHigh, R, W, RW, WaitBusyLow, WaitBusyHigh, WaitIrqLow, WaitIrqHigh, WaitUs }
+        // The steps LR1110Driver emits, by their Transfer.Cmd opcodes.
+        enum Step { CsLow, CsHigh, R, W, WaitBusyLow = 5 }
 
         byte[] Execute(byte[] f)
         {

@@ -1,7 +1,7 @@
 // Stand-in for the openocd program together with the debug probe and the board behind it
 // (OpenOCD itself cannot run here without a probe and an MCU). Connection starts it as
 // <InstallRoot>\bin\openocd.exe with a -c script and drives it over the Tcl port; the bench file
-// named by OPENOCD_STUB_BENCH says what is plugged in. See shared/STANDINS.md.
+// named by OPENOCD_STUB_BENCH says what is plugged in (its directives: see the README).
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -146,7 +146,6 @@ namespace OpenOCDStub
         {
             switch (command)
             {
-                case 0: break;
                 case 1: return offset < mFlash.Length ? Slice(mFlash, offset, length) : mBoard.Read(offset, (int)length);
                 case 2:
                     if (offset >= mFlash.Length)

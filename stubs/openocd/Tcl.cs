@@ -1,6 +1,6 @@
 // Part of the openocd stand-in (see Program.cs): the small Tcl interpreter that OpenOCD's Tcl port
-// runs requests in. Words, ';' and newlines, {} braces, "..." with backslash escapes, [] command
-// substitution, $var and $arr(key), and the few built-in commands the library sends.
+// runs requests in. Words, ';' and newlines, {} braces, "..." with backslash-quoted characters,
+// [] command substitution, $var, and the few built-in commands the library sends.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -204,14 +204,6 @@ namespace OpenOCDStub
             {
                 i++;
             }
-            if (subst && i < s.Length && s[i] == '#')
-            {
-                while (i < s.Length && s[i] != '\n')
-                {
-                    i++;
-                }
-                return words;
-            }
             while (i < s.Length)
             {
                 char c = s[i];
@@ -223,10 +215,6 @@ namespace OpenOCDStub
                 if (Char.IsWhiteSpace(c))
                 {
                     i++;
-                }
-                else if (c == '\\' && i + 1 < s.Length && s[i + 1] == '\n')
-                {
-                    i += 2;
                 }
                 else
                 {
@@ -287,13 +275,13 @@ namespace OpenOCDStub
             return result.ToString();
         }
 
-        /// <summary>One character, backslash escape, variable or command substitution.</summary>
+        /// <summary>One character, backslash-quoted character, variable or command substitution.</summary>
         void Unit(string s, ref int i, StringBuilder into, bool subst)
         {
             char c = s[i++];
             if (c == '\\' && i < s.Length)
             {
-                into.Append(Escape(s, ref i));
+                into.Append(s[i++]);
             }
             else if (subst && c == '[')
             {
@@ -313,66 +301,19 @@ namespace OpenOCDStub
                 }
                 into.Append(Eval(s.Substring(start, i++ - start)));
             }
-            else if (subst && c == '$' && i < s.Length && (s[i] == '{' || Char.IsLetterOrDigit(s[i]) || s[i] == '_' || s[i] == ':'))
+            else if (subst && c == '$' && i < s.Length && (Char.IsLetterOrDigit(s[i]) || s[i] == '_' || s[i] == ':'))
             {
                 int start = i;
-                if (s[i] == '{')
-                {
-                    i = s.IndexOf('}', i);
-                    into.Append(Get(s.Substring(start + 1, i++ - start - 1)));
-                    return;
-                }
                 while (i < s.Length && (Char.IsLetterOrDigit(s[i]) || s[i] == '_' || s[i] == ':'))
                 {
                     i++;
                 }
-                string name = s.Substring(start, i - start);
-                if (i < s.Length && s[i] == '(')
-                {
-                    int close = s.IndexOf(')', i);
-                    string key = Subst(s.Substring(i + 1, close - i - 1));
-                    i = close + 1;
-                    Dictionary<string, string> array;
-                    string value;
-                    if (!Arrays.TryGetValue(name, out array) || !array.TryGetValue(key, out value))
-                    {
-                        throw new TclError($"can't read \"{name}({key})\": no such element in array");
-                    }
-                    into.Append(value);
-                    return;
-                }
-                into.Append(Get(name));
+                into.Append(Get(s.Substring(start, i - start)));
             }
             else
             {
                 into.Append(c);
             }
-        }
-
-        static string Escape(string s, ref int i)
-        {
-            char c = s[i++];
-            int digits = c == 'x' ? 2 : c == 'u' ? 4 : 0;
-            if (digits > 0)
-            {
-                int start = i;
-                while (i < s.Length && i - start < digits && Uri.IsHexDigit(s[i]))
-                {
-                    i++;
-                }
-                return i > start ? ((char)Convert.ToInt32(s.Substring(start, i - start), 16)).ToString() : c.ToString();
-            }
-            if (c >= '0' && c <= '7')
-            {
-                int start = i - 1;
-                while (i < s.Length && i - start < 3 && s[i] >= '0' && s[i] <= '7')
-                {
-                    i++;
-                }
-                return ((char)Convert.ToInt32(s.Substring(start, i - start), 8)).ToString();
-            }
-            int simple = "abfnrtv\n".IndexOf(c);
-            return simple >= 0 ? "\a\b\f\n\r\t\v "[simple].ToString() : c.ToString();
         }
 
         public List<string> List(string text)
@@ -381,42 +322,10 @@ namespace OpenOCDStub
             return Parse(text, ref i, false);
         }
 
+        /// <summary>if {condition} {body}: the condition, after substitution, is a number.</summary>
         string If(string[] a)
         {
-            int i = 1;
-            while (true)
-            {
-                string condition = a[i++];
-                i += a[i] == "then" ? 1 : 0;
-                string body = a[i++];
-                if (Condition(condition))
-                {
-                    return Eval(body);
-                }
-                if (i >= a.Length)
-                {
-                    return "";
-                }
-                if (a[i] == "elseif")
-                {
-                    i++;
-                    continue;
-                }
-                return Eval(a[a[i] == "else" ? i + 1 : i]);
-            }
-        }
-
-        /// <summary>An if condition: after substitution, a number, optionally negated with '!'.</summary>
-        bool Condition(string expression)
-        {
-            string text = Subst(expression).Trim();
-            bool negate = false;
-            while (text.StartsWith("!"))
-            {
-                negate = !negate;
-                text = text.Substring(1).Trim();
-            }
-            return (Bench.Number64(text) != 0) ^ negate;
+            return Bench.Number64(Subst(a[1]).Trim()) != 0 ? Eval(a[2]) : "";
         }
     }
 }

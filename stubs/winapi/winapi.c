@@ -1,15 +1,15 @@
 /*
  * Stand-in for the two Windows DLLs the library calls through P/Invoke, for Mono on Linux
  * (OpenOCD.dll.config maps kernel32.dll and setupapi.dll here):
- *  - kernel32 GetShortPathNameW: Linux has no 8.3 names, so the path is copied as it is, with
+ *  - kernel32 GetShortPathName: Linux has no 8.3 names, so the path is copied as it is, with
  *    Windows' return rules (its length, or the size needed when the buffer is too small, or 0
  *    when the path does not exist).
  *  - setupapi CM_Get_Device_ID_List_SizeW / CM_Get_Device_ID_ListW: the present USB devices as
  *    instance ids "USB\VID_xxxx&PID_xxxx\<serial>", NUL-separated and double-NUL-terminated:
  *    those under /sys/bus/usb/devices that have a serial, plus every "probe" line of the bench
  *    file named by OPENOCD_STUB_BENCH, read on every call.
- * The W entry points take UTF-16 (CharSet.Unicode); Mono passes CharSet.Auto strings as UTF-8,
- * which the plain and A forms of GetShortPathName take.
+ * The device list is UTF-16 (CharSet.Unicode); Mono passes GetShortPathName's CharSet.Auto
+ * strings as UTF-8.
  */
 #include <stdint.h>
 #include <stdio.h>
@@ -23,37 +23,6 @@ typedef uint16_t wchar16;
 #define CR_SUCCESS 0
 #define CR_BUFFER_SMALL 0x1A
 
-static size_t wlen(const wchar16 *s)
-{
-    size_t n = 0;
-    while (s[n])
-        n++;
-    return n;
-}
-
-int GetShortPathNameW(const wchar16 *path, wchar16 *shortPath, int length)
-{
-    size_t n, i;
-    char narrow[4096];
-    struct stat st;
-
-    if (path == NULL)
-        return 0;
-    n = wlen(path);
-    if (n >= sizeof(narrow))
-        return 0;
-    for (i = 0; i < n; i++)
-        narrow[i] = path[i] < 0x80 ? (char)path[i] : '?';
-    narrow[n] = 0;
-    if (stat(narrow, &st) != 0)
-        return 0;
-    if (shortPath == NULL || (size_t)length < n + 1)
-        return (int)(n + 1);
-    memcpy(shortPath, path, (n + 1) * sizeof(wchar16));
-    return (int)n;
-}
-
-/* The narrow form, which Mono takes for CharSet.Auto off Windows (UTF-8 strings). */
 int GetShortPathName(const char *path, char *shortPath, int length)
 {
     size_t n;
@@ -66,11 +35,6 @@ int GetShortPathName(const char *path, char *shortPath, int length)
         return (int)(n + 1);
     memcpy(shortPath, path, n + 1);
     return (int)n;
-}
-
-int GetShortPathNameA(const char *path, char *shortPath, int length)
-{
-    return GetShortPathName(path, shortPath, length);
 }
 
 static int read_line(const char *path, char *out, size_t size)
