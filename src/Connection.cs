@@ -84,7 +84,11 @@ namespace OpenOCD
         {
             if (IsOpenOCDErrorCritical(errMsg))
             {
-                mCriticalErrorLog.Add(errMsg);
+                // Both output pipes are drained on their own threads.
+                lock (mCriticalErrorLog)
+                {
+                    mCriticalErrorLog.Add(errMsg);
+                }
             }
         }
 
@@ -373,6 +377,8 @@ namespace OpenOCD
 
             // By this point we know ServerClient is not available, so let's clean it up
             CleanUpTcp();
+            // A port from an earlier run may belong to another instance's server by now.
+            ServerPort = null;
 
             // Only a failure before RunServerTask's first incomplete await shows up here (e.g. a
             // missing exe); awaiting the faulted task rethrows it to the caller.
@@ -391,6 +397,16 @@ namespace OpenOCD
             }
 
             ServerClient = new TcpClient();
+            // ServerPort is set only once the run has claimed a probe and a port; a run that ends
+            // before that (no free probe) throws its own failure here.
+            while (ServerPort == null && !ServerTask.IsCompleted)
+            {
+                await Task.Delay(10);
+            }
+            if (ServerTask.IsFaulted)
+            {
+                await ServerTask;
+            }
             // This retries up to 50 times with 10 ms between attempts, giving openocd time to open
             // its Tcl port; if it never connects, GetStream below throws and the TCP objects are
             // cleaned up.
@@ -501,7 +517,8 @@ namespace OpenOCD
 
                             if (read == 0)
                             {
-                                break;
+                                // The server closed the socket before the reply's terminator.
+                                throw new IOException("Connection closed before the reply ended");
                             }
 
                             total += read;
@@ -589,7 +606,7 @@ namespace OpenOCD
                 // SwClkLow changes the third byte of the first command from 0xA0 to 0xA1. Success
                 // means an empty reply.
                 if (await SendCmd($"cmsis-dap cmd 0x10 0x00 0xA{swClk} 0 0 0 0; " +
-                                   "sleep [lindex [eval adapter srst pulse_width] 3]; cmsis-dap cmd 0x10 0xA0 0xA0 0 0 0 0; sleep [lindex [eval adapter srst delay] 3]", 4000) != "")
+                                   "sleep [lindex [eval adapter srst pulse_width] 3]; cmsis-dap cmd 0x10 0xA0 0xA0 0 0 0 0; sleep [lindex [eval adapter srst delay] 3]", timeout) != "")
                 {
                     throw new IOException("HwReset failed");
                 }

@@ -43,7 +43,15 @@ namespace OpenOCD
 
         private async Task WaitAsync()
         {
-            await Task.Delay(_delay);
+            try
+            {
+                // Dispose cancels the token, which ends a pending delay with no timer left behind.
+                await Task.Delay(_delay, _cts.Token);
+            }
+            catch (Exception)
+            {
+                return;
+            }
             _stopwatch.Stop();
 
             // An overshoot past delay plus window is treated as a suspension, such as a debugger
@@ -53,9 +61,15 @@ namespace OpenOCD
                 _stopwatch = Stopwatch.StartNew();
                 this.WaitAsync();
             }
-            else if (_stopwatch.Elapsed > _delay)
+            else
             {
-                _cts?.Cancel();
+                // A delay that ends at, or by timer granularity just under, its length cancels too.
+                // Dispose may have run on another thread meanwhile.
+                try
+                {
+                    _cts?.Cancel();
+                }
+                catch (ObjectDisposedException) { }
                 _cancelled = true;
             }
         }

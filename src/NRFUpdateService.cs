@@ -228,9 +228,9 @@ namespace OpenOCD
                             OnDebugMsgEvent($"Wrote chunk {i + 1} of {chunks.Count}");
 
                             var progVal = 88d / chunks.Count;
-                            // Only i, not i plus 1, is scaled by the step, so the value stays
-                            // between 11 and about 98 until validation reports 100.
-                            progress?.Report((int)(10 + (progVal * i + 1)));
+                            // Each written chunk adds one step, so the value reaches 98 before
+                            // validation reports 100.
+                            progress?.Report((int)(10 + (progVal * (i + 1))));
                         }
                     }
                     else
@@ -285,8 +285,8 @@ namespace OpenOCD
             }
             await con.WriteMem(0x4002A004, BitConverter.GetBytes(1), 6000);
 
-            // Fixed pause instead of polling the event flags before the digest is read back.
-            await Task.Delay(100);
+            // The digest is read back only once the modem reports it done.
+            await WaitForEventFlags(con, ct);
 
             for (uint j = 0; j < 8; j++)
             {
@@ -320,7 +320,7 @@ namespace OpenOCD
         {
             await Task.Run(async () =>
             {
-                var internalCTS = new CancellationTokenSource();
+                using var internalCTS = new CancellationTokenSource();
 
                 internalCTS.CancelAfter(timeoutMs);
 

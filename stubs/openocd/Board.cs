@@ -23,6 +23,10 @@ namespace OpenOCDStub
         /// ...), with the address and length written. Not raised by Write/WriteWord below.</summary>
         public event Action<uint, int> Written;
 
+        /// <summary>Raised before the debugger reads target memory (mdw, mem2array), so work that
+        /// takes time on the board can land what it has finished.</summary>
+        public event Action Reading;
+
         /// <summary>Raised every time the core starts running (resume, reset run).</summary>
         public event Action Started;
 
@@ -121,6 +125,13 @@ namespace OpenOCDStub
         public void WriteWord(uint address, uint value)
         {
             Write(address, BitConverter.GetBytes(value));
+        }
+
+        /// <summary>A read from the debugger: raises Reading, then reads the bytes.</summary>
+        public byte[] DebuggerRead(uint address, int length)
+        {
+            Reading?.Invoke();
+            return Read(address, length);
         }
 
         /// <summary>A write from the debugger: stores the bytes, then raises Written.</summary>

@@ -110,7 +110,7 @@ namespace OpenOCDStub
             c["mdw"] = a =>
             {
                 uint address = Bench.Number(a[1]);
-                return $"0x{address:x8}: {mBoard.ReadWord(address):x8} \n";
+                return $"0x{address:x8}: {BitConverter.ToUInt32(mBoard.DebuggerRead(address, 4), 0):x8} \n";
             };
             c["mww"] = a =>
             {
@@ -120,7 +120,7 @@ namespace OpenOCDStub
             c["mem2array"] = a =>
             {
                 uint address = Aligned(a[2], a[3]);
-                byte[] data = mBoard.Read(address, 4 * (int)Bench.Number(a[4]));
+                byte[] data = mBoard.DebuggerRead(address, 4 * (int)Bench.Number(a[4]));
                 Dictionary<string, string> array = new Dictionary<string, string>();
                 for (int i = 0; i < data.Length / 4; i++)
                 {

@@ -4,7 +4,8 @@
 // bytes read 0xFF). A write of 0 to 0x50005614 after a 1 releases the modem from reset; it comes
 // up in DFU mode when 0x20000000 holds 0x80010000. The task at 0x4002A004 reaches it when bit 1
 // is set at 0x4002A514; its answers latch the events 0x4002A100 (fault) and 0x4002A110 (done),
-// each only when the application enabled it (bit 0 at 0x4002A590, bit 4 at 0x4002A5A0).
+// each only when the application enabled it (bit 0 at 0x4002A590, bit 4 at 0x4002A5A0). Hashing
+// takes the modem HashMs: its digest and done event land at the first debugger read after that.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -17,13 +18,15 @@ namespace OpenOCDStub
     class NrfModem
     {
         const uint Ram = 0x20000000, Task = 0x4002A004, Reset = 0x50005614, BufferSize = 56 * 1024;
-        const int Fault = 0, Done = 4;
+        const int Fault = 0, Done = 4, HashMs = 250;
 
         readonly Board mBoard;
         readonly byte[] mId;
         readonly Dictionary<uint, byte> mFlash = new Dictionary<uint, byte>();
         bool mHeld, mDfu;
         Version mLoader;
+        byte[] mDigest;
+        System.Diagnostics.Stopwatch mHashing;
 
         public NrfModem(Board board)
         {
@@ -33,6 +36,7 @@ namespace OpenOCDStub
                 mBoard = board;
                 mId = Bench.Bytes(line);
                 board.Written += OnWritten;
+                board.Reading += OnReading;
             }
         }
 
@@ -105,18 +109,28 @@ namespace OpenOCDStub
                 }
                 using (SHA256 sha = SHA256.Create())
                 {
-                    byte[] digest = sha.ComputeHash(data.ToArray());
-                    // Eight words, each holding four digest bytes most significant first.
-                    for (int i = 0; i < 8; i++)
-                    {
-                        mBoard.Write(Ram + 0x10 + 4 * (uint)i, digest.Skip(4 * i).Take(4).Reverse().ToArray());
-                    }
+                    mDigest = sha.ComputeHash(data.ToArray());
+                    mHashing = System.Diagnostics.Stopwatch.StartNew();
                 }
                 mBoard.Info("modem DFU: digest of " + address + " ranges");
                 return true;
             }
             mBoard.Info("modem DFU: refused command " + command);
             return false;
+        }
+
+        void OnReading()
+        {
+            if (mDigest != null && mHashing.ElapsedMilliseconds >= HashMs)
+            {
+                // Eight words, each holding four digest bytes most significant first.
+                for (int i = 0; i < 8; i++)
+                {
+                    mBoard.Write(Ram + 0x10 + 4 * (uint)i, mDigest.Skip(4 * i).Take(4).Reverse().ToArray());
+                }
+                mDigest = null;
+                Raise(Done);
+            }
         }
 
         byte ReadFlash(uint address)
@@ -137,7 +151,7 @@ namespace OpenOCDStub
 
         void Raise(int channel)
         {
-            if ((mBoard.ReadWord(0x4002A590 + 4 * (uint)channel) & (1u << channel)) != 0)
+            if (mDigest == null && (mBoard.ReadWord(0x4002A590 + 4 * (uint)channel) & (1u << channel)) != 0)
             {
                 mBoard.WriteWord(0x4002A100 + 4 * (uint)channel, 1);
             }

@@ -60,6 +60,11 @@ namespace OpenOCD.Tests
                 Assert.True(con.IsServerConnected());
                 await Eventually(() => { lock (messages) return messages.Contains($"Info : Listening on port {con.ServerPort} for tcl connections"); });
                 Assert.Empty(con.GetCriticalErrorLog());
+                // A second connection, slow to list the probes, finds the one probe taken and says so.
+                using (Connection second = new Connection(new SlowDMLinkAdapter(), new EFM32S2(), TestBench.InstallRoot))
+                {
+                    Assert.Equal("No available adapter found", (await Assert.ThrowsAsync<IOException>(() => second.TryConnectOpenOCDServer())).Message);
+                }
             }
 
             foreach (var busy in new[] { (adapter: (IAdapter)new DMLinkAdapter(), probe: DMLinkProbe, line: "Error: unable to find a matching CMSIS-DAP device"),
@@ -348,6 +353,16 @@ namespace OpenOCD.Tests
             using (Connection con = await Attach(new EFM32(), "mem 0x0FE081FC 01 00 00 00"))
             {
                 Assert.Equal(0u, await con.ReadWord(0x20000000));
+            }
+        }
+
+        /// <summary>A DMLink whose probe list takes a moment, as a slow USB enumeration does.</summary>
+        class SlowDMLinkAdapter : DMLinkAdapter
+        {
+            public override async Task<string[]> GetAllConnectedIds()
+            {
+                await Task.Delay(100);
+                return await base.GetAllConnectedIds();
             }
         }
 
