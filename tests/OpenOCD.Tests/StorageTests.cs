@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using OpenOCD.Adapters;
 using OpenOCD.NVM;
+using OpenOCD.NVM.Partitions;
 using OpenOCD.Targets;
 using OpenOCD.Targets.Generic;
 using Xunit;
@@ -58,7 +59,27 @@ namespace OpenOCD.Tests
                 Assert.Equal(9u, await board.GetFirmware().GetVersion());
                 Assert.Equal(image, await board.GetFirmware().Read());
                 Assert.Equal(BitConverter.GetBytes(image.Length + 2).Concat(new byte[] { 0, 0 }), await Raw(con, 0xAE000, 6));
+                // An empty blob, not even its prefix bytes, has no version.
+                await (await Sprite(con)).Write(0xAE000, new byte[4], true);
+                Assert.Null(await board.GetFirmware().GetVersion());
             }, Flash(0xAE000, planted));
+        }
+
+        [Fact]
+        public async Task PartitionsScanAgainAfterAFailedReadAndStateRecordsKeepTheirLength()
+        {
+            IDMTarget board = Auto.GetActualTarget(0x6D);
+            await OnBoard(board, 1, 0x400000, async con =>
+            {
+                await board.GetAdminParams().Write(1, Pattern(9, 3));
+                JtagSprite sprite = await Sprite(con);
+                // Barra Edge's admin parameters: the first read of a fresh section object fails.
+                NRFSafeSection section = new NRFSafeSection(new FailingOnce(sprite), 0x5D000, 0x5E000, 0x1000);
+                await Assert.ThrowsAsync<IOException>(() => section.GetLength());
+                Assert.Equal(4u + 9, await section.GetLength());
+                // A State record's length is one byte, whatever the block size.
+                await Assert.ThrowsAsync<InvalidOperationException>(() => new State(sprite, 0x68000, 0x2000, 512).Write(new byte[300]));
+            }, Flash(0x58000, FlashVersion(0)));
         }
 
         [Theory]
@@ -181,9 +202,41 @@ namespace OpenOCD.Tests
         /// <summary>Raw flash through a second helper run, to see where a slot put its bytes.</summary>
         static async Task<byte[]> Raw(Connection con, uint address, uint length)
         {
+            return await (await Sprite(con)).Read(address, length);
+        }
+
+        static async Task<JtagSprite> Sprite(Connection con)
+        {
             var sprite = new JtagSprite(con);
             await sprite.ConnectAndRun();
-            return await sprite.Read(address, length);
+            return sprite;
+        }
+
+        /// <summary>The helper's flash, whose first read fails as a dropped probe would.</summary>
+        class FailingOnce : INVM
+        {
+            readonly INVM mNvm;
+            bool mFailed;
+
+            public FailingOnce(INVM nvm) => mNvm = nvm;
+
+            public uint SectorSize => mNvm.SectorSize;
+
+            public Task<byte[]> Read(uint flashOffset, uint totalLen, IProgress<Tuple<uint, uint>> progress = null)
+            {
+                if (!mFailed)
+                {
+                    mFailed = true;
+                    throw new IOException("probe gone");
+                }
+                return mNvm.Read(flashOffset, totalLen, progress);
+            }
+
+            public Task Write(uint flashOffset, byte[] blob, bool preErase = false, IProgress<Tuple<uint, uint>> progress = null, uint sectorSize = 0)
+                => mNvm.Write(flashOffset, blob, preErase, progress, sectorSize);
+
+            public Task Erase(uint flashOffset, uint totalLen, IProgress<Tuple<uint, uint>> progress = null, uint sectorSize = 0, int iTimeoutMs = 0)
+                => mNvm.Erase(flashOffset, totalLen, progress, sectorSize, iTimeoutMs);
         }
 
         static string Flash(uint offset, byte[] bytes) => $"flash 0x{offset:X} {BitConverter.ToString(bytes).Replace("-", "")}";

@@ -48,9 +48,6 @@ namespace OpenOCD.NVM.Partitions
 		{
 			if (!mInitialized)
 			{
-				// Set before the awaits, so state is read from flash at most once and later
-				// changes are tracked only in memory.
-				mInitialized = true;
 				ushort? ousLen = await GetSectionLength(true);
 				// Section one wins when both sections are valid, which can happen if a write
 				// stopped before the old copy was erased.
@@ -76,6 +73,9 @@ namespace OpenOCD.NVM.Partitions
 						mSectionOne = null;
 					}
 				}
+				// Set only once the scan has finished, so a scan that throws is tried again; later
+				// changes are tracked only in memory.
+				mInitialized = true;
 			}
 		}
 

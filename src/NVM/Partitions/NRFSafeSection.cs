@@ -35,9 +35,6 @@ namespace OpenOCD.NVM.Partitions
 		{
 			if (!mInitialized)
 			{
-				// Set before the awaits, so flash is scanned at most once and later state comes
-				// from Write.
-				mInitialized = true;
 				ushort? seclenOne = await GetSectionLength(true);
 				// Section one is preferred when both sections are valid, which happens if a write
 				// stopped before the old copy was erased.
@@ -63,6 +60,9 @@ namespace OpenOCD.NVM.Partitions
 						mSectionOne = null;
 					}
 				}
+				// Set only once the scan has finished, so a scan that throws, or a call that
+				// arrives while it is under way, scans again; later state comes from Write.
+				mInitialized = true;
 			}
 		}
 

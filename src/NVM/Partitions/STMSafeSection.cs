@@ -32,12 +32,12 @@ namespace OpenOCD.NVM.Partitions
 		protected async Task Initialize()
 		{
 			if (mInitialized) return;
-			mInitialized = true;
 			var sectionOne = await GetSectionLength(true);
 			if (sectionOne != null)
 			{
 				mBlobLength = sectionOne.Value;
 				mSectionOne = true;
+				mInitialized = true;
 				return;
 			}
 			var sectionTwo = await GetSectionLength(false);
@@ -45,10 +45,13 @@ namespace OpenOCD.NVM.Partitions
 			{
 				mBlobLength = sectionTwo.Value;
 				mSectionOne = false;
+				mInitialized = true;
 				return;
 			}
 			mBlobLength = null;
 			mSectionOne = null;
+			// Set only once the scan has finished, so a scan that throws is tried again.
+			mInitialized = true;
 		}
 		protected Task FormatSection(Boolean fOne)
 		{

@@ -35,7 +35,6 @@ namespace OpenOCD.NVM.Partitions
 		protected async Task Initialize()
 		{
 			if (mInitialized) return;
-			mInitialized = true;
 			// Section one wins when both sections validate, which happens only if a write stopped
 			// after the checksum but before the old section was erased.
 			var sectionOne = await GetSectionLength(true);
@@ -43,6 +42,7 @@ namespace OpenOCD.NVM.Partitions
 			{
 				mBlobLength = sectionOne.Value;
 				mSectionOne = true;
+				mInitialized = true;
 				return;
 			}
 			var sectionTwo = await GetSectionLength(false);
@@ -50,10 +50,13 @@ namespace OpenOCD.NVM.Partitions
 			{
 				mBlobLength = sectionTwo.Value;
 				mSectionOne = false;
+				mInitialized = true;
 				return;
 			}
 			mBlobLength = null;
 			mSectionOne = null;
+			// Set only once the scan has finished, so a scan that throws is tried again.
+			mInitialized = true;
 		}
 		protected Task FormatSection(Boolean fOne)
 		{

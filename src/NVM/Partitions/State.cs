@@ -140,9 +140,10 @@ namespace OpenOCD.NVM.Partitions
 		{
 			var headOffset = await FindHeadOffset();
 			if (headOffset == null) throw new InvalidDataException("Corrupt state partition!");
-			// One byte is needed for the length and two for the checksum. An empty payload is
-			// refused, since a length of 0 cannot be told apart in Read's bounds check.
-			if (blob == null || blob.Length == 0 || blob.Length + 3 > mBlockSize) throw new InvalidOperationException("Invalid arguments to state write!");
+			// One byte is needed for the length, so a payload holds at most 255 bytes, and two for
+			// the checksum. An empty payload is refused, since a length of 0 cannot be told apart in
+			// Read's bounds check.
+			if (blob == null || blob.Length == 0 || blob.Length > Byte.MaxValue || blob.Length + 3 > mBlockSize) throw new InvalidOperationException("Invalid arguments to state write!");
 
 			var block = new Byte[mBlockSize];
 			block[0] = (Byte)blob.Length;

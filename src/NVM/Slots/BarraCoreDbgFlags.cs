@@ -178,11 +178,13 @@ namespace OpenOCD.NVM.Slots
                                     result = lfs_file_seek(pLfs, pLfsFile, 0, 0);
                                     if(result < 0)
                                         throw new Exception("Couldn't seek in LFS file " + mFilename + " !");
-                                    mBlob = new byte[fileSize];
+                                    // Cached only once the whole read has succeeded.
+                                    byte[] fileBlob = new byte[fileSize];
 
-                                    result = lfs_file_read(pLfs, pLfsFile, mBlob, (uint)fileSize);
+                                    result = lfs_file_read(pLfs, pLfsFile, fileBlob, (uint)fileSize);
                                     if(result < 0 || result > fileSize)
                                         throw new Exception("Couldn't read LFS file " + mFilename + " !");
+                                    mBlob = fileBlob;
                                     
                                 }
                                 finally
@@ -237,8 +239,9 @@ namespace OpenOCD.NVM.Slots
             // Loads the whole file first so the bytes around the flag word are written back
             // unchanged.
             await Read(0, null, progress);
-            // Splices the 4 new bytes in at mFileOffset; the rest of the blob is kept as it was.
-            mBlob = mBlob!.Take(mFileOffset).Concat(blob).Concat(mBlob!.Skip(mFileOffset + 4)).ToArray();
+            // Splices the 4 new bytes in at mFileOffset; the rest of the blob is kept as it was. The
+            // cache takes the new bytes only once they are stored on the device.
+            byte[] newBlob = mBlob!.Take(mFileOffset).Concat(blob).Concat(mBlob!.Skip(mFileOffset + 4)).ToArray();
             // drop this on a backgournd thread because it will need the main thread
             // to process the callbacks from liblfs
             await Task.Run(new Action(() =>
@@ -268,8 +271,8 @@ namespace OpenOCD.NVM.Slots
                                 if(result < 0)
                                     throw new Exception("Couldn't seek in LFS file " + mFilename + " !");
 
-                                result = lfs_file_write(pLfs, pLfsFile, mBlob, (uint)mBlob.Length);
-                                if(result < 0 || result > mBlob.Length)
+                                result = lfs_file_write(pLfs, pLfsFile, newBlob, (uint)newBlob.Length);
+                                if(result < 0 || result > newBlob.Length)
                                     throw new Exception("Couldn't write LFS file " + mFilename + " !");
                                 
                             }
@@ -300,6 +303,7 @@ namespace OpenOCD.NVM.Slots
                     GC.KeepAlive(EraseDelegate);
                 }
             }));
+            mBlob = newBlob;
         }
 
         /// <summary>
@@ -319,6 +323,7 @@ namespace OpenOCD.NVM.Slots
                 };
             mCtx.Post(new SendOrPostCallback(ReadCallbackOnUiThread), args);
             args.Done.WaitOne();
+            args.Done.Dispose();
             // data is back, copy it to the provided buffer
             if(args.iReturnVal == 0)
             {
@@ -370,6 +375,7 @@ namespace OpenOCD.NVM.Slots
             Marshal.Copy(pbBuffer, args.abWriteBuffer, 0, (int)iSize);
             mCtx.Post(new SendOrPostCallback(ProgCallbackOnUiThread), args);
             args.Done.WaitOne();
+            args.Done.Dispose();
             // inform liblfs that the write is done
             return args.iReturnVal;
         }
@@ -404,6 +410,7 @@ namespace OpenOCD.NVM.Slots
             };
             mCtx.Post(new SendOrPostCallback(EraseCallbackOnUiThread), args);
             args.Done.WaitOne();
+            args.Done.Dispose();
             // inform liblfs that the erase is done
             return args.iReturnVal;
         }

@@ -28,8 +28,8 @@ namespace OpenOCD.NVM.Slots
         {
             uint? length = await mPartition.GetLength();
 
-            // A null length stays null through these subtractions.
-            if(mbSharedFirmwareByte != null)
+            // A null length stays null through these subtractions, and an empty partition stays 0.
+            if(mbSharedFirmwareByte != null && length > 0)
                 length -= 1;
             if(mTargetByte != null && length > 0)
                 length -= 1;
