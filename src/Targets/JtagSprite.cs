@@ -153,7 +153,8 @@ namespace OpenOCD.Targets
                 throw new IOException("Target doesn't support serial flash or modem access");
             }
             string firmwarePath;
-            if (mConX.Target is IDMTarget)
+            // An explicit sprite name wins, as in the constructor.
+            if (mSpriteName == null && mConX.Target is IDMTarget)
             {
                 IDMTarget target = mConX.Target as IDMTarget;
                 byte[] idRev = await target.GetProductHwRev(mConX, 4000);

@@ -1,9 +1,9 @@
 // Part of the openocd stand-in (see Program.cs): stands in for the on-board flash helper
 // ("sprite") that JtagSprite loads into RAM, and for what it reaches: serial flash, OTP/SID,
 // modem UARTs (loopbacks), SPI ports, the SIM and the BLE module. When the core resumes with an
-// image loaded and the bench has a `sprite` line, it publishes the two shared buffers at the
-// mailbox; it runs a buffer's command when that buffer's Result word is written as 0, until the
-// core halts. Offsets at or above the serial flash size are the MCU's own flash/EEPROM (target
+// image loaded and VTOR at its vector table, and the bench has a `sprite` line, it publishes the
+// two shared buffers at the mailbox; it runs a buffer's command when that buffer's Result word is
+// written as 0, until the core halts. Offsets at or above the serial flash size are the MCU's own flash/EEPROM (target
 // memory, written as given). On a QCX212 (bench cpuid 0x412FC231) whose flash is not mapped (bit
 // 16 of 0x0FFF0000 clear), the flash window reads 0 until a helper runs and maps it.
 using System;
@@ -78,6 +78,15 @@ namespace OpenOCDStub
         {
             if (!mBoard.ImageLoaded)
             {
+                return;
+            }
+            // The helper takes interrupts: a vector table register (0xE000ED08) set to anything
+            // but the table the helper started from, whose first word is its stack pointer, faults
+            // it before it publishes the buffers.
+            uint vtor = mBoard.ReadWord(0xE000ED08);
+            if (vtor != 0 && mBoard.ReadWord(vtor) != mBoard.Registers["sp"])
+            {
+                mBoard.Info($"helper: fault, no vector table at VTOR 0x{vtor:X8}");
                 return;
             }
             if (mQcx212 && !Mapped)

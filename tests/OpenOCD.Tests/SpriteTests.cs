@@ -238,7 +238,12 @@ namespace OpenOCD.Tests
             using (Connection conX = Open(Auto.GetActualTarget((byte)DMProducts.BarraCoreNB), Qcx212.Concat(new[] { QcxHelper, "mem 0x816000 " + Hex(cal) }).ToArray()))
             {
                 Assert.True(await conX.TryConnectTarget());
-                byte[] kept = await BarraCoreNB.DoProductionInit(conX, bootloader, fw);
+                // The factory's folder holds only the generic helper that production init names.
+                string root = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+                Directory.CreateDirectory(root);
+                File.Copy(Path.Combine("Firmwares", "qcx212.sf.axf"), Path.Combine(root, "qcx212.sf.axf"));
+                byte[] kept = await BarraCoreNB.DoProductionInit(conX, bootloader, fw, root);
+                Directory.Delete(root, true);
                 Assert.Equal(0xA000, kept.Length);
                 Assert.Equal(cal, kept.Take(64));
                 Assert.Equal("HMIT", Encoding.ASCII.GetString(await conX.ReadMem(0x800004, 4)));

@@ -87,11 +87,13 @@ namespace OpenOCD.Tests
         [InlineData(0x61, 3, 0x6000u, 0xFF8)]          // Yabby3 rev 3: AlignedSafeSection
         [InlineData(0x6D, 1, 0x5E000u, 0xFF8)]         // Barra Edge: NRFSafeSection
         [InlineData(0x56, 1, 0x0808008Cu, 0x38)]       // Yabby Edge LR: STMSafeSection in EEPROM
+        [InlineData(0x53, 1, 0x080800B8u, 0x74)]       // LineSag: copies of 0x80 after the serial record
         public async Task ParametersAlternateSectionsAndRefuseOversizedBlobs(int product, int hwRev, uint sectionTwo, int capacity)
         {
             IDMTarget board = Auto.GetActualTarget((byte)product);
-            // Barra Edge and Yabby Edge LR cannot format: their layout version comes from the bench.
-            string version = product == 0x6D ? Flash(0x58000, FlashVersion(0)) : product == 0x56 ? "mem 0x08080000 0000AA55FFFF55AA" : "";
+            // Barra Edge, Yabby Edge LR and LineSag cannot format: their layout version comes from
+            // the bench.
+            string version = product == 0x6D ? Flash(0x58000, FlashVersion(0)) : product != 0x61 ? "mem 0x08080000 0000AA55FFFF55AA" : "";
             await OnBoard(board, (byte)hwRev, 0x400000, async con =>
             {
                 if (version == "")

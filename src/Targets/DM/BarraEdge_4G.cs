@@ -219,7 +219,7 @@ namespace OpenOCD.Targets.DM
 			await conX.SetReg("pc", initPC, timeout);
 
 			// force vector table to be in RAM
-			await conX.WriteWord(0xE000ED08, 0x20000000, timeout);
+			await conX.WriteWord(0xE000ED08, 0x20030000, timeout);
 
 			await conX.Resume(timeout);
 		}

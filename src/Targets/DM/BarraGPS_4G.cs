@@ -87,8 +87,8 @@ namespace OpenOCD.Targets.DM
             // sprite's startup code.
             var startupAddr = await conX.ReadWord(0x20030004u, timeout);
             await conX.SetReg("pc", startupAddr, timeout);
-            // Point the vector table at the RAM base.
-            await conX.WriteWord(0xE000ED08u, 0x20000000u, timeout);
+            // Point the vector table at the sprite's table.
+            await conX.WriteWord(0xE000ED08u, 0x20030000u, timeout);
             // The resume comes last, so the sprite runs with the stack, entry point and vector
             // table already set.
             await conX.Resume(timeout);

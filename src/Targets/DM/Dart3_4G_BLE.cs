@@ -152,9 +152,9 @@ namespace OpenOCD.Targets.DM
             await conX.SetReg("sp", stackPointer, timeout);
             uint programCounter = await conX.ReadWord(0x20030004, timeout);
             await conX.SetReg("pc", programCounter, timeout);
-            // 0xE000ED08 is the Cortex-M VTOR register. It points the vector table at 0x20000000
-            // so interrupts use the RAM table.
-            await conX.WriteWord(0xE000ED08, 0x20000000, timeout);
+            // 0xE000ED08 is the Cortex-M VTOR register. It points the vector table at the helper's
+            // table at 0x20030000 so interrupts use the RAM table.
+            await conX.WriteWord(0xE000ED08, 0x20030000, timeout);
 
             // Resume only after SP, PC and VTOR are set. Otherwise the core runs from its old
             // state.

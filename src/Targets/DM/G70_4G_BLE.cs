@@ -145,8 +145,8 @@ namespace OpenOCD.Targets.DM
             await conX.SetReg("sp", stackPointer, timeout);
             uint programCounter = await conX.ReadWord(0x20030004, timeout);
             await conX.SetReg("pc", programCounter, timeout);
-            // Sets the Cortex-M VTOR (0xE000ED08) to 0x20000000 before resuming.
-            await conX.WriteWord(0xE000ED08, 0x20000000, timeout);
+            // Sets the Cortex-M VTOR (0xE000ED08) to the helper's table at 0x20030000 before resuming.
+            await conX.WriteWord(0xE000ED08, 0x20030000, timeout);
 
             await conX.Resume(timeout);
         }

@@ -156,9 +156,9 @@ namespace OpenOCD.Targets.DM
 			await conX.SetReg("sp", addr, timeout);
 			uint pc = await conX.ReadWord(537067524u, timeout);
 			await conX.SetReg("pc", pc, timeout);
-			// The RAM base is written into the vector table register, so exceptions are served by
-			// the loaded image rather than by the flash firmware.
-			await conX.WriteWord(3758157064u, 536870912u, timeout);
+			// The image's table address is written into the vector table register, so exceptions
+			// are served by the loaded image rather than by the flash firmware.
+			await conX.WriteWord(3758157064u, 537067520u, timeout);
 			await conX.Resume(timeout);
 		}
 

@@ -54,7 +54,7 @@ namespace OpenOCD.Targets.DM
         public NVM.ISlot GetAdminParams() =>
             mFlashVersion == null || mFlashVersion > mHighestFlashVersion ?
             throw new IOException("Can't access AdminParams for unknown flash version") :
-                new NVM.Slots.FlexiParam(new NVM.Partitions.STMSafeSection(this.mJtagSprite, 0x08080048, 0x080800b8, 0x80));
+                new NVM.Slots.FlexiParam(new NVM.Partitions.STMSafeSection(this.mJtagSprite, 0x08080038, 0x080800b8, 0x80));
 
         public NVM.ISlot GetSystemParams() =>
             mFlashVersion == null || mFlashVersion > mHighestFlashVersion ?

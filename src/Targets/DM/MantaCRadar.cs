@@ -96,8 +96,8 @@ namespace OpenOCD.Targets.DM
             // Entry point taken from the second vector table word.
             var startupAddr = await conX.ReadWord(0x20030004u, timeout);
             await conX.SetReg("pc", startupAddr, timeout);
-            // Point the vector table at the RAM base.
-            await conX.WriteWord(0xE000ED08u, 0x20000000u, timeout);
+            // Point the vector table at the sprite's table.
+            await conX.WriteWord(0xE000ED08u, 0x20030000u, timeout);
             // Resume only after sp, pc and VTOR have all been set.
             await conX.Resume(timeout);
         }

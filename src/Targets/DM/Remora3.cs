@@ -163,8 +163,8 @@ namespace OpenOCD.Targets.DM
             uint pc = await conX.ReadWord(0x20030000 + 4, timeout);
             await conX.SetReg("pc", pc, timeout);
 
-            // Vector table offset register (VTOR) points at the start of RAM
-            await conX.WriteWord(0xE000ED08, 0x20000000, timeout);
+            // Vector table offset register (VTOR) points at the helper's table
+            await conX.WriteWord(0xE000ED08, 0x20030000, timeout);
 
             // Registers and VTOR must be set before resuming or the core runs from the old
             // context.

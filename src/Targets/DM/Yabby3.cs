@@ -243,9 +243,9 @@ namespace OpenOCD.Targets.DM
             UInt32 pc = await conX.ReadWord(0x20030004, timeout);
             await conX.SetReg("pc", pc, timeout);
 
-            // Writes VTOR so interrupts use the vector table at the start of RAM instead of the
-            // one in flash.
-            await conX.WriteWord(0xE000ED08, 0x20000000, timeout);
+            // Writes VTOR so interrupts use the helper's vector table in RAM instead of the one in
+            // flash.
+            await conX.WriteWord(0xE000ED08, 0x20030000, timeout);
 
             await conX.Resume(timeout);
         }

@@ -252,7 +252,7 @@ namespace OpenOCD.Targets.DM
             await conX.SetReg("pc", resetHandler, timeout);
 
             // Set the vector table offset
-            await conX.WriteWord(0xE000ED08, 0x20000000, timeout);
+            await conX.WriteWord(0xE000ED08, 0x20030000, timeout);
 
             // Let 'er rip!
             await conX.Resume(timeout);

@@ -140,7 +140,7 @@ namespace OpenOCD.Targets.Generic
 				byte[] fingerprint = new byte[] { 0x00, 0x24, 0x00, 0x25, 0x00, 0x26, 0x00, 0xBF, 0x02, 0xE0, 0x02, 0xF0, 0x6D, 0xFC, 0x76, 0x1C};
 				// Compares 16 bytes at address 612 against the fixed exception-handler fingerprint
 				// above.
-				if (!(await conX.ReadMem(612, 16, 4000)).SequenceEqual(fingerprint))
+				if (!(await conX.ReadMem(612, 16, timeout)).SequenceEqual(fingerprint))
 					return false;
 				return true;
 			}
@@ -221,6 +221,9 @@ namespace OpenOCD.Targets.Generic
 			// Type 9 at payload offset 256, up to 42 bytes, holds the same 42-byte serial/PIN/key
 			// record as the generic layout.
 			byte[] data = await ReadFactoryCal(conX, 9, 256, 42);
+			// A missing or short record holds no serial/PIN/key.
+			if (data.Length < 42)
+				return null;
 			UInt16 crc = Fletchers.ComputeChecksum(data, 0, data.Length - 2);
 			using (BinaryReader reader = new BinaryReader(new MemoryStream(data)))
 			{
