@@ -380,9 +380,14 @@ namespace OpenOCD
             // A port from an earlier run may belong to another instance's server by now.
             ServerPort = null;
 
-            // Only a failure before RunServerTask's first incomplete await shows up here (e.g. a
-            // missing exe); awaiting the faulted task rethrows it to the caller.
+            // A run that fails before it has claimed a probe and a port (e.g. a missing exe, or no
+            // free probe) has ended by the time ServerPort is set or never sets it; awaiting the
+            // faulted task rethrows its failure to the caller.
             ServerTask = RunServerTask();
+            while (ServerPort == null && !ServerTask.IsCompleted)
+            {
+                await Task.Delay(10);
+            }
 
             if (ServerTask.IsFaulted)
             {
@@ -397,16 +402,6 @@ namespace OpenOCD
             }
 
             ServerClient = new TcpClient();
-            // ServerPort is set only once the run has claimed a probe and a port; a run that ends
-            // before that (no free probe) throws its own failure here.
-            while (ServerPort == null && !ServerTask.IsCompleted)
-            {
-                await Task.Delay(10);
-            }
-            if (ServerTask.IsFaulted)
-            {
-                await ServerTask;
-            }
             // This retries up to 50 times with 10 ms between attempts, giving openocd time to open
             // its Tcl port; if it never connects, GetStream below throws and the TCP objects are
             // cleaned up.

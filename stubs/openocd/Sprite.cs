@@ -3,9 +3,10 @@
 // modem UARTs (loopbacks), SPI ports, the SIM and the BLE module. When the core resumes with an
 // image loaded and VTOR at its vector table, and the bench has a `sprite` line, it publishes the
 // two shared buffers at the mailbox; it runs a buffer's command when that buffer's Result word is
-// written as 0, until the core halts. Offsets at or above the serial flash size are the MCU's own flash/EEPROM (target
-// memory, written as given). On a QCX212 (bench cpuid 0x412FC231) whose flash is not mapped (bit
-// 16 of 0x0FFF0000 clear), the flash window reads 0 until a helper runs and maps it.
+// written as 0, until the core halts. Offsets at or above the serial flash size are the MCU's own
+// flash/EEPROM (target memory, written as given). On a QCX212 (bench cpuid 0x412FC231) whose
+// flash is not mapped (bit 16 of 0x0FFF0000 clear), the flash window reads 0 until a helper runs
+// and maps it.
 using System;
 using System.Collections.Generic;
 using System.Linq;
