@@ -283,7 +283,7 @@ namespace OpenOCD.Targets
         {
             uint payloadOffsetInBuffer = miSpriteOffset.Value + (iBuffer * mBufferTwoOffset) + mCrcOffset;
 
-            uint mLen = 0;
+            uint dataLen = 0;
             if(payload != null)
             {
                 if(index > payload.Length)
@@ -292,7 +292,7 @@ namespace OpenOCD.Targets
                 }
                 if(count == null)
                 {
-                    mLen = (uint)payload.Length - index;
+                    dataLen = (uint)payload.Length - index;
                 }
                 else
                 {
@@ -300,17 +300,17 @@ namespace OpenOCD.Targets
                     {
                         throw new IOException("Invalid write buffer count");
                     }
-                    mLen = count.Value;
+                    dataLen = count.Value;
                 }
             }            
-            if(mLen > miBufferSize)
+            if(dataLen > miBufferSize)
             {
                 throw new IOException("Invalid write buffer size");
             }
 
             // The layout matches the shared buffer from the Crc word on: CRC placeholder, command,
             // offset, length, then the data.
-            byte[] buf = new byte[16 + mLen];
+            byte[] buf = new byte[16 + dataLen];
             using (MemoryStream mem = new MemoryStream(buf))
             using (BinaryWriter writer = new BinaryWriter(mem))
             {
@@ -320,7 +320,7 @@ namespace OpenOCD.Targets
                 writer.Write((uint)len);
                 if (payload != null)
                 {
-                    writer.Write(payload, (int)index, (int)mLen);
+                    writer.Write(payload, (int)index, (int)dataLen);
                 }
             }
             // The CRC is computed over everything after the first four bytes and then written into
@@ -375,7 +375,7 @@ namespace OpenOCD.Targets
             uint payloadOffsetInBuffer = miSpriteOffset.Value + (iBuffer * mBufferTwoOffset) + mCrcOffset;
             uint resultOffsetInBuffer = miSpriteOffset.Value + (iBuffer * mBufferTwoOffset) + mResultOffset;
 
-            uint mLen = 0;
+            uint dataLen = 0;
             if (payload != null)
             {
                 if (index > payload.Length)
@@ -384,7 +384,7 @@ namespace OpenOCD.Targets
                 }
                 if (count == null)
                 {
-                    mLen = (uint)payload.Length - index;
+                    dataLen = (uint)payload.Length - index;
                 }
                 else
                 {
@@ -392,18 +392,18 @@ namespace OpenOCD.Targets
                     {
                         throw new IOException("Invalid write buffer count");
                     }
-                    mLen = count.Value;
+                    dataLen = count.Value;
                 }
             }
 
-            if (mLen > miBufferSize)
+            if (dataLen > miBufferSize)
             {
                 throw new IOException("Invalid write buffer size");
             }
 
             // Only a full buffer makes Data end right where Result starts. That lets the zero
             // Result word ride in the same write.
-            if ((payload != null) && (mLen == miBufferSize))
+            if ((payload != null) && (dataLen == miBufferSize))
             {
                 // Sixteen bytes cover Crc, Command, Offset and Length, then BufLen bytes of data,
                 // then four bytes for Result. With BufLen 1024 that is 1044 bytes.
@@ -415,7 +415,7 @@ namespace OpenOCD.Targets
                     writer.Write((uint)cmd);
                     writer.Write((uint)offset);
                     writer.Write((uint)len);
-                    writer.Write(payload, (int)index, (int)mLen);
+                    writer.Write(payload, (int)index, (int)dataLen);
                     writer.Write((uint)0);
                 }
                 // The CRC covers Command through the end of Data (12 + BufLen bytes starting at
@@ -430,7 +430,7 @@ namespace OpenOCD.Targets
             }
             else
             {
-                byte[] buf = new byte[16 + mLen];
+                byte[] buf = new byte[16 + dataLen];
                 using (MemoryStream mem = new MemoryStream(buf))
                 using (BinaryWriter writer = new BinaryWriter(mem))
                 {
@@ -440,7 +440,7 @@ namespace OpenOCD.Targets
                     writer.Write((uint)len);
                     if (payload != null)
                     {
-                        writer.Write(payload, (int)index, (int)mLen);
+                        writer.Write(payload, (int)index, (int)dataLen);
                     }
                 }
                 Array.Copy(Crc32.ComputeChecksumBytes(buf, 4), 0, buf, 0, 4);
