@@ -316,8 +316,8 @@ namespace OpenOCD.Targets
             {
                 writer.Write((uint)0);
                 writer.Write((uint)cmd);
-                writer.Write((uint)offset);
-                writer.Write((uint)len);
+                writer.Write(offset);
+                writer.Write(len);
                 if (payload != null)
                 {
                     writer.Write(payload, (int)index, (int)dataLen);
@@ -413,8 +413,8 @@ namespace OpenOCD.Targets
                 {
                     writer.Write((uint)0);
                     writer.Write((uint)cmd);
-                    writer.Write((uint)offset);
-                    writer.Write((uint)len);
+                    writer.Write(offset);
+                    writer.Write(len);
                     writer.Write(payload, (int)index, (int)dataLen);
                     writer.Write((uint)0);
                 }
@@ -436,8 +436,8 @@ namespace OpenOCD.Targets
                 {
                     writer.Write((uint)0);
                     writer.Write((uint)cmd);
-                    writer.Write((uint)offset);
-                    writer.Write((uint)len);
+                    writer.Write(offset);
+                    writer.Write(len);
                     if (payload != null)
                     {
                         writer.Write(payload, (int)index, (int)dataLen);
@@ -583,10 +583,10 @@ namespace OpenOCD.Targets
             uint totalLen = (uint)blob.Length;
 
             uint chunkBlobOffset = 0;
-            uint chunkLen = (uint)Math.Min(totalLen - chunkBlobOffset, miBufferSize);
+            uint chunkLen = Math.Min(totalLen - chunkBlobOffset, miBufferSize);
             uint chunkBuffer = 0;
 
-            uint nextChunkLen = (uint)Math.Min(totalLen - chunkBlobOffset - chunkLen, miBufferSize);
+            uint nextChunkLen = Math.Min(totalLen - chunkBlobOffset - chunkLen, miBufferSize);
             uint nextChunkBlobOffset = chunkBlobOffset + chunkLen;
             uint nextChunkBuffer = chunkBuffer ^ 1;
 
@@ -627,7 +627,7 @@ namespace OpenOCD.Targets
                 chunkLen = nextChunkLen;
                 chunkBuffer = nextChunkBuffer;
 
-                nextChunkLen = (uint)Math.Min(totalLen - chunkBlobOffset - chunkLen, miBufferSize);
+                nextChunkLen = Math.Min(totalLen - chunkBlobOffset - chunkLen, miBufferSize);
                 nextChunkBlobOffset = chunkBlobOffset + chunkLen;
                 nextChunkBuffer = chunkBuffer ^ 1;
             }
@@ -643,10 +643,10 @@ namespace OpenOCD.Targets
 
             uint chunkBlobOffset = 0;
             uint BLE_DFU_CHUNK_SIZE = 128;
-            uint chunkLen = (uint)Math.Min(totalLen - chunkBlobOffset, BLE_DFU_CHUNK_SIZE);
+            uint chunkLen = Math.Min(totalLen - chunkBlobOffset, BLE_DFU_CHUNK_SIZE);
             uint chunkBuffer = 0;
 
-            uint nextChunkLen = (uint)Math.Min(totalLen - chunkBlobOffset - chunkLen, BLE_DFU_CHUNK_SIZE);
+            uint nextChunkLen = Math.Min(totalLen - chunkBlobOffset - chunkLen, BLE_DFU_CHUNK_SIZE);
             uint nextChunkBlobOffset = chunkBlobOffset + chunkLen;
             uint nextChunkBuffer = chunkBuffer ^ 1;
 
@@ -687,7 +687,7 @@ namespace OpenOCD.Targets
                 chunkLen = nextChunkLen;
                 chunkBuffer = nextChunkBuffer;
 
-                nextChunkLen = (uint)Math.Min(totalLen - chunkBlobOffset - chunkLen, BLE_DFU_CHUNK_SIZE);
+                nextChunkLen = Math.Min(totalLen - chunkBlobOffset - chunkLen, BLE_DFU_CHUNK_SIZE);
                 nextChunkBlobOffset = chunkBlobOffset + chunkLen;
                 nextChunkBuffer = chunkBuffer ^ 1;
 
@@ -709,13 +709,13 @@ namespace OpenOCD.Targets
             byte[] blob = new byte[totalLen];
 
             uint chunkBlobOffset = 0;
-            uint chunkLen = (uint)Math.Min(totalLen - chunkBlobOffset, miBufferSize);
+            uint chunkLen = Math.Min(totalLen - chunkBlobOffset, miBufferSize);
             uint chunkFlashOffset = flashOffset + chunkBlobOffset;
             uint chunkBuffer = 0;
 
             // Chunk offsets never pass totalLen, so this unsigned subtraction never goes below
             // zero. It reaches zero once the last chunk is current.
-            uint nextChunkLen = (uint)Math.Min(totalLen - chunkBlobOffset - chunkLen, miBufferSize);
+            uint nextChunkLen = Math.Min(totalLen - chunkBlobOffset - chunkLen, miBufferSize);
             uint nextChunkFlashOffset = chunkFlashOffset + chunkLen;
             uint nextChunkBlobOffset = chunkBlobOffset + chunkLen;
             uint nextChunkBuffer = chunkBuffer ^ 1;
@@ -752,7 +752,7 @@ namespace OpenOCD.Targets
                 chunkFlashOffset = nextChunkFlashOffset;
                 chunkBuffer = nextChunkBuffer;
 
-                nextChunkLen = (uint)Math.Min(totalLen - chunkBlobOffset - chunkLen, miBufferSize);
+                nextChunkLen = Math.Min(totalLen - chunkBlobOffset - chunkLen, miBufferSize);
                 nextChunkFlashOffset = chunkFlashOffset + chunkLen;
                 nextChunkBlobOffset = chunkBlobOffset + chunkLen;
                 nextChunkBuffer = chunkBuffer ^ 1;
@@ -791,11 +791,11 @@ namespace OpenOCD.Targets
             uint totalLen = (uint)blob.Length;
 
             uint chunkBlobOffset = 0;
-            uint chunkLen = (uint)Math.Min(totalLen - chunkBlobOffset, miBufferSize);
+            uint chunkLen = Math.Min(totalLen - chunkBlobOffset, miBufferSize);
             uint chunkFlashOffset = flashOffset + chunkBlobOffset;
             uint chunkBuffer = 0;
 
-            uint nextChunkLen = (uint)Math.Min(totalLen - chunkBlobOffset - chunkLen, miBufferSize);
+            uint nextChunkLen = Math.Min(totalLen - chunkBlobOffset - chunkLen, miBufferSize);
             uint nextChunkFlashOffset = chunkFlashOffset + chunkLen;
             uint nextChunkBlobOffset = chunkBlobOffset + chunkLen;
             uint nextChunkBuffer = chunkBuffer ^ 1;
@@ -843,7 +843,7 @@ namespace OpenOCD.Targets
                 chunkFlashOffset = nextChunkFlashOffset;
                 chunkBuffer = nextChunkBuffer;
 
-                nextChunkLen = (uint)Math.Min(totalLen - chunkBlobOffset - chunkLen, miBufferSize);
+                nextChunkLen = Math.Min(totalLen - chunkBlobOffset - chunkLen, miBufferSize);
                 nextChunkFlashOffset = chunkFlashOffset + chunkLen;
                 nextChunkBlobOffset = chunkBlobOffset + chunkLen;
                 nextChunkBuffer = chunkBuffer ^ 1;
@@ -871,9 +871,9 @@ namespace OpenOCD.Targets
             uint currentBuffer = 0;
             uint nextBuffer = 1;
             uint chunkBlobOffset = 0;
-            uint chunkLen = (uint)Math.Min(totalLen - chunkBlobOffset, miBufferSize);
+            uint chunkLen = Math.Min(totalLen - chunkBlobOffset, miBufferSize);
             uint chunkFlashOffset = flashOffset + chunkBlobOffset;
-            uint nextChunkLen = (uint)Math.Min(totalLen - chunkBlobOffset - chunkLen, miBufferSize);
+            uint nextChunkLen = Math.Min(totalLen - chunkBlobOffset - chunkLen, miBufferSize);
             uint nextChunkFlashOffset = chunkFlashOffset + chunkLen;
             uint nextChunkBlobOffset = chunkBlobOffset + chunkLen;
 
@@ -965,7 +965,7 @@ namespace OpenOCD.Targets
                     chunkLen = nextChunkLen;
                     chunkFlashOffset = nextChunkFlashOffset;
 
-                    nextChunkLen = (uint)Math.Min(totalLen - chunkBlobOffset - chunkLen, miBufferSize);
+                    nextChunkLen = Math.Min(totalLen - chunkBlobOffset - chunkLen, miBufferSize);
                     nextChunkFlashOffset = chunkFlashOffset + chunkLen;
                     nextChunkBlobOffset = chunkBlobOffset + chunkLen;
 
@@ -1058,11 +1058,11 @@ namespace OpenOCD.Targets
             byte[] blob = new byte[totalLen];
 
             uint chunkBlobOffset = 0;
-            uint chunkLen = (uint)Math.Min(totalLen - chunkBlobOffset, miBufferSize);
+            uint chunkLen = Math.Min(totalLen - chunkBlobOffset, miBufferSize);
             uint chunkFlashOffset = flashOffset + chunkBlobOffset;
             uint chunkBuffer = 0;
 
-            uint nextChunkLen = (uint)Math.Min(totalLen - chunkBlobOffset - chunkLen, miBufferSize);
+            uint nextChunkLen = Math.Min(totalLen - chunkBlobOffset - chunkLen, miBufferSize);
             uint nextChunkFlashOffset = chunkFlashOffset + chunkLen;
             uint nextChunkBlobOffset = chunkBlobOffset + chunkLen;
             uint nextChunkBuffer = chunkBuffer ^ 1;
@@ -1097,7 +1097,7 @@ namespace OpenOCD.Targets
                 chunkFlashOffset = nextChunkFlashOffset;
                 chunkBuffer = nextChunkBuffer;
 
-                nextChunkLen = (uint)Math.Min(totalLen - chunkBlobOffset - chunkLen, miBufferSize);
+                nextChunkLen = Math.Min(totalLen - chunkBlobOffset - chunkLen, miBufferSize);
                 nextChunkFlashOffset = chunkFlashOffset + chunkLen;
                 nextChunkBlobOffset = chunkBlobOffset + chunkLen;
                 nextChunkBuffer = chunkBuffer ^ 1;
@@ -1111,11 +1111,11 @@ namespace OpenOCD.Targets
             uint totalLen = (uint)blob.Length;
 
             uint chunkBlobOffset = 0;
-            uint chunkLen = (uint)Math.Min(totalLen - chunkBlobOffset, miBufferSize);
+            uint chunkLen = Math.Min(totalLen - chunkBlobOffset, miBufferSize);
             uint chunkFlashOffset = flashOffset + chunkBlobOffset;
             uint chunkBuffer = 0;
 
-            uint nextChunkLen = (uint)Math.Min(totalLen - chunkBlobOffset - chunkLen, miBufferSize);
+            uint nextChunkLen = Math.Min(totalLen - chunkBlobOffset - chunkLen, miBufferSize);
             uint nextChunkFlashOffset = chunkFlashOffset + chunkLen;
             uint nextChunkBlobOffset = chunkBlobOffset + chunkLen;
             uint nextChunkBuffer = chunkBuffer ^ 1;
@@ -1158,7 +1158,7 @@ namespace OpenOCD.Targets
                 chunkFlashOffset = nextChunkFlashOffset;
                 chunkBuffer = nextChunkBuffer;
 
-                nextChunkLen = (uint)Math.Min(totalLen - chunkBlobOffset - chunkLen, miBufferSize);
+                nextChunkLen = Math.Min(totalLen - chunkBlobOffset - chunkLen, miBufferSize);
                 nextChunkFlashOffset = chunkFlashOffset + chunkLen;
                 nextChunkBlobOffset = chunkBlobOffset + chunkLen;
                 nextChunkBuffer = chunkBuffer ^ 1;
@@ -1236,10 +1236,10 @@ namespace OpenOCD.Targets
             uint totalLen = (uint)blob.Length;
 
             uint chunkBlobOffset = 0;
-            uint chunkLen = (uint)Math.Min(totalLen - chunkBlobOffset, miBufferSize);
+            uint chunkLen = Math.Min(totalLen - chunkBlobOffset, miBufferSize);
             uint chunkBuffer = 0;
 
-            uint nextChunkLen = (uint)Math.Min(totalLen - chunkBlobOffset - chunkLen, miBufferSize);
+            uint nextChunkLen = Math.Min(totalLen - chunkBlobOffset - chunkLen, miBufferSize);
             uint nextChunkBlobOffset = chunkBlobOffset + chunkLen;
             uint nextChunkBuffer = chunkBuffer ^ 1;
 
@@ -1280,7 +1280,7 @@ namespace OpenOCD.Targets
                 chunkLen = nextChunkLen;
                 chunkBuffer = nextChunkBuffer;
 
-                nextChunkLen = (uint)Math.Min(totalLen - chunkBlobOffset - chunkLen, miBufferSize);
+                nextChunkLen = Math.Min(totalLen - chunkBlobOffset - chunkLen, miBufferSize);
                 nextChunkBlobOffset = chunkBlobOffset + chunkLen;
                 nextChunkBuffer = chunkBuffer ^ 1;
             }
