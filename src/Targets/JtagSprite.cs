@@ -202,8 +202,8 @@ namespace OpenOCD.Targets
                 // The start-up CRC covers BufLen followed by SectorSize as two little-endian
                 // words. Putting SectorSize in the high half of a ulong gives exactly those eight
                 // bytes.
-                byte[] looksLikeArgs = LEBitConverter.GetBytes((((ulong)miSectorSize) << 32) | miBufferSize);
-                if (await mConX.ReadWord(miSpriteOffset.Value + mCrcOffset, timeout) != Crc32.ComputeChecksum(looksLikeArgs))
+                byte[] sizeWords = LEBitConverter.GetBytes((((ulong)miSectorSize) << 32) | miBufferSize);
+                if (await mConX.ReadWord(miSpriteOffset.Value + mCrcOffset, timeout) != Crc32.ComputeChecksum(sizeWords))
                 {
                     throw new IOException("ConnectAndRun failed!");
                 }
@@ -1312,21 +1312,21 @@ namespace OpenOCD.Targets
                 }
             }
 
-            for (int offset = 0; offset < total; ++offset)
+            for (int index = 0; index < total; ++index)
             {
                 uint? result = null;
 
-                if ((offset + 1) < total)
+                if ((index + 1) < total)
                 {
-                    byte[] commandBytes = transfers[offset + 1].GetCommandBytes();
+                    byte[] commandBytes = transfers[index + 1].GetCommandBytes();
                     await WriteBuffer(nextBuffer, SpriteCmd.SPI_TRANS, spi, (uint)commandBytes.Length, commandBytes);
-                    result = await WaitForBuffer(buffer, transfers[offset].TimeoutMs, false);
+                    result = await WaitForBuffer(buffer, transfers[index].TimeoutMs, false);
                     await ExecuteBuffer(nextBuffer);
                 }
 
                 if ((result == null) || (result == (uint)SpriteResult.EXECUTING))
                 {
-                    result = await WaitForBuffer(buffer, transfers[offset].TimeoutMs);
+                    result = await WaitForBuffer(buffer, transfers[index].TimeoutMs);
                 }
 
                 if (result != (uint)SpriteResult.SUCCESS)
@@ -1334,12 +1334,12 @@ namespace OpenOCD.Targets
                     throw new IOException("SPI transfer failed");
                 }
 
-                results[offset] = await ReadBuffer(buffer, null);
-                if (results[offset].Length != transfers[offset].GetReplySize())
-                    throw new IOException($"SPI transfer produced {results[offset].Length} != {transfers[offset].GetReplySize()} bytes!");
+                results[index] = await ReadBuffer(buffer, null);
+                if (results[index].Length != transfers[index].GetReplySize())
+                    throw new IOException($"SPI transfer produced {results[index].Length} != {transfers[index].GetReplySize()} bytes!");
 
                 if (progress != null)
-                    progress.Report(new Tuple<uint,uint>((uint)offset, (uint)total));
+                    progress.Report(new Tuple<uint,uint>((uint)index, (uint)total));
 
                 buffer = nextBuffer;
                 nextBuffer = buffer ^ 1;
