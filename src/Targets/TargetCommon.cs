@@ -183,8 +183,8 @@ namespace OpenOCD.Targets
 			// Pads the record to the alignment, adding a whole block when already aligned. With
 			// versionLength 8, alignment 8 gives a 16-byte write and alignment 4 gives 12. The
 			// padding stays zero.
-			int alignedVersionLength = alignment - (versionLength % alignment);
-			byte[] data = new byte[versionLength + alignedVersionLength];
+			int paddingLength = alignment - (versionLength % alignment);
+			byte[] data = new byte[versionLength + paddingLength];
 			using (BinaryWriter writer = new BinaryWriter(new MemoryStream(data)))
 			{
 				writer.Write(FLASH_VERSION_MARKER);
