@@ -46,10 +46,10 @@ namespace OpenOCD.Targets.Generic
 		{
 			try
 			{
-				uint dhcsr = await conX.ReadWord(0x0FE081FC, timeout);
+				uint deviceInfo = await conX.ReadWord(0x0FE081FC, timeout);
 				// Any readable value counts as a present chip, except all-zeros and all-ones. A
 				// read that throws also counts as no match.
-				return dhcsr != (0) && (dhcsr != 0xFFFFFFFF);
+				return deviceInfo != (0) && (deviceInfo != 0xFFFFFFFF);
 			}
 			catch (Exception)
 			{

@@ -46,7 +46,7 @@ namespace OpenOCD.Targets.Generic
 		{
 			try
 			{
-				// The probe matches one fixed word in the boot ROM. Line 211 runs to an address
+				// The probe matches one fixed word in the boot ROM. RunSprite runs to an address
 				// just after it.
 				return (await conX.ReadWord(0x1FFF00F0, timeout) == 0x47086841);
 			}
@@ -64,11 +64,11 @@ namespace OpenOCD.Targets.Generic
 			// The core is run into boot ROM code before anything is loaded, so the register
 			// changes below happen after the ROM has started.
 			await conX.RunTo(0x1FFF00F2, timeout);
-			uint dhcsr = await conX.ReadWord(0x40048080, timeout);
+			uint clockControl = await conX.ReadWord(0x40048080, timeout);
 			// The write is read-modify-write, so only bit 26 changes and the other bits of the
 			// register are kept.
-			dhcsr |= (1 << 26);
-			await conX.WriteWord(0x40048080, dhcsr, timeout);
+			clockControl |= (1 << 26);
+			await conX.WriteWord(0x40048080, clockControl, timeout);
 
 			await conX.LoadAxfFile(pathToAxf, timeout);
 
