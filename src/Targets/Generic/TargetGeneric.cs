@@ -131,8 +131,7 @@ namespace OpenOCD.Targets.Generic
 			{
 				if(!cpuId.HasValue)
 				{
-					UInt32 cpuidRegister = await conX.ReadWord(0xE000ED00, timeout);
-					cpuId = cpuidRegister;
+					cpuId = await conX.ReadWord(0xE000ED00, timeout);
 				}
 				if (cpuId.Value != 0x412FC231) //ARM Cortex-M3 r2p1
 					return false;
@@ -184,14 +183,14 @@ namespace OpenOCD.Targets.Generic
 			// TickCount wraparound.
 			UInt32 start = (UInt32)Environment.TickCount;
 			const UInt32 INDICATOR = 0x7A7F2102;
-			uint otpSectors = 0;
+			uint mailbox = 0;
 			// Polls until the sprite writes the indicator into the mailbox, or throws after the
 			// timeout.
-			while (otpSectors != INDICATOR)
+			while (mailbox != INDICATOR)
 			{
 				if ((uint)(Environment.TickCount - start) > timeout)
 					throw new IOException("EnableFlashAccess failed!");
-				otpSectors = await conX.ReadWord(JtagSpriteOffsetStatic, timeout);
+				mailbox = await conX.ReadWord(JtagSpriteOffsetStatic, timeout);
 			}
 			// Leaves the core halted so later memory reads see a stable state.
 			await conX.Halt(timeout);
@@ -253,8 +252,8 @@ namespace OpenOCD.Targets.Generic
 			UInt32 BankACounter = await conX.ReadWord(BankABase + iTypeOffset + iCounterOffset);
 			UInt32 BankBCounter = await conX.ReadWord(BankBBase + iTypeOffset + iCounterOffset);
 			// The bank with the higher counter holds the newer copy. On a tie, bank B is used.
-			UInt32 iTypeBase = BankACounter > BankBCounter ? BankABase : BankBBase;
-			UInt32 TargetTypeBase = iTypeBase + iTypeOffset;
+			UInt32 iBankBase = BankACounter > BankBCounter ? BankABase : BankBBase;
+			UInt32 TargetTypeBase = iBankBase + iTypeOffset;
 			// Only the low 16 bits of the size word are used. The result is capped at 0x1000 - 12
 			// = 4084 payload bytes.
 			uint length = (ushort)await conX.ReadWord(TargetTypeBase + iSizeOffset);
