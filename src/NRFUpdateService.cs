@@ -235,7 +235,7 @@ namespace OpenOCD
                     }
                     else
                     {
-                        uint startAddress = 0;
+                        uint chunkNumber = 0;
                         foreach (var segment in firstSegments)
                         {
                             await con.WriteMem(0x20000010, BitConverter.GetBytes(segment.StartAddress), 6000);
@@ -246,12 +246,12 @@ namespace OpenOCD
                             await con.WriteMem(0x2000000C, new byte[] { 0x03, 0x00, 0x00, 0x00 }, 6000);
                             await con.WriteMem(0x4002A004, new byte[] { 0x01, 0x00, 0x00, 0x00 }, 6000);
                             await WaitForEventFlags(con, ct);
-                            OnDebugMsgEvent($"Wrote chunk {++startAddress} of {firstSegments.Count}");
+                            OnDebugMsgEvent($"Wrote chunk {++chunkNumber} of {firstSegments.Count}");
                         }
                         OnDebugMsgEvent($"Wrote first hex file");
                         progress?.Report(10);
 
-                        startAddress = 0;
+                        chunkNumber = 0;
                         foreach (var segment in secondSegments)
                         {
                             await con.WriteMem(0x20000010, BitConverter.GetBytes(segment.StartAddress), 6000);
@@ -261,10 +261,10 @@ namespace OpenOCD
                             await con.WriteMem(0x2000000C, new byte[] { 0x03, 0x00, 0x00, 0x00 }, 6000);
                             await con.WriteMem(0x4002A004, new byte[] { 0x01, 0x00, 0x00, 0x00 }, 6000);
                             await WaitForEventFlags(con, ct);
-                            OnDebugMsgEvent($"Wrote chunk {++startAddress} of {secondSegments.Count}");
+                            OnDebugMsgEvent($"Wrote chunk {++chunkNumber} of {secondSegments.Count}");
 
                             var progVal = 88d / secondSegments.Count;
-                            progress?.Report((int)(10 + (progVal * startAddress)));
+                            progress?.Report((int)(10 + (progVal * chunkNumber)));
                         }
                         OnDebugMsgEvent($"Wrote second hex file");
                     }
