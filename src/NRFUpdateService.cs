@@ -256,8 +256,7 @@ namespace OpenOCD
                         {
                             await con.WriteMem(0x20000010, BitConverter.GetBytes(segment.StartAddress), 6000);
                             await con.WriteMem(0x20000014, BitConverter.GetBytes(segment.Data.Count), 6000);
-                            var dataArray = segment.Data.ToArray();
-                            await con.WriteMem(0x20000018, dataArray, 6000);
+                            await con.WriteMem(0x20000018, segment.Data.ToArray(), 6000);
                             await con.WriteMem(0x2000000C, new byte[] { 0x03, 0x00, 0x00, 0x00 }, 6000);
                             await con.WriteMem(0x4002A004, new byte[] { 0x01, 0x00, 0x00, 0x00 }, 6000);
                             await WaitForEventFlags(con, ct);
