@@ -183,30 +183,30 @@ namespace OpenOCD
 
                         for (int j = 0; j < mergedSegments.Count; j++)
                         {
-                            var length = mergedSegments[j].StartAddress;
+                            var chunkStart = mergedSegments[j].StartAddress;
                             do
                             {
                                 int end;
                                 // Splits each merged segment into pieces of at most 56 KiB. For
                                 // example, 150000 bytes becomes 57344, 57344 and 35312. A segment
                                 // with empty data gives one empty chunk.
-                                if (mergedSegments[j].Data.Count + mergedSegments[j].StartAddress > length + optimalChunkSize)
+                                if (mergedSegments[j].Data.Count + mergedSegments[j].StartAddress > chunkStart + optimalChunkSize)
                                 {
-                                    end = length + optimalChunkSize;
+                                    end = chunkStart + optimalChunkSize;
                                 }
                                 else
                                 {
                                     end = mergedSegments[j].Data.Count + mergedSegments[j].StartAddress;
                                 }
 
-                                chunks.Add(new HexFileWriteData(length, new List<byte>()));
+                                chunks.Add(new HexFileWriteData(chunkStart, new List<byte>()));
 
-                                for (int i = length - mergedSegments[j].StartAddress; i < end - mergedSegments[j].StartAddress; i++)
+                                for (int i = chunkStart - mergedSegments[j].StartAddress; i < end - mergedSegments[j].StartAddress; i++)
                                 {
                                     chunks.Last().Data.Add(mergedSegments[j].Data[i]);
                                 }
-                                length = end;
-                            } while (length != mergedSegments[j].Data.Count + mergedSegments[j].StartAddress);
+                                chunkStart = end;
+                            } while (chunkStart != mergedSegments[j].Data.Count + mergedSegments[j].StartAddress);
                         }
                         await con.WriteMem(0x2000001C + startAddress, chunks[0].Data.ToArray(), 6000);
 
