@@ -289,11 +289,11 @@ namespace OpenOCD
 
             for (uint j = 0; j < 8; j++)
             {
-                var buffReadBack2 = await con.ReadMem(0x20000010 + (j * 4), 4, 4000);
+                var digestWord = await con.ReadMem(0x20000010 + (j * 4), 4, 4000);
                 // Eight words are read back, each printed least significant byte first, and
                 // concatenated into 64 hex characters. They must appear as a substring of the
                 // digest file's text.
-                sbDigest.Append(ToHexString(buffReadBack2, false));
+                sbDigest.Append(ToHexString(digestWord, false));
             }
 
             if (File.ReadAllText(digestPath).Contains(sbDigest.ToString()) == false)
