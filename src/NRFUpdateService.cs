@@ -377,7 +377,7 @@ namespace OpenOCD
         /// </summary>
         private List<HexFileWriteData> ReadHexFileHexIO(string path)
         {
-            var lines = new List<HexFileWriteData>();
+            var segments = new List<HexFileWriteData>();
             using (HexIO.IntelHexReader reader = new HexIO.IntelHexReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read)))
             {
                 UInt32 address;
@@ -397,16 +397,16 @@ namespace OpenOCD
                     if (endOfPage)
                     {
                         endOfPage = false;
-                        lines.Add(new HexFileWriteData((int)address, new List<byte>()));
+                        segments.Add(new HexFileWriteData((int)address, new List<byte>()));
                     }
-                    if (lines.Count == 0)
+                    if (segments.Count == 0)
                     {
-                        lines.Add(new HexFileWriteData((int)address, new List<byte>()));
+                        segments.Add(new HexFileWriteData((int)address, new List<byte>()));
                     }
-                    lines.Last().Data.AddRange(data);
+                    segments.Last().Data.AddRange(data);
                 }
             }
-            return lines;
+            return segments;
         }
 
         private class HexFileWriteData
