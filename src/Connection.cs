@@ -792,7 +792,7 @@ namespace OpenOCD
 
         public async Task RemoveAllBreakpoints(int timeout = 4000)
         {
-            if (await SendCmd($"rbp all", timeout) != "")
+            if (await SendCmd("rbp all", timeout) != "")
             {
                 throw new IOException("RemoveBp failed");
             }

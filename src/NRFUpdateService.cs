@@ -112,7 +112,7 @@ namespace OpenOCD
                 await con.WriteMem(0x4002A004, BitConverter.GetBytes(1), 6000);
                 await WaitForEventFlags(con, ct);
                 // Write loader firmware
-                OnDebugMsgEvent($"Wrote modem firmware loader");
+                OnDebugMsgEvent("Wrote modem firmware loader");
                 progress?.Report(8);
 
                 // Check if the new bootloader is available
@@ -159,7 +159,7 @@ namespace OpenOCD
                             OnDebugMsgEvent($"Wrote chunk {i + 1} of {firstSegments.Count}");
                         }
                         startAddress = 0;
-                        OnDebugMsgEvent($"Wrote first hex file");
+                        OnDebugMsgEvent("Wrote first hex file");
                         progress?.Report(10);
 
                         var mergedSegments = new List<HexFileWriteData>();
@@ -248,7 +248,7 @@ namespace OpenOCD
                             await WaitForEventFlags(con, ct);
                             OnDebugMsgEvent($"Wrote chunk {++chunkNumber} of {firstSegments.Count}");
                         }
-                        OnDebugMsgEvent($"Wrote first hex file");
+                        OnDebugMsgEvent("Wrote first hex file");
                         progress?.Report(10);
 
                         chunkNumber = 0;
@@ -265,7 +265,7 @@ namespace OpenOCD
                             var progVal = 88d / secondSegments.Count;
                             progress?.Report((int)(10 + (progVal * chunkNumber)));
                         }
-                        OnDebugMsgEvent($"Wrote second hex file");
+                        OnDebugMsgEvent("Wrote second hex file");
                     }
                 }
             }
@@ -302,7 +302,7 @@ namespace OpenOCD
             }
             else
             {
-                OnDebugMsgEvent($"Validation successful, Update Complete");
+                OnDebugMsgEvent("Validation successful, Update Complete");
                 progress?.Report(100);
 
                 if (resetAndRun)
