@@ -288,7 +288,7 @@ namespace OpenOCD.SPI
 			transfer = new Transfer();
 			for (uint i = 0; i < 12; ++i)
 			{
-				uint blockAddr = addr + i * (uint)235;
+				uint blockAddr = addr + i * 235;
 				transfer.CsLow();
 				// This is the raw REGMEM_READ_MEM8 opcode (0x0108) with a 32-bit address and a
 				// byte count, written directly instead of through Prepend.
@@ -309,7 +309,7 @@ namespace OpenOCD.SPI
 			{
 				// Skips the first byte of each 236-byte slot so the blocks land back to back in
 				// the 2820-byte result.
-				Array.Copy(rxBytes[0], i * 236 + 1, almanac, i * 235, (uint)235);
+				Array.Copy(rxBytes[0], i * 236 + 1, almanac, i * 235, 235);
 			}
 
 			return almanac;
