@@ -979,7 +979,7 @@ namespace OpenOCD
 
             byte[] buffer2 = new byte[length];
             // For the 0x1002/5 example, this copies bytes 2 through 6 of the 8-byte buffer.
-            Array.Copy(buffer, (long)(offset - effectiveOffset), buffer2, 0, length);
+            Array.Copy(buffer, offset - effectiveOffset, buffer2, 0, length);
             return buffer2;
         }
 
