@@ -34,10 +34,10 @@ namespace OpenOCD
         {
             // The caller's regex only selects devices. The serial always comes from the last path
             // component.
-            List<string> result = EnumUSBCaseSensitive();
-            var collectedSerials = new List<string>(result.Count);
+            List<string> devices = EnumUSBCaseSensitive();
+            var collectedSerials = new List<string>(devices.Count);
 
-            foreach (string device in result)
+            foreach (string device in devices)
             {
                 if (regex.IsMatch(device))
                 {
