@@ -63,8 +63,7 @@ namespace OpenOCD.NVM.Partitions
 			if (offset > realLen) throw new IOException("Read past end of STMFlash partition");
 			if (count == null) count = realLen - offset;
 			if (offset + count > realLen) throw new IOException("Read past end of STMFlash partition");
-			var buffer = await mNvm.Read(mFlashBase + mFwOffset + offset, count.Value, progress);
-			return buffer;
+			return await mNvm.Read(mFlashBase + mFwOffset + offset, count.Value, progress);
 		}
 
 		public async Task Write(Byte[] blob, IProgress<Tuple<UInt32,UInt32>> progress = null)
@@ -75,7 +74,7 @@ namespace OpenOCD.NVM.Partitions
 				// A valid image's Fletcher sum over all bytes equals 0xFFFF, which means the image
 				// carries its own check bytes.
 				if (Fletchers.ComputeChecksum(blob, 0, -1) != 0xFFFF) throw new InvalidOperationException("Fw crc incorrect for STMFlash partition!");
-				if ((UInt32)LEBitConverter.ToUInt32(blob, 28) != blob.Length) throw new InvalidOperationException("Fw length incorrect for STMFlash partition!");
+				if (LEBitConverter.ToUInt32(blob, 28) != blob.Length) throw new InvalidOperationException("Fw length incorrect for STMFlash partition!");
 			}
 			// The marker is cleared before flashing, so an interrupted write leaves no valid
 			// image. A null blob only clears the marker.
