@@ -18,7 +18,7 @@ namespace OpenOCD.NVM
 				{
 					if ((temp & 1) == 1)
 					{
-						temp = (uint)((temp >> 1) ^ poly);
+						temp = (temp >> 1) ^ poly;
 					}
 					else
 					{
@@ -44,7 +44,7 @@ namespace OpenOCD.NVM
 			for(int i = offset; i < offset + count; ++i)
 			{
 				byte index = (byte)(((crc) & 0xff) ^ bytes[i]);
-				crc = (uint)((crc >> 8) ^ table[index]);
+				crc = (crc >> 8) ^ table[index];
 			}
 			return ~crc;
 		}
