@@ -87,8 +87,8 @@ namespace OpenOCD.NVM.Partitions
 				// Rounds down to the start of that sector. For example, with a sector size of 256,
 				// offset 240 gives 0.
 				UInt32 startSector = (firstLastErasedBlockOffset.Value / mNvm.SectorSize) * mNvm.SectorSize;
-				var ProgressProxy = new ProgressProxy(progress, mTotalLength, 0);
-				var headSector = await mNvm.Read(mPartitionOffset + startSector, mNvm.SectorSize - mBlockSize, ProgressProxy);
+				var sectorProgress = new ProgressProxy(progress, mTotalLength, 0);
+				var headSector = await mNvm.Read(mPartitionOffset + startSector, mNvm.SectorSize - mBlockSize, sectorProgress);
 
 				mHeadOffset = firstLastErasedBlockOffset;
 
@@ -123,7 +123,7 @@ namespace OpenOCD.NVM.Partitions
 			totalProgress = new ProgressProxy(progress, mTotalLength + mNvm.SectorSize - mBlockSize, 0);
 			// Steps back through at most 10 older blocks looking for one with a valid checksum. It
 			// returns null if none is found.
-			for (int count2 = 0; count2 < 10; count2++)
+			for (int attempt = 0; attempt < 10; attempt++)
 			{
 				var block = await mNvm.Read(mPartitionOffset + readOffset, mBlockSize, totalProgress);
 				var length = block[0];
@@ -163,8 +163,8 @@ namespace OpenOCD.NVM.Partitions
 			{
 				await mNvm.Erase(mPartitionOffset + newHeadOffset, mNvm.SectorSize, null);
 				if (progress != null) progress.Report(Tuple.Create(mBlockSize, 2 * mBlockSize));
-				var ProgressProxy = new ProgressProxy(progress, mBlockSize, 0);
-				await mNvm.Write(mPartitionOffset + headOffset.Value, block, false, ProgressProxy);
+				var writeProgress = new ProgressProxy(progress, mBlockSize, 0);
+				await mNvm.Write(mPartitionOffset + headOffset.Value, block, false, writeProgress);
 			}
 			else
 			{
