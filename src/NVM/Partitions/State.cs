@@ -27,12 +27,12 @@ namespace OpenOCD.NVM.Partitions
 	* the last non-0xFF block.
 	* 
 	*/
+	/// <summary>
+	/// Blocks are written in a ring. Each write lands at the head, and the head moves forward
+	/// one block, wrapping at mTotalLength.
+	/// </summary>
 	public class State:IPartition
 	{
-		/// <summary>
-		/// Blocks are written in a ring. Each write lands at the head, and the head moves forward
-		/// one block, wrapping at mTotalLength.
-		/// </summary>
 		protected readonly INVM mNvm;
 		protected readonly UInt32 mPartitionOffset;
 		protected readonly UInt32 mTotalLength;
