@@ -95,9 +95,9 @@ namespace OpenOCD.NVM.Partitions
 			if (offset > mBlobLength) throw new IOException("Read past end of safesection");
 			if (count == null) count = mBlobLength - offset;
 			if (offset + count > mBlobLength) throw new IOException("Read past end of safesection");
-			var read = mSectionOne.Value ? mSectionOneOffset : mSectionTwoOffset;
+			var readOffset = mSectionOne.Value ? mSectionOneOffset : mSectionTwoOffset;
 			// The 2 skips the length field.
-			return await mNvm.Read(read + 2 + offset, count.Value, progress);
+			return await mNvm.Read(readOffset + 2 + offset, count.Value, progress);
 		}
 		public async Task Write(Byte[] blob, IProgress<Tuple<UInt32, UInt32>> progress = null)
 		{
@@ -119,8 +119,8 @@ namespace OpenOCD.NVM.Partitions
 			// The data goes first, then the length, then the checksum. Until the checksum lands
 			// this section fails validation, so the old copy stays authoritative.
 			await mNvm.Write(writeOffset + 2, blob, false, progress, 0);
-			var fwInfo = LEBitConverter.GetBytes((UInt16)blob.Length);
-			await mNvm.Write(writeOffset, fwInfo, false, progress);
+			var lengthBytes = LEBitConverter.GetBytes((UInt16)blob.Length);
+			await mNvm.Write(writeOffset, lengthBytes, false, progress);
 			var fletchers = Fletchers.ComputeChecksumBytes(blob, 0, -1);
 			await mNvm.Write(writeOffset + mTotalSectionLength - 2, fletchers, false);
 			// The old copy is erased only after the new one is complete.
