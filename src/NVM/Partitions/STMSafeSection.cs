@@ -90,8 +90,8 @@ namespace OpenOCD.NVM.Partitions
 			if (offset > mBlobLength) throw new IOException("Read past end of safesection");
 			if (count == null) count = mBlobLength - offset;
 			if (offset + count > mBlobLength) throw new IOException("Read past end of safesection");
-			var read = mSectionOne.Value ? mSectionOneAddress : mSectionTwoAddress;
-			return await mNvm.Read(read + 8 + offset, count.Value, progress);
+			var readOffset = mSectionOne.Value ? mSectionOneAddress : mSectionTwoAddress;
+			return await mNvm.Read(readOffset + 8 + offset, count.Value, progress);
 		}
 		public async Task Write(Byte[] blob, IProgress<Tuple<UInt32,UInt32>> progress = null)
 		{
@@ -116,16 +116,16 @@ namespace OpenOCD.NVM.Partitions
             // lands.
             await mNvm.Write(writeOffset + 8, prepaddedBlob, true, progress, 4);
 			UInt16 blobLen = (UInt16)blob.Length;
-			var blobLenSum = Fletchers.ComputeChecksum(blob, 0, -1);
+			var blobSum = Fletchers.ComputeChecksum(blob, 0, -1);
 			Byte[] header = new Byte[8];
 			// BinaryWriter writes little-endian: len, sum, ~len, ~sum. Read as 32-bit words, the
 			// second is the bitwise inverse of the first.
-			using (var memoryStream = new BinaryWriter(new MemoryStream(header)))
+			using (var writer = new BinaryWriter(new MemoryStream(header)))
 			{
-				memoryStream.Write(blobLen);
-				memoryStream.Write(blobLenSum);
-				memoryStream.Write((UInt16)(~blobLen));
-				memoryStream.Write((UInt16)(~blobLenSum));
+				writer.Write(blobLen);
+				writer.Write(blobSum);
+				writer.Write((UInt16)(~blobLen));
+				writer.Write((UInt16)(~blobSum));
 			}
 
 			await mNvm.Write(writeOffset, header, false);
