@@ -36,12 +36,12 @@ public class AlignedBlob : IPartition
     /// </summary>
     public async Task<uint?> GetLength()
     {
-        byte[] length = await mNvm.Read(mPartitionOffset, 4);
-        var calc = LEBitConverter.ToUInt32(length, 0);
+        byte[] lengthBytes = await mNvm.Read(mPartitionOffset, 4);
+        var length = LEBitConverter.ToUInt32(lengthBytes, 0);
         // A length beyond capacity, such as all-0xFF erased flash, is reported as no valid blob.
-        if(calc > mMaxBlobLength)
+        if(length > mMaxBlobLength)
             return null;
-        return calc;
+        return length;
     }
 
     /// <summary>
@@ -93,12 +93,12 @@ public class AlignedBlob : IPartition
             var index = 0;
             var blobLen = blob.Length;
             // Copy the first part of the blob data into the "initial" buffer
-            var ilen = (mAlignLength-4) < blob.Length ? (mAlignLength-4) : blob.Length;
-            if(ilen > 0)
+            var firstBytes = (mAlignLength-4) < blob.Length ? (mAlignLength-4) : blob.Length;
+            if(firstBytes > 0)
             {
-                Buffer.BlockCopy(blob, 0, initial, 4, ilen);
-                index += ilen;
-                blobLen -= ilen;
+                Buffer.BlockCopy(blob, 0, initial, 4, firstBytes);
+                index += firstBytes;
+                blobLen -= firstBytes;
             }
 
             // Write the blob's total length prefix
