@@ -48,22 +48,22 @@ namespace OpenOCD.NVM.Partitions
 		{
 			if (!mInitialized)
 			{
-				ushort? ousLen = await GetSectionLength(true);
+				ushort? blobLength = await GetSectionLength(true);
 				// Section one wins when both sections are valid, which can happen if a write
 				// stopped before the old copy was erased.
-				if (ousLen.HasValue)
+				if (blobLength.HasValue)
 				{
 					// section one has a valid length / blob
-					mBlobLength = ousLen.Value;
+					mBlobLength = blobLength.Value;
 					mSectionOne = true;
 				}
 				else
 				{
-					ousLen = await GetSectionLength(false);
-					if (ousLen.HasValue)
+					blobLength = await GetSectionLength(false);
+					if (blobLength.HasValue)
 					{
 						// section two used, section one empty
-						mBlobLength = ousLen.Value;
+						mBlobLength = blobLength.Value;
 						mSectionOne = false;
 					}
 					else
