@@ -74,10 +74,10 @@ namespace OpenOCD.NVM.Partitions
 			{
 				// write blob
 				// pad 'blob' to 32-bit alignment with 0xFF
-				int i = (4 - (blob.Length % 4)) % 4;
-				byte[] ablobWrite = new byte[blob.Length + i];
+				int padding = (4 - (blob.Length % 4)) % 4;
+				byte[] ablobWrite = new byte[blob.Length + padding];
 				blob.CopyTo(ablobWrite, 0);
-				for (int j = 0; j < i; j++)
+				for (int j = 0; j < padding; j++)
 					ablobWrite[blob.Length + j] = 0xFF;
 				await mNvm.Write(mBlobOffset, ablobWrite, true, progress);
 				// write length. This makes the blob 'valid'
