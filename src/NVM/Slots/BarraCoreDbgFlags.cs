@@ -145,15 +145,15 @@ namespace OpenOCD.NVM.Slots
                     // Delegates are kept in locals and passed to GC.KeepAlive in the finally, so
                     // the native side never calls into a collected delegate while the filesystem
                     // is in use.
-                    RWDelegate ReadDelegate = new RWDelegate(ReadCallback);
-                    RWDelegate ProgDelegate = new RWDelegate(ProgCallback);
-                    EraseDelegate EraseDelegate = new EraseDelegate(EraseCallback);
+                    RWDelegate readDelegate = new RWDelegate(ReadCallback);
+                    RWDelegate progDelegate = new RWDelegate(ProgCallback);
+                    EraseDelegate eraseDelegate = new EraseDelegate(EraseCallback);
                     // Unmanaged storage for the native file handle; it is freed only after close,
                     // unmount and destroy have run.
                     nint pLfsFile = Marshal.AllocHGlobal(256);
                     try
                     {
-                        nint pLfs = LFS_Create(ReadDelegate, ProgDelegate, EraseDelegate);
+                        nint pLfs = LFS_Create(readDelegate, progDelegate, eraseDelegate);
                         try
                         {
                             int result = LFS_Mount(pLfs);
@@ -209,9 +209,9 @@ namespace OpenOCD.NVM.Slots
                     finally
                     {
                         Marshal.FreeHGlobal(pLfsFile);
-                        GC.KeepAlive(ReadDelegate);
-                        GC.KeepAlive(ProgDelegate);
-                        GC.KeepAlive(EraseDelegate);
+                        GC.KeepAlive(readDelegate);
+                        GC.KeepAlive(progDelegate);
+                        GC.KeepAlive(eraseDelegate);
                     }
                 }));
             }
@@ -246,13 +246,13 @@ namespace OpenOCD.NVM.Slots
             // to process the callbacks from liblfs
             await Task.Run(new Action(() =>
             {
-                RWDelegate ReadDelegate = new RWDelegate(ReadCallback);
-                RWDelegate ProgDelegate = new RWDelegate(ProgCallback);
-                EraseDelegate EraseDelegate = new EraseDelegate(EraseCallback);
+                RWDelegate readDelegate = new RWDelegate(ReadCallback);
+                RWDelegate progDelegate = new RWDelegate(ProgCallback);
+                EraseDelegate eraseDelegate = new EraseDelegate(EraseCallback);
                 nint pLfsFile = Marshal.AllocHGlobal(256);
                 try
                 {
-                    nint pLfs = LFS_Create(ReadDelegate, ProgDelegate, EraseDelegate);
+                    nint pLfs = LFS_Create(readDelegate, progDelegate, eraseDelegate);
                     try
                     {
                         int result = LFS_Mount(pLfs);
@@ -298,9 +298,9 @@ namespace OpenOCD.NVM.Slots
                 finally
                 {
                     Marshal.FreeHGlobal(pLfsFile);
-                    GC.KeepAlive(ReadDelegate);
-                    GC.KeepAlive(ProgDelegate);
-                    GC.KeepAlive(EraseDelegate);
+                    GC.KeepAlive(readDelegate);
+                    GC.KeepAlive(progDelegate);
+                    GC.KeepAlive(eraseDelegate);
                 }
             }));
             mBlob = newBlob;
