@@ -104,7 +104,7 @@ namespace OpenOCD.Targets.DM
 		{
 			// A null version means it could not be read. Anything above 0 is a layout this class
 			// does not know.
-			if(this.mFlashVersion == null || this.mFlashVersion > 0)
+			if(this.mFlashVersion == null || this.mFlashVersion > mHighestFlashVersion)
 				throw new IOException("Can't access AdminParams for unknown flash version");
 
 			// Two copies sit 0x1000 apart, each holding at most 0x1000 bytes.
@@ -120,7 +120,7 @@ namespace OpenOCD.Targets.DM
 
 		public ISlot GetSystemParams()
 		{
-			if(this.mFlashVersion == null || this.mFlashVersion > 0)
+			if(this.mFlashVersion == null || this.mFlashVersion > mHighestFlashVersion)
 				throw new IOException("Can't access SystemParams for unknown flash version");
 
 			return new FlexiParam(
@@ -135,7 +135,7 @@ namespace OpenOCD.Targets.DM
 
 		public ISlot GetDataSlot()
 		{
-			if(this.mFlashVersion == null || this.mFlashVersion > 0)
+			if(this.mFlashVersion == null || this.mFlashVersion > mHighestFlashVersion)
 				throw new IOException("Can't access Data slot for unknown flash version");
 
 			// 0xBC7000 + 0x39000 = 0xC00000, so the data area runs to the end of the region.
@@ -155,7 +155,7 @@ namespace OpenOCD.Targets.DM
 			// error.
 			if(this.mFlashVersion == null)
 				return null;
-			if(this.mFlashVersion > 0)
+			if(this.mFlashVersion > mHighestFlashVersion)
 				throw new IOException("Can't access Debug Flags for unknown flash version");
 
 			return new BarraCoreDbgFlags(this.mJtagSprite, 0xB50000, "ufs/dvsf", 0, new byte[] { 0xAA, 0xAA, 0xAA, 0xAA });

@@ -127,7 +127,7 @@ namespace OpenOCD.Targets.DM
 		public ISlot GetAdminParams()
 		{
 			// Only flash version 0 is known. A null version means it could not be read.
-			if(this.mFlashVersion == null || this.mFlashVersion > 0)
+			if(this.mFlashVersion == null || this.mFlashVersion > mHighestFlashVersion)
 				throw new IOException("Can't access AdminParams for unknown flash version");
 
 			// Two copies sit 0x1000 apart, each holding at most 0x1000 bytes.
@@ -143,7 +143,7 @@ namespace OpenOCD.Targets.DM
 
 		public ISlot GetSystemParams()
 		{
-			if(this.mFlashVersion == null || this.mFlashVersion > 0)
+			if(this.mFlashVersion == null || this.mFlashVersion > mHighestFlashVersion)
 				throw new IOException("Can't access SystemParams for unknown flash version");
 
 			return new FlexiParam(
@@ -158,7 +158,7 @@ namespace OpenOCD.Targets.DM
 
 		public ISlot GetDataSlot()
 		{
-			if(this.mFlashVersion == null || this.mFlashVersion > 0)
+			if(this.mFlashVersion == null || this.mFlashVersion > mHighestFlashVersion)
 				throw new IOException("Can't access Data slot for unknown flash version");
 
 			// 0x6C000 + 0x42000 = 0xAE000, so the data area ends exactly where the firmware blob
@@ -177,7 +177,7 @@ namespace OpenOCD.Targets.DM
 		{
 			if(this.mFlashVersion == null)
 				return null;
-			if(this.mFlashVersion > 0)
+			if(this.mFlashVersion > mHighestFlashVersion)
 				throw new IOException("Can't access Debug Flags for unknown flash version");
 
 			// The state area spans 0x68000 to 0x6A000 in records of 0x20 bytes. The byte array is

@@ -57,19 +57,19 @@ namespace OpenOCD.Targets.DM
         public ISlot GetAdminParams()
         {
             // Versions 0 to 2 share one layout here; anything newer or unread is refused.
-            if (mFlashVersion == null || mFlashVersion > 2) throw new IOException("Can't access AdminParams for unknown flash version");
+            if (mFlashVersion == null || mFlashVersion > mHighestFlashVersion) throw new IOException("Can't access AdminParams for unknown flash version");
             return new FlexiParam(new SafeSection(mJtagSprite, 0x5000, 0x6000, 0x1000));
         }
 
         public ISlot GetSystemParams()
         {
-            if (mFlashVersion == null || mFlashVersion > 2) throw new IOException("Can't access SystemParams for unknown flash version");
+            if (mFlashVersion == null || mFlashVersion > mHighestFlashVersion) throw new IOException("Can't access SystemParams for unknown flash version");
             return new FlexiParam(new SafeSection(mJtagSprite, 0x1000, 0x2000, 0x1000));
         }
 
         public ISlot GetDataSlot()
         {
-            if (mFlashVersion == null || mFlashVersion > 2) throw new IOException("Can't access Data slot for unknown flash version");
+            if (mFlashVersion == null || mFlashVersion > mHighestFlashVersion) throw new IOException("Can't access Data slot for unknown flash version");
             // The record area spans 0x000F_7000 to 0x002C_6000 in 64-byte blocks.
             return new Data(new DataRecord(mJtagSprite, 0x000F_7000, 0x002C_6000, 0b0100_0000)); // each block has generous 64 bytes
         }
@@ -78,7 +78,7 @@ namespace OpenOCD.Targets.DM
         {
             // Version 0 has no debug flags area, so both it and an unread version yield no slot.
             if (mFlashVersion == null || mFlashVersion == 0) return null;
-            if (mFlashVersion > 2) throw new IOException("Can't access Debug Flags for unknown flash version");
+            if (mFlashVersion > mHighestFlashVersion) throw new IOException("Can't access Debug Flags for unknown flash version");
             // The state area starts at 0x0008_7000 with 0x20-byte entries over 0x4000 bytes.
             return new DebugFlags(new State(mJtagSprite, 0x0008_7000, 0x4000, 0x20), 0x01, new byte[] { 0x01, 0xAA, 0xAA, 0xAA, 0xAA, 0x00, 0x00, 0x00, 0x00 });
         }

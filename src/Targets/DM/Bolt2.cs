@@ -20,8 +20,7 @@ namespace OpenOCD.Targets.DM
     {
 
         /// <summary>
-        /// Formatting stamps this version, and the slot getters refuse any version above it. Raise
-        /// both together.
+        /// Formatting stamps this version, and the slot getters refuse any version above it.
         /// </summary>
         protected const ushort mHighestFlashVersion = 1;
 
@@ -109,7 +108,7 @@ namespace OpenOCD.Targets.DM
             // A null version (unformatted or unreadable) and a version newer than
             // mHighestFlashVersion are both refused, because the layout below is only known for
             // version 1.
-            if (!mFlashVersion.HasValue || mFlashVersion.Value > 1)
+            if (!mFlashVersion.HasValue || mFlashVersion.Value > mHighestFlashVersion)
             {
                 throw new IOException("Can't access AdminParams for unknown flash version");
             }
@@ -119,7 +118,7 @@ namespace OpenOCD.Targets.DM
 
         public ISlot GetSystemParams()
         {
-            if (!mFlashVersion.HasValue || mFlashVersion.Value > 1)
+            if (!mFlashVersion.HasValue || mFlashVersion.Value > mHighestFlashVersion)
             {
                 throw new IOException("Can't access SystemParams for unknown flash version");
             }
@@ -129,7 +128,7 @@ namespace OpenOCD.Targets.DM
         // Respirator is the Data slot
         public ISlot GetDataSlot()
         {
-            if (!mFlashVersion.HasValue || mFlashVersion.Value > 1)
+            if (!mFlashVersion.HasValue || mFlashVersion.Value > mHighestFlashVersion)
             {
                 throw new IOException("Can't access Data slot for unknown flash version");
             }
@@ -145,7 +144,7 @@ namespace OpenOCD.Targets.DM
             {
                 return null;
             }
-            if (mFlashVersion.Value > 1)
+            if (mFlashVersion.Value > mHighestFlashVersion)
             {
                 throw new IOException("Can't access Debug Flags for unknown flash version");
             }

@@ -11,8 +11,8 @@ namespace OpenOCD.Targets.DM
     public class Dart3_2G : Generic.STM32L08, IDMTarget, IRTTTarget
     {
         /// <summary>
-        /// Highest storage format version this layout supports; the slot getters compare against
-        /// the literal 0 rather than this constant.
+        /// Highest storage format version this layout supports; FormatSerialFlash stamps it and the
+        /// slot getters refuse anything above it.
         /// </summary>
         protected const UInt16 mHighestFlashVersion = 0;
 
@@ -74,7 +74,7 @@ namespace OpenOCD.Targets.DM
         public async Task FormatSerialFlash()
         {
             await mJtagSprite.EraseChip();
-            await mJtagSprite.SetGenericFlashVersion(0, 0);
+            await mJtagSprite.SetGenericFlashVersion(0, mHighestFlashVersion);
 
             // Re-reads the version instead of assuming 0, so a failed stamp shows up as a null or
             // mismatched version.
@@ -102,7 +102,7 @@ namespace OpenOCD.Targets.DM
         {
             // Only format version 0 is understood; a missing or newer version throws rather than
             // risk misreading the layout.
-            if (mFlashVersion == null || mFlashVersion > 0)
+            if (mFlashVersion == null || mFlashVersion > mHighestFlashVersion)
             {
                 throw new IOException("Can't access AdminParams for unknown flash version");
             }
@@ -112,7 +112,7 @@ namespace OpenOCD.Targets.DM
 
         public NVM.ISlot GetSystemParams()
         {
-            if (mFlashVersion == null || mFlashVersion > 0)
+            if (mFlashVersion == null || mFlashVersion > mHighestFlashVersion)
             {
                 throw new IOException("Can't access SystemParams for unknown flash version");
             }
@@ -122,7 +122,7 @@ namespace OpenOCD.Targets.DM
 
         public NVM.ISlot GetDataSlot()
         {
-            if (mFlashVersion == null || mFlashVersion > 0)
+            if (mFlashVersion == null || mFlashVersion > mHighestFlashVersion)
             {
                 throw new IOException("Can't access Data slot for unknown flash version");
             }
@@ -141,7 +141,7 @@ namespace OpenOCD.Targets.DM
             {
                 return null;
             }
-            else if (mFlashVersion > 0)
+            else if (mFlashVersion > mHighestFlashVersion)
             {
                 throw new IOException("Can't access Debug Flags for unknown flash version");
             }

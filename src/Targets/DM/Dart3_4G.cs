@@ -10,7 +10,7 @@ namespace OpenOCD.Targets.DM
     public class Dart3_4G : Generic.NRF9160, IDMTarget, IRTTTarget
     {
         /// <summary>
-        /// Getters accept format versions up to 2, written as the literal 2.
+        /// Getters accept format versions up to 2.
         /// </summary>
         protected const UInt16 mHighestFlashVersion = 2;
 
@@ -67,7 +67,7 @@ namespace OpenOCD.Targets.DM
         public async Task FormatSerialFlash()
         {
             await mJtagSprite.EraseChip();
-            await mJtagSprite.SetGenericFlashVersion(0, 2);          // Flash version 2
+            await mJtagSprite.SetGenericFlashVersion(0, mHighestFlashVersion);          // Flash version 2
 
             mFlashVersion = await GetFlashVersion();
         }
@@ -90,7 +90,7 @@ namespace OpenOCD.Targets.DM
         public NVM.ISlot GetAdminParams()
         {
             // Refuses unread or newer formats rather than guessing the layout.
-            if (mFlashVersion == null || mFlashVersion > 2)
+            if (mFlashVersion == null || mFlashVersion > mHighestFlashVersion)
             {
                 throw new IOException("Can't access AdminParams for unknown flash version");
             }
@@ -100,7 +100,7 @@ namespace OpenOCD.Targets.DM
 
         public NVM.ISlot GetSystemParams()
         {
-            if (mFlashVersion == null || mFlashVersion > 2)
+            if (mFlashVersion == null || mFlashVersion > mHighestFlashVersion)
             {
                 throw new IOException("Can't access SystemParams for unknown flash version");
             }
@@ -110,7 +110,7 @@ namespace OpenOCD.Targets.DM
 
         public NVM.ISlot GetDataSlot()
         {
-            if (mFlashVersion == null || mFlashVersion > 2)
+            if (mFlashVersion == null || mFlashVersion > mHighestFlashVersion)
             {
                 throw new IOException("Can't access Data slot for unknown flash version");
             }
@@ -128,7 +128,7 @@ namespace OpenOCD.Targets.DM
             {
                 return null;
             }
-            else if (mFlashVersion > 2)
+            else if (mFlashVersion > mHighestFlashVersion)
             {
                 throw new IOException("Can't access Debug Flags for unknown flash version");
             }

@@ -76,7 +76,7 @@ namespace OpenOCD.Targets.DM
         public async Task FormatSerialFlash()
         {
             await mJtagSprite.EraseChip(0);
-            await mJtagSprite.SetGenericFlashVersion(0, 0x0000);
+            await mJtagSprite.SetGenericFlashVersion(0, mHighestFlashVersion);
             mFlashVersion = await GetFlashVersion();
         }
 

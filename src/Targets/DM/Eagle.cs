@@ -59,19 +59,19 @@ namespace OpenOCD.Targets.DM
         {
             // Only flash versions up to the highest this model formats to (1) have a known layout,
             // and an unread version (null) is refused too.
-            if (mFlashVersion == null || mFlashVersion > 1) throw new IOException("Can't access AdminParams for unknown flash version");
+            if (mFlashVersion == null || mFlashVersion > mHighestFlashVersion) throw new IOException("Can't access AdminParams for unknown flash version");
             return new FlexiParam(new SafeSection(mJtagSprite, 0x5000, 0x6000, 0x1000));
         }
 
         public ISlot GetSystemParams()
         {
-            if (mFlashVersion == null || mFlashVersion > 1) throw new IOException("Can't access SystemParams for unknown flash version");
+            if (mFlashVersion == null || mFlashVersion > mHighestFlashVersion) throw new IOException("Can't access SystemParams for unknown flash version");
             return new FlexiParam(new SafeSection(mJtagSprite, 0x1000, 0x2000, 0x1000));
         }
 
         public ISlot GetDataSlot()
         {
-            if (mFlashVersion == null || mFlashVersion > 1) throw new IOException("Can't access Data slot for unknown flash version");
+            if (mFlashVersion == null || mFlashVersion > mHighestFlashVersion) throw new IOException("Can't access Data slot for unknown flash version");
             // The record area spans 0x001B_5000 to 0x001F_4000 in 64-byte blocks.
             return new Data(new DataRecord(mJtagSprite, 0x001B_5000, 0x001F_4000, 0b0100_0000)); // each block has generous 64 bytes
         }
@@ -81,7 +81,7 @@ namespace OpenOCD.Targets.DM
             // A missing flash version yields no debug flags slot rather than an error, unlike the
             // other slots.
             if (mFlashVersion == null) return null;
-            if (mFlashVersion > 1) throw new IOException("Can't access Debug Flags for unknown flash version");
+            if (mFlashVersion > mHighestFlashVersion) throw new IOException("Can't access Debug Flags for unknown flash version");
             // The state area starts at 0x0016_9000, is 0x4000 long and is split into 0x20-byte
             // entries.
             return new DebugFlags(new State(mJtagSprite, 0x0016_9000, 0x4000, 0x20), 0x01, new byte[] { 0x01, 0xAA, 0xAA, 0xAA, 0xAA, 0x00, 0x00, 0x00, 0x00 });

@@ -67,19 +67,19 @@ namespace OpenOCD.Targets.DM
 
         {
             // Only flash version 1 or lower has a known layout; null is refused too.
-            if (mFlashVersion == null || mFlashVersion > 1) throw new IOException("Can't access AdminParams for unknown flash version");
+            if (mFlashVersion == null || mFlashVersion > mHighestFlashVersion) throw new IOException("Can't access AdminParams for unknown flash version");
             return new FlexiParam(new SafeSection(mJtagSprite, 0x5000, 0x6000, 0x1000));
         }
 
         public ISlot GetSystemParams()
         {
-            if (mFlashVersion == null || mFlashVersion > 1) throw new IOException("Can't access SystemParams for unknown flash version");
+            if (mFlashVersion == null || mFlashVersion > mHighestFlashVersion) throw new IOException("Can't access SystemParams for unknown flash version");
             return new FlexiParam(new SafeSection(mJtagSprite, 0x1000, 0x2000, 0x1000));
         }
 
         public ISlot GetDataSlot()
         {
-            if (mFlashVersion == null || mFlashVersion > 1) throw new IOException("Can't access Data slot for unknown flash version");
+            if (mFlashVersion == null || mFlashVersion > mHighestFlashVersion) throw new IOException("Can't access Data slot for unknown flash version");
             // Revisions up to 0x02 use 0x000D_3000 to 0x002E_E000; later ones use 0x0013_3000 to
             // 0x0028_E000, both in 64-byte blocks.
             if (mHwRev <= 0x02) return new Data(new DataRecord(mJtagSprite, 0x000D_3000, 0x002E_E000, 0b0100_0000)); // each block has generous 64 bytes
@@ -90,7 +90,7 @@ namespace OpenOCD.Targets.DM
         {
             // An unread flash version yields no debug flags slot instead of throwing.
             if (mFlashVersion == null) return null;
-            if (mFlashVersion > 1) throw new IOException("Can't access Debug Flags for unknown flash version");
+            if (mFlashVersion > mHighestFlashVersion) throw new IOException("Can't access Debug Flags for unknown flash version");
             // Revisions up to 0x02 keep their state area at 0x0008_7000, later ones at
             // 0x000E_7000. Both span 0x4000 bytes in 0x20-byte entries.
             if (mHwRev <= 0x02) return new DebugFlags(new State(mJtagSprite, 0x0008_7000, 0x4000, 0x20), 0x01, new byte[] { 0x01, 0xAA, 0xAA, 0xAA, 0xAA, 0x00, 0x00, 0x00, 0x00 });

@@ -11,8 +11,8 @@ namespace OpenOCD.Targets.DM
     public class G70_2G : Generic.STM32L08, IDMTarget, IRTTTarget
     {
         /// <summary>
-        /// Highest format version supported; the getters test against the literal 0, so both must
-        /// change together.
+        /// Highest format version supported; FormatSerialFlash stamps it and the getters refuse
+        /// anything above it.
         /// </summary>
         protected const UInt16 mHighestFlashVersion = 0;
 
@@ -67,7 +67,7 @@ namespace OpenOCD.Targets.DM
         public async Task FormatSerialFlash()
         {
             await mJtagSprite.EraseChip();
-            await mJtagSprite.SetGenericFlashVersion(0, 0);
+            await mJtagSprite.SetGenericFlashVersion(0, mHighestFlashVersion);
 
             mFlashVersion = await GetFlashVersion();
         }
@@ -93,7 +93,7 @@ namespace OpenOCD.Targets.DM
         {
             // Access is refused for an unread or newer format, so an unknown layout is never
             // parsed.
-            if (mFlashVersion == null || mFlashVersion > 0)
+            if (mFlashVersion == null || mFlashVersion > mHighestFlashVersion)
             {
                 throw new IOException("Can't access AdminParams for unknown flash version");
             }
@@ -103,7 +103,7 @@ namespace OpenOCD.Targets.DM
 
         public NVM.ISlot GetSystemParams()
         {
-            if (mFlashVersion == null || mFlashVersion > 0)
+            if (mFlashVersion == null || mFlashVersion > mHighestFlashVersion)
             {
                 throw new IOException("Can't access SystemParams for unknown flash version");
             }
@@ -113,7 +113,7 @@ namespace OpenOCD.Targets.DM
 
         public NVM.ISlot GetDataSlot()
         {
-            if (mFlashVersion == null || mFlashVersion > 0)
+            if (mFlashVersion == null || mFlashVersion > mHighestFlashVersion)
             {
                 throw new IOException("Can't access Data slot for unknown flash version");
             }
@@ -131,7 +131,7 @@ namespace OpenOCD.Targets.DM
             {
                 return null;
             }
-            else if (mFlashVersion > 0)
+            else if (mFlashVersion > mHighestFlashVersion)
             {
                 throw new IOException("Can't access Debug Flags for unknown flash version");
             }

@@ -11,7 +11,7 @@ namespace OpenOCD.Targets.DM
     public class G70_4G : Generic.NRF9160, IDMTarget, IRTTTarget
     {
         /// <summary>
-        /// Slot getters accept versions 0 through 2, matching this constant through the literal 2.
+        /// Slot getters accept versions 0 through 2.
         /// </summary>
         protected const UInt16 mHighestFlashVersion = 2;
 
@@ -70,7 +70,7 @@ namespace OpenOCD.Targets.DM
         public async Task FormatSerialFlash()
         {
             await mJtagSprite.EraseChip();
-            await mJtagSprite.SetGenericFlashVersion(0, 2);          // Flash version 2
+            await mJtagSprite.SetGenericFlashVersion(0, mHighestFlashVersion);          // Flash version 2
 
             mFlashVersion = await GetFlashVersion();
         }
@@ -93,7 +93,7 @@ namespace OpenOCD.Targets.DM
         {
             // Versions above 2 and unread versions are rejected to avoid misinterpreting the
             // layout.
-            if (mFlashVersion == null || mFlashVersion > 2)
+            if (mFlashVersion == null || mFlashVersion > mHighestFlashVersion)
             {
                 throw new IOException("Can't access AdminParams for unknown flash version");
             }
@@ -103,7 +103,7 @@ namespace OpenOCD.Targets.DM
 
         public NVM.ISlot GetSystemParams()
         {
-            if (mFlashVersion == null || mFlashVersion > 2)
+            if (mFlashVersion == null || mFlashVersion > mHighestFlashVersion)
             {
                 throw new IOException("Can't access SystemParams for unknown flash version");
             }
@@ -113,7 +113,7 @@ namespace OpenOCD.Targets.DM
 
         public NVM.ISlot GetDataSlot()
         {
-            if (mFlashVersion == null || mFlashVersion > 2)
+            if (mFlashVersion == null || mFlashVersion > mHighestFlashVersion)
             {
                 throw new IOException("Can't access Data slot for unknown flash version");
             }
@@ -131,7 +131,7 @@ namespace OpenOCD.Targets.DM
             {
                 return null;
             }
-            else if (mFlashVersion > 2)
+            else if (mFlashVersion > mHighestFlashVersion)
             {
                 throw new IOException("Can't access Debug Flags for unknown flash version");
             }

@@ -98,7 +98,7 @@ namespace OpenOCD.Targets.DM
 
         public ISlot GetAdminParams()
         {
-            if (mFlashVersion is null || mFlashVersion > 0)
+            if (mFlashVersion is null || mFlashVersion > mHighestFlashVersion)
                 throw new IOException("Can't access AdminParams for unknown flash version");
 
             // Settings regions are only valid for flash version 0; any newer layout throws instead
@@ -108,7 +108,7 @@ namespace OpenOCD.Targets.DM
 
         public ISlot GetSystemParams()
         {
-            if (mFlashVersion is null || mFlashVersion > 0)
+            if (mFlashVersion is null || mFlashVersion > mHighestFlashVersion)
                 throw new IOException("Can't access SystemParams for unknown flash version");
 
             return new FlexiParam(new SafeSection(mJtagSprite, 4 * 1024, 2 * 4 * 1024, 4 * 1024));
@@ -116,7 +116,7 @@ namespace OpenOCD.Targets.DM
 
         public ISlot GetDataSlot()
         {
-            if (mFlashVersion is null || mFlashVersion > 0)
+            if (mFlashVersion is null || mFlashVersion > mHighestFlashVersion)
                 throw new IOException("Can't access Data slot for unknown flash version");
 
             // Data records start at 2172 KiB and span 5156 KiB in 64-byte units.
@@ -130,7 +130,7 @@ namespace OpenOCD.Targets.DM
             if (mFlashVersion is null)
                 return null;
 
-            if (mFlashVersion > 0)
+            if (mFlashVersion > mHighestFlashVersion)
                 throw new IOException("Can't access Debug Flags for unknown flash version");
 
             // Debug flag state area at 1564 KiB, 16 KiB long, 32-byte entries.

@@ -59,7 +59,7 @@ namespace OpenOCD.Targets.DM
 		public async Task FormatSerialFlash()
 		{
 			await mJtagSprite.EraseChip();
-			await mJtagSprite.SetGenericFlashVersion(0u, 0);
+			await mJtagSprite.SetGenericFlashVersion(0u, mHighestFlashVersion);
 			mFlashVersion = await GetFlashVersion();
 		}
 
@@ -87,7 +87,7 @@ namespace OpenOCD.Targets.DM
 		{
 			// A lifted null compare is false, so an unread flash version falls through to the
 			// throw, as does any version above 0.
-			if (mFlashVersion <= 0)
+			if (mFlashVersion <= mHighestFlashVersion)
 			{
 				return new FlexiParam(new SafeSection(mJtagSprite, 20480u, 24576u, 4096u));
 			}
@@ -96,7 +96,7 @@ namespace OpenOCD.Targets.DM
 
 		public ISlot GetSystemParams()
 		{
-			if (mFlashVersion <= 0)
+			if (mFlashVersion <= mHighestFlashVersion)
 			{
 				return new FlexiParam(new SafeSection(mJtagSprite, 4096u, 8192u, 4096u));
 			}
@@ -105,7 +105,7 @@ namespace OpenOCD.Targets.DM
 
 		public ISlot GetDataSlot()
 		{
-			if (mFlashVersion <= 0)
+			if (mFlashVersion <= mHighestFlashVersion)
 			{
 				// Data records are 64 bytes each, starting at 2433024 and spanning 5529600 bytes.
 				return new Data(new DataRecord(mJtagSprite, 2433024u, 5529600u, 64u));
@@ -121,7 +121,7 @@ namespace OpenOCD.Targets.DM
 			{
 				return null;
 			}
-			if (mFlashVersion > 0)
+			if (mFlashVersion > mHighestFlashVersion)
 			{
 				throw new IOException("Can't access Debug Flags for unknown flash version");
 			}

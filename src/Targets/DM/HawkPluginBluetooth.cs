@@ -88,7 +88,7 @@ namespace OpenOCD.Targets.DM
 		public async Task FormatSerialFlash()
 		{
 			await mJtagSprite.EraseChip();
-			await mJtagSprite.SetGenericFlashVersion(0u, 0);
+			await mJtagSprite.SetGenericFlashVersion(0u, mHighestFlashVersion);
 			mFlashVersion = await GetFlashVersion();
 		}
 
@@ -116,7 +116,7 @@ namespace OpenOCD.Targets.DM
 
 		public ISlot GetAdminParams()
 		{
-			if (mFlashVersion <= 0)
+			if (mFlashVersion <= mHighestFlashVersion)
 			{
 				return new FlexiParam(new SafeSection(mJtagSprite, 20480u, 24576u, 4096u));
 			}
@@ -125,7 +125,7 @@ namespace OpenOCD.Targets.DM
 
 		public ISlot GetSystemParams()
 		{
-			if (mFlashVersion <= 0)
+			if (mFlashVersion <= mHighestFlashVersion)
 			{
 				return new FlexiParam(new SafeSection(mJtagSprite, 4096u, 8192u, 4096u));
 			}
@@ -134,7 +134,7 @@ namespace OpenOCD.Targets.DM
 
 		public ISlot GetDataSlot()
 		{
-			if (mFlashVersion <= 0)
+			if (mFlashVersion <= mHighestFlashVersion)
 			{
 				// The data area holds 64-byte records from 1585152 over 5120000 bytes.
 				return new Data(new DataRecord(mJtagSprite, 1585152u, 5120000u, 64u));
@@ -148,7 +148,7 @@ namespace OpenOCD.Targets.DM
 			{
 				return null;
 			}
-			if (mFlashVersion > 0)
+			if (mFlashVersion > mHighestFlashVersion)
 			{
 				throw new IOException("Can't access Debug Flags for unknown flash version");
 			}

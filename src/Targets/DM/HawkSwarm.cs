@@ -54,7 +54,7 @@ namespace OpenOCD.Targets.DM
 		{
 			await mJtagSprite.EraseChip();
 			// A format writes layout version 1, the highest one this class accepts.
-			await mJtagSprite.SetGenericFlashVersion(0u, 1);
+			await mJtagSprite.SetGenericFlashVersion(0u, mHighestFlashVersion);
 			mFlashVersion = await GetFlashVersion();
 		}
 
@@ -105,7 +105,7 @@ namespace OpenOCD.Targets.DM
 
 		public ISlot GetSystemParams()
 		{
-			if (mFlashVersion <= 1)
+			if (mFlashVersion <= mHighestFlashVersion)
 			{
 				return new FlexiParam(new SafeSection(mJtagSprite, 4096u, 8192u, 4096u));
 			}
@@ -114,7 +114,7 @@ namespace OpenOCD.Targets.DM
 
 		public ISlot GetDataSlot()
 		{
-			if (mFlashVersion <= 1)
+			if (mFlashVersion <= mHighestFlashVersion)
 			{
 				return new Data(new DataRecord(mJtagSprite, 1241088u, 4096000u, 64u));
 			}

@@ -97,7 +97,7 @@ namespace OpenOCD.Targets.DM
 
         public ISlot GetAdminParams()
         {
-            if (mFlashVersion is null || mFlashVersion > 2)
+            if (mFlashVersion is null || mFlashVersion > mHighestFlashVersion)
                 throw new IOException("Can't access AdminParams for unknown flash version");
 
             return new FlexiParam(new SafeSection(mJtagSprite, 20 * 1024, 4 * 6 * 1024, 4 * 1024));
@@ -105,7 +105,7 @@ namespace OpenOCD.Targets.DM
 
         public ISlot GetSystemParams()
         {
-            if (mFlashVersion is null || mFlashVersion > 2)
+            if (mFlashVersion is null || mFlashVersion > mHighestFlashVersion)
                 throw new IOException("Can't access SystemParams for unknown flash version");
 
             return new FlexiParam(new SafeSection(mJtagSprite, 4 * 1024, 2 * 4 * 1024, 4 * 1024));
@@ -113,7 +113,7 @@ namespace OpenOCD.Targets.DM
 
         public ISlot GetDataSlot()
         {
-            if (mFlashVersion is null || mFlashVersion > 2)
+            if (mFlashVersion is null || mFlashVersion > mHighestFlashVersion)
                 throw new IOException("Can't access Data slot for unknown flash version");
 
             // Revision 2 data area is 1300 KiB instead of 5400 KiB, from the same 2460 KiB start.
@@ -128,7 +128,7 @@ namespace OpenOCD.Targets.DM
             if (mFlashVersion is null)
                 return null;
 
-            if (mFlashVersion > 2)
+            if (mFlashVersion > mHighestFlashVersion)
                 throw new IOException("Can't access Debug Flags for unknown flash version");
 
             // Debug flag area here is 64 KiB, from 2332 KiB up to 2396 KiB, below the data

@@ -62,7 +62,7 @@ namespace OpenOCD.Targets.DM
 			await mJtagSprite.EraseChip();
 			// The flash is formatted to layout version 1; the getters below accept versions 0 and
 			// 1 only.
-			await mJtagSprite.SetGenericFlashVersion(0u, 1);
+			await mJtagSprite.SetGenericFlashVersion(0u, mHighestFlashVersion);
 			mFlashVersion = await GetFlashVersion();
 		}
 
@@ -89,7 +89,7 @@ namespace OpenOCD.Targets.DM
 
 		public ISlot GetAdminParams()
 		{
-			if (mFlashVersion <= 1)
+			if (mFlashVersion <= mHighestFlashVersion)
 			{
 				return new FlexiParam(new SafeSection(mJtagSprite, 20480u, 24576u, 4096u));
 			}
@@ -98,7 +98,7 @@ namespace OpenOCD.Targets.DM
 
 		public ISlot GetSystemParams()
 		{
-			if (mFlashVersion <= 1)
+			if (mFlashVersion <= mHighestFlashVersion)
 			{
 				return new FlexiParam(new SafeSection(mJtagSprite, 4096u, 8192u, 4096u));
 			}
@@ -107,7 +107,7 @@ namespace OpenOCD.Targets.DM
 
 		public ISlot GetDataSlot()
 		{
-			if (mFlashVersion <= 1)
+			if (mFlashVersion <= mHighestFlashVersion)
 			{
 				// The data area holds 64-byte records from 2875392 over 3801088 bytes.
 				return new Data(new DataRecord(mJtagSprite, 2875392u, 3801088u, 64u));
@@ -121,7 +121,7 @@ namespace OpenOCD.Targets.DM
 			{
 				return null;
 			}
-			if (mFlashVersion > 1)
+			if (mFlashVersion > mHighestFlashVersion)
 			{
 				throw new IOException("Can't access Debug Flags for unknown flash version");
 			}

@@ -41,7 +41,7 @@ namespace OpenOCD.Targets.DM
         {
             await mJtagSprite.EraseChip(0);
 
-            await DMTargetExtentions.SetGenericFlashVersion(mJtagSprite, 0, 0);
+            await DMTargetExtentions.SetGenericFlashVersion(mJtagSprite, 0, mHighestFlashVersion);
 
             this.mFlashVersion = await GetFlashVersion();
         }

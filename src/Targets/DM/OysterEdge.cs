@@ -146,7 +146,7 @@ namespace OpenOCD.Targets.DM
                 throw new InvalidOperationException("Hardware Revision must be defined.");
             }
             // Only flash version 1 has a known layout, and null is rejected as well.
-            if (!mFlashVersion.HasValue || mFlashVersion.Value > 1)
+            if (!mFlashVersion.HasValue || mFlashVersion.Value > mHighestFlashVersion)
             {
                 throw new IOException("Can't access AdminParams for unknown flash version");
             }
@@ -165,7 +165,7 @@ namespace OpenOCD.Targets.DM
             {
                 throw new InvalidOperationException("Hardware Revision must be defined.");
             }
-            if (!mFlashVersion.HasValue || mFlashVersion.Value > 1)
+            if (!mFlashVersion.HasValue || mFlashVersion.Value > mHighestFlashVersion)
             {
                 throw new IOException("Can't access SystemParams for unknown flash version");
             }
@@ -185,7 +185,7 @@ namespace OpenOCD.Targets.DM
             {
                 throw new InvalidOperationException("Hardware Revision must be defined.");
             }
-            if (!mFlashVersion.HasValue || mFlashVersion.Value > 1)
+            if (!mFlashVersion.HasValue || mFlashVersion.Value > mHighestFlashVersion)
             {
                 throw new IOException("Can't access Data slot for unknown flash version");
             }
@@ -211,7 +211,7 @@ namespace OpenOCD.Targets.DM
             {
                 return null;
             }
-            if (mFlashVersion.Value > 1)
+            if (mFlashVersion.Value > mHighestFlashVersion)
             {
                 throw new IOException("Can't access Debug Flags for unknown flash version");
             }

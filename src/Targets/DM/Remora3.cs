@@ -92,7 +92,7 @@ namespace OpenOCD.Targets.DM
 
         public ISlot GetAdminParams()
         {
-            if (mFlashVersion is null || mFlashVersion > 1)
+            if (mFlashVersion is null || mFlashVersion > mHighestFlashVersion)
                 throw new IOException("Can't access AdminParams for unknown flash version");
 
             return new FlexiParam(new SafeSection(mJtagSprite, 20 * 1024, 4 * 6 * 1024, 4 * 1024));
@@ -100,7 +100,7 @@ namespace OpenOCD.Targets.DM
 
         public ISlot GetSystemParams()
         {
-            if (mFlashVersion is null || mFlashVersion > 1)
+            if (mFlashVersion is null || mFlashVersion > mHighestFlashVersion)
                 throw new IOException("Can't access SystemParams for unknown flash version");
 
             return new FlexiParam(new SafeSection(mJtagSprite, 4 * 1024, 2 * 4 * 1024, 4 * 1024));
@@ -108,7 +108,7 @@ namespace OpenOCD.Targets.DM
 
         public ISlot GetDataSlot()
         {
-            if (mFlashVersion is null || mFlashVersion > 1)
+            if (mFlashVersion is null || mFlashVersion > mHighestFlashVersion)
                 throw new IOException("Can't access Data slot for unknown flash version");
 
             // Data records at 2808 KiB, 3712 KiB long, 64-byte units.
@@ -120,7 +120,7 @@ namespace OpenOCD.Targets.DM
             if (mFlashVersion is null)
                 return null;
 
-            if (mFlashVersion > 1)
+            if (mFlashVersion > mHighestFlashVersion)
                 throw new IOException("Can't access Debug Flags for unknown flash version");
 
             // Debug flags at 2760 KiB, directly below the data records (2760 + 16 < 2808).

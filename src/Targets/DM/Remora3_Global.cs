@@ -90,7 +90,7 @@ namespace OpenOCD.Targets.DM
 
         public ISlot GetAdminParams()
         {
-            if (mFlashVersion is null || mFlashVersion > 0)
+            if (mFlashVersion is null || mFlashVersion > mHighestFlashVersion)
                 throw new IOException("Can't access AdminParams for unknown flash version");
 
             return new FlexiParam(new SafeSection(mJtagSprite, 20 * 1024, 4 * 6 * 1024, 4 * 1024));
@@ -98,7 +98,7 @@ namespace OpenOCD.Targets.DM
 
         public ISlot GetSystemParams()
         {
-            if (mFlashVersion is null || mFlashVersion > 0)
+            if (mFlashVersion is null || mFlashVersion > mHighestFlashVersion)
                 throw new IOException("Can't access SystemParams for unknown flash version");
 
             return new FlexiParam(new SafeSection(mJtagSprite, 4 * 1024, 2 * 4 * 1024, 4 * 1024));
@@ -106,7 +106,7 @@ namespace OpenOCD.Targets.DM
 
         public ISlot GetDataSlot()
         {
-            if (mFlashVersion is null || mFlashVersion > 0)
+            if (mFlashVersion is null || mFlashVersion > mHighestFlashVersion)
                 throw new IOException("Can't access Data slot for unknown flash version");
 
             // Data records at 1548 KiB, 5000 KiB long, 64-byte units.
@@ -118,7 +118,7 @@ namespace OpenOCD.Targets.DM
             if (mFlashVersion is null)
                 return null;
 
-            if (mFlashVersion > 0)
+            if (mFlashVersion > mHighestFlashVersion)
                 throw new IOException("Can't access Debug Flags for unknown flash version");
 
             // The flag pattern here is ten bytes, one longer than on the other models.

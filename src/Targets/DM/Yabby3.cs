@@ -72,15 +72,14 @@ namespace OpenOCD.Targets.DM
             // after.
             await mJtagSprite.EraseChip();
 
-            // Revision 3 needs the aligned write; both branches store version 3, which equals
-            // mHighestFlashVersion.
+            // Revision 3 needs the aligned write; both branches store mHighestFlashVersion.
             if (mHwRev == 3)
             {
-                await mJtagSprite.AlignedSetGenericFlashVersion(0, 3, 16, 8);
+                await mJtagSprite.AlignedSetGenericFlashVersion(0, mHighestFlashVersion, 16, 8);
             }
             else
             {
-                await mJtagSprite.SetGenericFlashVersion(0, 3);
+                await mJtagSprite.SetGenericFlashVersion(0, mHighestFlashVersion);
             }
             // Re-read from the device so the cached version matches what was written rather than
             // what was assumed.

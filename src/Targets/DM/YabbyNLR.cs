@@ -20,8 +20,7 @@ namespace OpenOCD.Targets.DM
     {
 
         /// <summary>
-        /// Formatting stamps version 3. The guards below compare against the literal 3, so those
-        /// must change along with this constant.
+        /// Formatting stamps version 3, and the guards below refuse any version above it.
         /// </summary>
         protected const ushort mHighestFlashVersion = 3;
 
@@ -143,7 +142,7 @@ namespace OpenOCD.Targets.DM
             }
             // Flash versions 0 through 3 share one layout, and null or anything above 3 is
             // refused.
-            if (!mFlashVersion.HasValue || mFlashVersion.Value > 3)
+            if (!mFlashVersion.HasValue || mFlashVersion.Value > mHighestFlashVersion)
             {
                 throw new IOException("Can't access AdminParams for unknown flash version");
             }
@@ -162,7 +161,7 @@ namespace OpenOCD.Targets.DM
             {
                 throw new InvalidOperationException("Hardware Revision must be defined.");
             }
-            if (!mFlashVersion.HasValue || mFlashVersion.Value > 3)
+            if (!mFlashVersion.HasValue || mFlashVersion.Value > mHighestFlashVersion)
             {
                 throw new IOException("Can't access SystemParams for unknown flash version");
             }
@@ -182,7 +181,7 @@ namespace OpenOCD.Targets.DM
             {
                 throw new InvalidOperationException("Hardware Revision must be defined.");
             }
-            if (!mFlashVersion.HasValue || mFlashVersion.Value > 3)
+            if (!mFlashVersion.HasValue || mFlashVersion.Value > mHighestFlashVersion)
             {
                 throw new IOException("Can't access Data slot for unknown flash version");
             }
@@ -207,7 +206,7 @@ namespace OpenOCD.Targets.DM
             {
                 return null;
             }
-            if (mFlashVersion.Value > 3)
+            if (mFlashVersion.Value > mHighestFlashVersion)
             {
                 throw new IOException("Can't access Debug Flags for unknown flash version");
             }

@@ -53,7 +53,7 @@ namespace OpenOCD.Targets.DM
         public async Task FormatSerialFlash()
         {
             await mJtagSprite.EraseChip();
-            await mJtagSprite.SetGenericFlashVersion(0, 1);
+            await mJtagSprite.SetGenericFlashVersion(0, mHighestFlashVersion);
             // Re-read after formatting so the cached version reflects the device.
             mFlashVersion = await GetFlashVersion();
         }
