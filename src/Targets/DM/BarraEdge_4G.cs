@@ -120,7 +120,7 @@ namespace OpenOCD.Targets.DM
 				new NRFBlob(this.mJtagSprite, 0xAE000, 0x50000),
 				this.FirmwareVersionOffset - this.FirmwareImageOffset,
 				this.FirmwareTargetByte,
-				(byte) 0
+				0
 			);
 		}
 

@@ -70,7 +70,7 @@ namespace OpenOCD.Targets.DM
 
             // This writes the header version at flash offset 0 after the erase. Reversed, the
             // erase would wipe the version just written.
-            await DMTargetExtentions.SetGenericFlashVersion(mJtagSprite, (uint)0x000000, mHighestFlashVersion);
+            await DMTargetExtentions.SetGenericFlashVersion(mJtagSprite, 0x000000, mHighestFlashVersion);
 
             // The version is read back rather than assumed, so the cached value matches what the
             // chip actually holds.
@@ -84,7 +84,7 @@ namespace OpenOCD.Targets.DM
 
         public Task<ushort?> GetFlashVersion()
         {
-            return DMTargetExtentions.GetGenericFlashVersion(mJtagSprite, (uint)0x000000);
+            return DMTargetExtentions.GetGenericFlashVersion(mJtagSprite, 0x000000);
         }
 
 

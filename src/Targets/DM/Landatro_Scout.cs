@@ -81,7 +81,7 @@ namespace OpenOCD.Targets.DM
 			return new Firmware(
 				new Blob(this.mJtagSprite, 0x7000, 0x70000),
 				this.FirmwareVersionOffset - this.FirmwareImageOffset,
-				(byte) 0, // compat with other devices at the hub
+				this.FirmwareTargetByte, // compat with other devices at the hub
 				null
 			);
 		}

@@ -77,10 +77,10 @@ namespace OpenOCD.Targets.DM
             switch (mHwRev)
             {
                 case 3: /// OYSTER_EDGE_NTN_DM PROD_REV_4
-                    await DMTargetExtentions.AlignedSetGenericFlashVersion(mJtagSprite, (uint)0x000000, mHighestFlashVersion, 16, 8);
+                    await DMTargetExtentions.AlignedSetGenericFlashVersion(mJtagSprite, 0x000000, mHighestFlashVersion, 16, 8);
                     break;
                 default:
-                    await DMTargetExtentions.SetGenericFlashVersion(mJtagSprite, (uint)0x000000, mHighestFlashVersion);
+                    await DMTargetExtentions.SetGenericFlashVersion(mJtagSprite, 0x000000, mHighestFlashVersion);
                     break;
             }
 
@@ -104,7 +104,7 @@ namespace OpenOCD.Targets.DM
 
         public Task<ushort?> GetFlashVersion()
         {
-            return DMTargetExtentions.GetGenericFlashVersion(mJtagSprite, (uint)0x000000);
+            return DMTargetExtentions.GetGenericFlashVersion(mJtagSprite, 0x000000);
         }
 
 
