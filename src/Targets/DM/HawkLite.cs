@@ -4,9 +4,7 @@ using OpenOCD.NVM.Partitions;
 using OpenOCD.NVM.Slots;
 using OpenOCD.Targets.Generic;
 using System;
-using System.CodeDom.Compiler;
 using System.IO;
-using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 namespace OpenOCD.Targets.DM
 {
@@ -31,23 +29,23 @@ namespace OpenOCD.Targets.DM
 
 		public byte ProductId => 112;
 
-		public byte[] HardwareRevs => new byte[1] { 1 };
+		public byte[] HardwareRevs => new byte[] { 1 };
 
-		public uint BootVersionOffset => 512u;
+		public uint BootVersionOffset => 0x200;
 
-		public uint FirmwareImageOffset => 32768u;
+		public uint FirmwareImageOffset => 0x8000;
 
-		public uint FirmwareVersionOffset => 36864u;
+		public uint FirmwareVersionOffset => 0x9000;
 
 		public byte FirmwareTargetByte => 0;
 
-		public uint? JtagSpriteOffset => 537001984u;
+		public uint? JtagSpriteOffset => 0x20020000;
 
 		public bool JtagIs1V8 => false;
 
-		public uint RTTSearchStartAddr => 536870912u;
+		public uint RTTSearchStartAddr => 0x20000000;
 
-		public uint RTTLocationPointer => 66816u;
+		public uint RTTLocationPointer => 0x10500;
 
 		public async Task ConnectSprite(Connection conX)
 		{
@@ -59,7 +57,7 @@ namespace OpenOCD.Targets.DM
 		public async Task FormatSerialFlash()
 		{
 			await mJtagSprite.EraseChip();
-			await mJtagSprite.SetGenericFlashVersion(0u, mHighestFlashVersion);
+			await mJtagSprite.SetGenericFlashVersion(0, mHighestFlashVersion);
 			mFlashVersion = await GetFlashVersion();
 		}
 
@@ -70,7 +68,7 @@ namespace OpenOCD.Targets.DM
 
 		public Task<ushort?> GetFlashVersion()
 		{
-			return mJtagSprite.GetGenericFlashVersion(0u);
+			return mJtagSprite.GetGenericFlashVersion(0);
 		}
 
 		public ISlot GetProgFlashFirmware()
@@ -80,7 +78,7 @@ namespace OpenOCD.Targets.DM
 
 		public ISlot GetFirmware()
 		{
-			return new Firmware(new Blob(mJtagSprite, 28672u, 1048576u), FirmwareVersionOffset - FirmwareImageOffset, FirmwareTargetByte);
+			return new Firmware(new Blob(mJtagSprite, 0x7000, 0x100000), FirmwareVersionOffset - FirmwareImageOffset, FirmwareTargetByte);
 		}
 
 		public ISlot GetAdminParams()
@@ -89,7 +87,7 @@ namespace OpenOCD.Targets.DM
 			// throw, as does any version above 0.
 			if (mFlashVersion <= mHighestFlashVersion)
 			{
-				return new FlexiParam(new SafeSection(mJtagSprite, 20480u, 24576u, 4096u));
+				return new FlexiParam(new SafeSection(mJtagSprite, 0x5000, 0x6000, 0x1000));
 			}
 			throw new IOException("Can't access AdminParams for unknown flash version");
 		}
@@ -98,7 +96,7 @@ namespace OpenOCD.Targets.DM
 		{
 			if (mFlashVersion <= mHighestFlashVersion)
 			{
-				return new FlexiParam(new SafeSection(mJtagSprite, 4096u, 8192u, 4096u));
+				return new FlexiParam(new SafeSection(mJtagSprite, 0x1000, 0x2000, 0x1000));
 			}
 			throw new IOException("Can't access SystemParams for unknown flash version");
 		}
@@ -107,8 +105,8 @@ namespace OpenOCD.Targets.DM
 		{
 			if (mFlashVersion <= mHighestFlashVersion)
 			{
-				// Data records are 64 bytes each, starting at 2433024 and spanning 5529600 bytes.
-				return new Data(new DataRecord(mJtagSprite, 2433024u, 5529600u, 64u));
+				// Data records are 64 bytes each, starting at 0x252000 and spanning 0x546000 bytes.
+				return new Data(new DataRecord(mJtagSprite, 0x252000, 0x546000, 64));
 			}
 			throw new IOException("Can't access Data slot for unknown flash version");
 		}
@@ -125,8 +123,8 @@ namespace OpenOCD.Targets.DM
 			{
 				throw new IOException("Can't access Debug Flags for unknown flash version");
 			}
-			// The flag state is kept in 32-byte records inside a 64 KiB region at 2301952.
-			return new DebugFlags(new State(mJtagSprite, 2301952u, 65536u, 32u), 1, new byte[9] { 1, 170, 170, 170, 170, 0, 0, 0, 0 });
+			// The flag state is kept in 32-byte records inside a 64 KiB region at 0x232000.
+			return new DebugFlags(new State(mJtagSprite, 0x232000, 0x10000, 32), 1, new byte[] { 1, 0xAA, 0xAA, 0xAA, 0xAA, 0, 0, 0, 0 });
 		}
 
 		public IModem GetModem()
@@ -150,15 +148,15 @@ namespace OpenOCD.Targets.DM
 				throw new IOException("Nrf9160RunSprite failed!");
 			}
 			await conX.LoadAxfFile(pathToAxf, timeout);
-			// The first two words at 537067520 are read as the image's initial stack pointer and
+			// The first two words at 0x20030000 are read as the image's initial stack pointer and
 			// then its reset address.
-			uint addr = await conX.ReadWord(537067520u, timeout);
+			uint addr = await conX.ReadWord(0x20030000, timeout);
 			await conX.SetReg("sp", addr, timeout);
-			uint pc = await conX.ReadWord(537067524u, timeout);
+			uint pc = await conX.ReadWord(0x20030004, timeout);
 			await conX.SetReg("pc", pc, timeout);
 			// The image's table address is written into the vector table register, so exceptions
 			// are served by the loaded image rather than by the flash firmware.
-			await conX.WriteWord(3758157064u, 537067520u, timeout);
+			await conX.WriteWord(0xE000ED08, 0x20030000, timeout);
 			await conX.Resume(timeout);
 		}
 

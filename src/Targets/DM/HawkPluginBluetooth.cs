@@ -4,9 +4,7 @@ using OpenOCD.NVM.Partitions;
 using OpenOCD.NVM.Slots;
 using OpenOCD.Targets.Generic;
 using System;
-using System.CodeDom.Compiler;
 using System.IO;
-using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 namespace OpenOCD.Targets.DM
 {
@@ -31,15 +29,15 @@ namespace OpenOCD.Targets.DM
 
 		public byte ProductId => 101;
 
-		public byte[] HardwareRevs => new byte[1] { 6 };
+		public byte[] HardwareRevs => new byte[] { 6 };
 
-		public uint BootVersionOffset => 4092u;
+		public uint BootVersionOffset => 0xFFC;
 
-		public uint FirmwareImageOffset => 4096u;
+		public uint FirmwareImageOffset => 0x1000;
 
-		public uint FirmwareVersionOffset => 8192u;
+		public uint FirmwareVersionOffset => 0x2000;
 
-		public uint? JtagSpriteOffset => 536889600u;
+		public uint? JtagSpriteOffset => 0x20004900;
 
 		public bool JtagIs1V8 => false;
 
@@ -88,7 +86,7 @@ namespace OpenOCD.Targets.DM
 		public async Task FormatSerialFlash()
 		{
 			await mJtagSprite.EraseChip();
-			await mJtagSprite.SetGenericFlashVersion(0u, mHighestFlashVersion);
+			await mJtagSprite.SetGenericFlashVersion(0, mHighestFlashVersion);
 			mFlashVersion = await GetFlashVersion();
 		}
 
@@ -99,7 +97,7 @@ namespace OpenOCD.Targets.DM
 
 		public Task<ushort?> GetFlashVersion()
 		{
-			return mJtagSprite.GetGenericFlashVersion(0u);
+			return mJtagSprite.GetGenericFlashVersion(0);
 		}
 
 		public ISlot GetProgFlashFirmware()
@@ -110,15 +108,15 @@ namespace OpenOCD.Targets.DM
 		public ISlot GetFirmware()
 		{
 			// No target byte is passed here, unlike the nRF9160 models. The version offset is
-			// relative to the image, so 8192 - 4096 = 4096.
-			return new Firmware(new Blob(mJtagSprite, 28672u, 262144u), FirmwareVersionOffset - FirmwareImageOffset);
+			// relative to the image, so 0x2000 - 0x1000 = 0x1000.
+			return new Firmware(new Blob(mJtagSprite, 0x7000, 0x40000), FirmwareVersionOffset - FirmwareImageOffset);
 		}
 
 		public ISlot GetAdminParams()
 		{
 			if (mFlashVersion <= mHighestFlashVersion)
 			{
-				return new FlexiParam(new SafeSection(mJtagSprite, 20480u, 24576u, 4096u));
+				return new FlexiParam(new SafeSection(mJtagSprite, 0x5000, 0x6000, 0x1000));
 			}
 			throw new IOException("Can't access AdminParams for unknown flash version");
 		}
@@ -127,7 +125,7 @@ namespace OpenOCD.Targets.DM
 		{
 			if (mFlashVersion <= mHighestFlashVersion)
 			{
-				return new FlexiParam(new SafeSection(mJtagSprite, 4096u, 8192u, 4096u));
+				return new FlexiParam(new SafeSection(mJtagSprite, 0x1000, 0x2000, 0x1000));
 			}
 			throw new IOException("Can't access SystemParams for unknown flash version");
 		}
@@ -136,8 +134,8 @@ namespace OpenOCD.Targets.DM
 		{
 			if (mFlashVersion <= mHighestFlashVersion)
 			{
-				// The data area holds 64-byte records from 1585152 over 5120000 bytes.
-				return new Data(new DataRecord(mJtagSprite, 1585152u, 5120000u, 64u));
+				// The data area holds 64-byte records from 0x183000 over 0x4E2000 bytes.
+				return new Data(new DataRecord(mJtagSprite, 0x183000, 0x4E2000, 64));
 			}
 			throw new IOException("Can't access Data slot for unknown flash version");
 		}
@@ -154,7 +152,7 @@ namespace OpenOCD.Targets.DM
 			}
 			// The debug flag default here is 10 bytes long, one byte more than on the nRF9160
 			// models.
-			return new DebugFlags(new State(mJtagSprite, 1011712u, 16384u, 32u), 1, new byte[10] { 1, 170, 170, 170, 170, 0, 0, 0, 0, 0 });
+			return new DebugFlags(new State(mJtagSprite, 0xF7000, 0x4000, 32), 1, new byte[] { 1, 0xAA, 0xAA, 0xAA, 0xAA, 0, 0, 0, 0, 0 });
 		}
 
 		public IModem GetModem()

@@ -4,9 +4,7 @@ using OpenOCD.NVM.Partitions;
 using OpenOCD.NVM.Slots;
 using OpenOCD.Targets.Generic;
 using System;
-using System.CodeDom.Compiler;
 using System.IO;
-using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 namespace OpenOCD.Targets.DM
 {
@@ -31,15 +29,15 @@ namespace OpenOCD.Targets.DM
 
 		public byte ProductId => 104;
 
-		public byte[] HardwareRevs => new byte[1] { 1 };
+		public byte[] HardwareRevs => new byte[] { 1 };
 
-		public uint BootVersionOffset => 134225916u;
+		public uint BootVersionOffset => 0x8001FFC;
 
-		public uint FirmwareImageOffset => 134225920u;
+		public uint FirmwareImageOffset => 0x8002000;
 
-		public uint FirmwareVersionOffset => 134234112u;
+		public uint FirmwareVersionOffset => 0x8004000;
 
-		public uint? JtagSpriteOffset => 536920064u;
+		public uint? JtagSpriteOffset => 0x2000C000;
 
 		public bool JtagIs1V8 => false;
 
@@ -54,7 +52,7 @@ namespace OpenOCD.Targets.DM
 		{
 			await mJtagSprite.EraseChip();
 			// A format writes layout version 1, the highest one this class accepts.
-			await mJtagSprite.SetGenericFlashVersion(0u, mHighestFlashVersion);
+			await mJtagSprite.SetGenericFlashVersion(0, mHighestFlashVersion);
 			mFlashVersion = await GetFlashVersion();
 		}
 
@@ -62,7 +60,7 @@ namespace OpenOCD.Targets.DM
 		{
 			// The 8-byte key package holds a 4-byte serial, 2 bytes that are skipped, and a 2-byte
 			// checksum over the first 6 bytes.
-			byte[] rawKeyPackage = await mJtagSprite.ReadSID(8u, 8u);
+			byte[] rawKeyPackage = await mJtagSprite.ReadSID(8, 8);
 			ushort dataChk = Fletchers.ComputeChecksum(rawKeyPackage, 0, rawKeyPackage.Length - 2);
 			using (BinaryReader br = new BinaryReader(new MemoryStream(rawKeyPackage)))
 			{
@@ -81,7 +79,7 @@ namespace OpenOCD.Targets.DM
 
 		public Task<ushort?> GetFlashVersion()
 		{
-			return mJtagSprite.GetGenericFlashVersion(0u);
+			return mJtagSprite.GetGenericFlashVersion(0);
 		}
 
 		public ISlot GetProgFlashFirmware()
@@ -92,8 +90,8 @@ namespace OpenOCD.Targets.DM
 		public ISlot GetFirmware()
 		{
 			// The image offsets are absolute flash addresses, but their difference is still
-			// 134234112 - 134225920 = 8192.
-			return new Firmware(new Blob(mJtagSprite, 12288u, 536576u), FirmwareVersionOffset - FirmwareImageOffset);
+			// 0x8004000 - 0x8002000 = 0x2000.
+			return new Firmware(new Blob(mJtagSprite, 0x3000, 0x83000), FirmwareVersionOffset - FirmwareImageOffset);
 		}
 
 		public ISlot GetAdminParams()
@@ -107,7 +105,7 @@ namespace OpenOCD.Targets.DM
 		{
 			if (mFlashVersion <= mHighestFlashVersion)
 			{
-				return new FlexiParam(new SafeSection(mJtagSprite, 4096u, 8192u, 4096u));
+				return new FlexiParam(new SafeSection(mJtagSprite, 0x1000, 0x2000, 0x1000));
 			}
 			throw new IOException("Can't access SystemParams for unknown flash version");
 		}
@@ -116,7 +114,7 @@ namespace OpenOCD.Targets.DM
 		{
 			if (mFlashVersion <= mHighestFlashVersion)
 			{
-				return new Data(new DataRecord(mJtagSprite, 1241088u, 4096000u, 64u));
+				return new Data(new DataRecord(mJtagSprite, 0x12F000, 0x3E8000, 64));
 			}
 			throw new IOException("Can't access Data slot for unknown flash version");
 		}

@@ -4,9 +4,7 @@ using OpenOCD.NVM.Partitions;
 using OpenOCD.NVM.Slots;
 using OpenOCD.Targets.Generic;
 using System;
-using System.CodeDom.Compiler;
 using System.IO;
-using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 
 namespace OpenOCD.Targets.DM
@@ -32,23 +30,23 @@ namespace OpenOCD.Targets.DM
 
 		public byte ProductId => 102;
 
-		public byte[] HardwareRevs => new byte[1] { 1 };
+		public byte[] HardwareRevs => new byte[] { 1 };
 
-		public uint BootVersionOffset => 512u;
+		public uint BootVersionOffset => 0x200;
 
-		public uint FirmwareImageOffset => 32768u;
+		public uint FirmwareImageOffset => 0x8000;
 
-		public uint FirmwareVersionOffset => 36864u;
+		public uint FirmwareVersionOffset => 0x9000;
 
 		public byte FirmwareTargetByte => 0;
 
-		public uint? JtagSpriteOffset => 536891392u;
+		public uint? JtagSpriteOffset => 0x20005000;
 
 		public bool JtagIs1V8 => true;
 
-		public uint RTTSearchStartAddr => 536870912u;
+		public uint RTTSearchStartAddr => 0x20000000;
 
-		public uint RTTLocationPointer => 66816u;
+		public uint RTTLocationPointer => 0x10500;
 
 		public async Task ConnectSprite(Connection conX)
 		{
@@ -62,7 +60,7 @@ namespace OpenOCD.Targets.DM
 			await mJtagSprite.EraseChip();
 			// The flash is formatted to layout version 1; the getters below accept versions 0 and
 			// 1 only.
-			await mJtagSprite.SetGenericFlashVersion(0u, mHighestFlashVersion);
+			await mJtagSprite.SetGenericFlashVersion(0, mHighestFlashVersion);
 			mFlashVersion = await GetFlashVersion();
 		}
 
@@ -73,7 +71,7 @@ namespace OpenOCD.Targets.DM
 
 		public Task<ushort?> GetFlashVersion()
 		{
-			return mJtagSprite.GetGenericFlashVersion(0u);
+			return mJtagSprite.GetGenericFlashVersion(0);
 		}
 
 		public ISlot GetProgFlashFirmware()
@@ -83,15 +81,15 @@ namespace OpenOCD.Targets.DM
 
 		public ISlot GetFirmware()
 		{
-			// The version offset is relative to the image, so 36864 - 32768 = 4096 bytes in.
-			return new Firmware(new Blob(mJtagSprite, 28672u, 1048576u), FirmwareVersionOffset - FirmwareImageOffset, FirmwareTargetByte);
+			// The version offset is relative to the image, so 0x9000 - 0x8000 = 0x1000 bytes in.
+			return new Firmware(new Blob(mJtagSprite, 0x7000, 0x100000), FirmwareVersionOffset - FirmwareImageOffset, FirmwareTargetByte);
 		}
 
 		public ISlot GetAdminParams()
 		{
 			if (mFlashVersion <= mHighestFlashVersion)
 			{
-				return new FlexiParam(new SafeSection(mJtagSprite, 20480u, 24576u, 4096u));
+				return new FlexiParam(new SafeSection(mJtagSprite, 0x5000, 0x6000, 0x1000));
 			}
 			throw new IOException("Can't access AdminParams for unknown flash version");
 		}
@@ -100,7 +98,7 @@ namespace OpenOCD.Targets.DM
 		{
 			if (mFlashVersion <= mHighestFlashVersion)
 			{
-				return new FlexiParam(new SafeSection(mJtagSprite, 4096u, 8192u, 4096u));
+				return new FlexiParam(new SafeSection(mJtagSprite, 0x1000, 0x2000, 0x1000));
 			}
 			throw new IOException("Can't access SystemParams for unknown flash version");
 		}
@@ -109,8 +107,8 @@ namespace OpenOCD.Targets.DM
 		{
 			if (mFlashVersion <= mHighestFlashVersion)
 			{
-				// The data area holds 64-byte records from 2875392 over 3801088 bytes.
-				return new Data(new DataRecord(mJtagSprite, 2875392u, 3801088u, 64u));
+				// The data area holds 64-byte records from 0x2BE000 over 0x3A0000 bytes.
+				return new Data(new DataRecord(mJtagSprite, 0x2BE000, 0x3A0000, 64));
 			}
 			throw new IOException("Can't access Data slot for unknown flash version");
 		}
@@ -125,8 +123,8 @@ namespace OpenOCD.Targets.DM
 			{
 				throw new IOException("Can't access Debug Flags for unknown flash version");
 			}
-			// The debug flags sit in a 16 KiB region at 2826240, stored as 32-byte records.
-			return new DebugFlags(new State(mJtagSprite, 2826240u, 16384u, 32u), 1, new byte[9] { 1, 170, 170, 170, 170, 0, 0, 0, 0 });
+			// The debug flags sit in a 16 KiB region at 0x2B2000, stored as 32-byte records.
+			return new DebugFlags(new State(mJtagSprite, 0x2B2000, 0x4000, 32), 1, new byte[] { 1, 0xAA, 0xAA, 0xAA, 0xAA, 0, 0, 0, 0 });
 		}
 
 		public IModem GetModem()
