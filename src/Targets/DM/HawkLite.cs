@@ -150,8 +150,8 @@ namespace OpenOCD.Targets.DM
 			await conX.LoadAxfFile(pathToAxf, timeout);
 			// The first two words at 0x20030000 are read as the image's initial stack pointer and
 			// then its reset address.
-			uint addr = await conX.ReadWord(0x20030000, timeout);
-			await conX.SetReg("sp", addr, timeout);
+			uint sp = await conX.ReadWord(0x20030000, timeout);
+			await conX.SetReg("sp", sp, timeout);
 			uint pc = await conX.ReadWord(0x20030004, timeout);
 			await conX.SetReg("pc", pc, timeout);
 			// The image's table address is written into the vector table register, so exceptions
