@@ -179,8 +179,7 @@ namespace OpenOCD.Targets.DM
             if (!mFlashVersion.HasValue || mFlashVersion > mHighestFlashVersion) { throw new IOException("Can't access Data slot for unknown flash version"); }
             // This region lies after the debug flag area, which ends at 0x247000 + 0x10000 =
             // 0x257000.
-            var slot = new DataRecord(mJtagSprite, 0x00267000, 0x000EE000, 0x40);
-            return new Data(slot);
+            return new Data(new DataRecord(mJtagSprite, 0x00267000, 0x000EE000, 0x40));
         }
 
         /// <summary>

@@ -275,8 +275,7 @@ namespace OpenOCD.Targets.DM
         {
             // mJtagSprite must come from ConnectSprite, because it is null before connecting and
             // after DisconnectSprite.
-            var gwReturn = await mJtagSprite.ReadSimInfo();
-            return gwReturn;
+            return await mJtagSprite.ReadSimInfo();
         }
     }
 }

@@ -266,8 +266,7 @@ namespace OpenOCD.Targets.DM
         /// </returns>
         public async Task<SimInfo> GetSimInfo()
         {
-            var gwReturn = await mJtagSprite.ReadSimInfo();
-            return gwReturn;
+            return await mJtagSprite.ReadSimInfo();
         }
 
         /// <summary>
@@ -275,8 +274,7 @@ namespace OpenOCD.Targets.DM
         /// </summary>
         public async Task<bool> IsSIDLocked()
         {
-            var gwReturn = await mJtagSprite.IsSIDLocked();
-            return gwReturn;
+            return await mJtagSprite.IsSIDLocked();
         }
     }
 }
