@@ -44,7 +44,7 @@ namespace OpenOCD.Targets.DM
         public async Task FormatSerialFlash()
         {
             await mJtagSprite.EraseChip();
-            // Formatting stamps version 1, the only one this model accepts.
+            // Formatting stamps version 1, the highest this model accepts.
             await mJtagSprite.SetGenericFlashVersion(0, mHighestFlashVersion);
             mFlashVersion = await GetFlashVersion();
         }

@@ -102,7 +102,7 @@ namespace OpenOCD.Targets.DM
 				return null;
 			if( mFlashVersion > mHighestFlashVersion )
 				throw new IOException( "Can't access Debug Flags for unknown flash version" );
-			// Ten-byte default pattern here against nine on the other EFM32 models; keep it in
+			// Ten-byte default pattern here against nine on most other EFM32 models; keep it in
 			// step with the State record size of 32.
 			return new DebugFlags(
 				new State( mJtagSprite, 0x00169000, 0x00004000, 32 ),

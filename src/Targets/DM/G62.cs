@@ -26,8 +26,8 @@ namespace OpenOCD.Targets.DM
 		// NOTE: G62 Specific
 		public override string TargetName { get { return "G62"; } }
 		/// <summary>
-		/// PreReset is the one quirk set among these models; removing it changes how the debugger
-		/// first attaches to this part.
+		/// PreReset is the one quirk this model sets; removing it changes how the debugger first
+		/// attaches to this part.
 		/// </summary>
 		public override TargetQuirks Quirks { get; set; } = TargetQuirks.PreReset;
 		public override Task<bool> TargetProbe( Connection conX, int timeout = 4000 )
@@ -82,8 +82,8 @@ namespace OpenOCD.Targets.DM
 				null, null );
         public ISlot GetAdminParams()
         {
-			// Only flash version 1 is known for this model; null or anything higher is refused so
-			// no slot is read with the wrong layout.
+			// Flash versions up to 1 are known for this model; null or anything higher is refused
+			// so no slot is read with the wrong layout.
 			if( mFlashVersion == null || mFlashVersion > mHighestFlashVersion )
 				throw new IOException( "Can't access AdminParams for unknown flash version" );
 			return new FlexiParam( new SafeSection( mJtagSprite, 0x00005000, 0x00006000, 0x00001000 ) );

@@ -39,7 +39,7 @@ namespace OpenOCD.Targets.DM
         public byte FirmwareTargetByte => 0x00;
 
         /// <summary>
-        /// The sprite location differs from the other nRF9160 boards, which use 0x20020000.
+        /// The sprite location differs from most other nRF9160 boards, which use 0x20020000.
         /// </summary>
         public uint? JtagSpriteOffset => 0x2000_5000;
 
@@ -88,8 +88,8 @@ namespace OpenOCD.Targets.DM
 
         public ISlot GetFirmware()
         {
-            // The image starts at 0x7000 and is sized 256 * 4096 = 1 MiB, larger than on the other
-            // nRF9160 boards.
+            // The image starts at 0x7000 and is sized 256 * 4096 = 1 MiB, larger than on the Dart3
+            // and G70 boards.
             return new Firmware(new Blob(mJtagSprite, 7 * 4096, 256 * 4096), FirmwareVersionOffset - FirmwareImageOffset, FirmwareTargetByte);
         }
 
@@ -123,7 +123,7 @@ namespace OpenOCD.Targets.DM
                 return null;
             if (mFlashVersion > mHighestFlashVersion)
                 throw new IOException("Can't access Debug Flags for unknown flash version");
-            // The debug flag region is sized 0x10000 here, against 0x4000 on the other boards.
+            // The debug flag region is sized 0x10000 here, against 0x4000 on most other boards.
             return new DebugFlags(new State(mJtagSprite, 0x232000, 0x10000, 32), 1, new byte[] { 1, 0xAA, 0xAA, 0xAA, 0xAA, 0, 0, 0, 0 });
         }
 

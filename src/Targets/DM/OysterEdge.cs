@@ -145,7 +145,7 @@ namespace OpenOCD.Targets.DM
             {
                 throw new InvalidOperationException("Hardware Revision must be defined.");
             }
-            // Only flash version 1 has a known layout, and null is rejected as well.
+            // Flash versions up to 1 have a known layout, and null is rejected as well.
             if (!mFlashVersion.HasValue || mFlashVersion.Value > mHighestFlashVersion)
             {
                 throw new IOException("Can't access AdminParams for unknown flash version");

@@ -11,8 +11,8 @@ using System.Threading.Tasks;
 namespace OpenOCD.Targets.DM
 {
 	/// <summary>
-	/// Remora 2 model; only flash version 1 is recognised, and the slot accessors rely on
-	/// ConnectSprite having set the sprite and version.
+	/// Remora 2 model; only flash versions up to 1 are recognised, and the slot accessors rely
+	/// on ConnectSprite having set the sprite and version.
 	/// </summary>
 	public class Remora2 : EFM32, IDMTarget
 	{

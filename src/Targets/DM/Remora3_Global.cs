@@ -11,7 +11,7 @@ using OpenOCD.Targets.Generic;
 namespace OpenOCD.Targets.DM
 {
     /// <summary>
-    /// Remora3 Global on STM32L08; the only model that exposes the helper program as its modem.
+    /// Remora3 Global on STM32L08; it exposes the helper program as its modem.
     /// </summary>
     public class Remora3_Global : STM32L08, IDMTarget, IRTTTarget
     {
@@ -121,7 +121,7 @@ namespace OpenOCD.Targets.DM
             if (mFlashVersion > mHighestFlashVersion)
                 throw new IOException("Can't access Debug Flags for unknown flash version");
 
-            // The flag pattern here is ten bytes, one longer than on the other models.
+            // The flag pattern here is ten bytes, one longer than on most other models.
             return new DebugFlags(new State(mJtagSprite, 988 * 1024, 16 * 1024, 32), 1,
                 new byte[] { 0x01, 0xaa, 0xaa, 0xaa, 0xaa, 0x00, 0x00, 0x00, 0x00, 0x00 });
         }

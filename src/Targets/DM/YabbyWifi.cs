@@ -39,7 +39,7 @@ namespace OpenOCD.Targets.DM
         protected ushort? mFlashVersion;
         public bool JtagIs1V8 => false;
         /// <summary>
-        /// Only flash version 1 is understood; FormatSerialFlash writes exactly that value.
+        /// Flash versions up to 1 are understood; FormatSerialFlash writes exactly that value.
         /// </summary>
         protected const ushort mHighestFlashVersion = 1;
 
