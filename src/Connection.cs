@@ -977,10 +977,10 @@ namespace OpenOCD
                 return buffer;
             }
 
-            byte[] buffer2 = new byte[length];
+            byte[] requested = new byte[length];
             // For the 0x1002/5 example, this copies bytes 2 through 6 of the 8-byte buffer.
-            Array.Copy(buffer, offset - effectiveOffset, buffer2, 0, length);
-            return buffer2;
+            Array.Copy(buffer, offset - effectiveOffset, requested, 0, length);
+            return requested;
         }
 
         public async Task WriteWord(uint offset, uint word, int timeout = 4000)
